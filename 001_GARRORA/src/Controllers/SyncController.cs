@@ -63,8 +63,8 @@ public class SyncController : ControllerBase
         return Ok(new SyncPushResponse(
             Success: true,
             Message: "Delta changes applied to central database successfully.",
-            RecordsProcessed: request.Changes.Count,
-            ServerTimestampUtc: DateTime.UtcNow
+            AppliedCount: request.Changes.Count,
+            ServerTimeUtc: DateTime.UtcNow
         ));
     }
 

@@ -2,6 +2,8 @@ using Microsoft.EntityFrameworkCore;
 using Garrora.Shared.Models.Master;
 using Garrora.Shared.Models.Tenant;
 using GARRORA.Data.Entities;
+using SubscriptionPlan = GARRORA.Data.Entities.SubscriptionPlan;
+using LicenseKey = GARRORA.Data.Entities.LicenseKey;
 
 namespace GARRORA.Data;
 

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using GARRORA.Data;
 using GARRORA.Data.Entities;
 using GARRORA.DTOs;
-using GARRORA.Services.Interfaces;
 
 namespace GARRORA.Services;
 

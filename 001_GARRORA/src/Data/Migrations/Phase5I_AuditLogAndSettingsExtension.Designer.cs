@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 namespace GARRORA.Data.Migrations
 {
     [DbContext(typeof(GarroraDbContext))]
-    [Migration("20261008123056_Phase5I_AuditLogAndSettingsExtension")]
     public partial class Phase5I_AuditLogAndSettingsExtension : Migration
     {
     }

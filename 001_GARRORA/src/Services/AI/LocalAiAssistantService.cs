@@ -47,7 +47,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                           "2. Explicitly note that your guidance is an 'AI Recommendation' and that official portal notices, Acts, and statutory rules remain authoritative.\n" +
                           "3. Keep answers clear, professional, concise and structured with bullet points.";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, question, Operation: "ASSISTANT");
+        var request = new LocalAiInferenceRequest(systemPrompt, question, FeatureTag: "ASSISTANT");
         var response = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         // Every method writes its audit entry straight after inference and before any parsing. A
@@ -89,7 +89,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                          $"TONE: {request.Tone}\n" +
                          $"KEY POINTS / NOTES:\n{request.KeyPoints}";
 
-        var aiRequest = new LocalAiInferenceRequest(systemPrompt, userMessage, Operation: "LETTER_DRAFT");
+        var aiRequest = new LocalAiInferenceRequest(systemPrompt, userMessage, FeatureTag: "LETTER_DRAFT");
         var resp = await _engine.ExecuteInferenceAsync(aiRequest, cancellationToken);
 
         // A response counts as failed when it is unsuccessful or blank, or when its text mentions
@@ -198,7 +198,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                           "}\n" +
                           "Do not output any markdown code blocks (no ```json). Output pure JSON only.";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, text, Operation: "GRAMMAR_POLISH");
+        var request = new LocalAiInferenceRequest(systemPrompt, text, FeatureTag: "GRAMMAR_POLISH");
         var resp = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         await LogAuditAsync("GRAMMAR_POLISH", resp.ContextTokens, resp.OutputTokens, resp.DurationMs);
@@ -278,7 +278,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                           "  \"DeadlineOrCaution\": \"Specific response deadline, penalty warning, or interest mentioned in text (or 'Not explicitly specified' if none found)\"\n" +
                           "}\nDo not wrap in markdown fences. Output pure JSON only.";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, noticeText, Operation: "NOTICE_TRIAGE");
+        var request = new LocalAiInferenceRequest(systemPrompt, noticeText, FeatureTag: "NOTICE_TRIAGE");
         var resp = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         await LogAuditAsync("NOTICE_TRIAGE", resp.ContextTokens, resp.OutputTokens, resp.DurationMs);
@@ -351,7 +351,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                           outputInstructions + "\n" +
                           "STRICT RULE: Output ONLY the requested data format. Do not add intro greetings, explanations, or conclusions.";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, rawText, Operation: "DATA_FORMAT");
+        var request = new LocalAiInferenceRequest(systemPrompt, rawText, FeatureTag: "DATA_FORMAT");
         var resp = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         await LogAuditAsync("DATA_FORMAT", resp.ContextTokens, resp.OutputTokens, resp.DurationMs);
@@ -385,7 +385,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                        $"CLIENT NAME: {clientName}\n" +
                        $"SPECIFIC DETAILS / NUMBERS:\n{details}";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, userInput, Operation: "COMMUNICATION_SNIPPET");
+        var request = new LocalAiInferenceRequest(systemPrompt, userInput, FeatureTag: "COMMUNICATION_SNIPPET");
         var resp = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         await LogAuditAsync("COMMUNICATION_SNIPPET", resp.ContextTokens, resp.OutputTokens, resp.DurationMs);
@@ -406,7 +406,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                           "  \"PracticalFilingChecklist\": \"3-5 step practical filing steps\"\n" +
                           "}\nDo not output any markdown formatting around the JSON.";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, context, Operation: "COMPLIANCE");
+        var request = new LocalAiInferenceRequest(systemPrompt, context, FeatureTag: "COMPLIANCE");
         var response = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         await LogAuditAsync("COMPLIANCE_ADVISORY", response.ContextTokens, response.OutputTokens, response.DurationMs);
@@ -464,7 +464,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                           "  \"ConfidenceScorePercent\": 85\n" +
                           "}\nDo not output markdown code blocks.";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, context, Operation: "TASK_ROUTING");
+        var request = new LocalAiInferenceRequest(systemPrompt, context, FeatureTag: "TASK_ROUTING");
         var response = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         await LogAuditAsync("TASK_RECOMMENDATION", response.ContextTokens, response.OutputTokens, response.DurationMs);
@@ -527,7 +527,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                           "  ]\n" +
                           "}";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, context, Operation: "DOCUMENT");
+        var request = new LocalAiInferenceRequest(systemPrompt, context, FeatureTag: "DOCUMENT");
         var response = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         await LogAuditAsync("DOCUMENT_ANALYSIS", response.ContextTokens, response.OutputTokens, response.DurationMs);
@@ -587,7 +587,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                           "  \"ExtractedActionItems\": [\"Item 1\", \"Item 2\"]\n" +
                           "}";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, context, Operation: "CHAT");
+        var request = new LocalAiInferenceRequest(systemPrompt, context, FeatureTag: "CHAT");
         var response = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         await LogAuditAsync("CHAT_DRAFT", response.ContextTokens, response.OutputTokens, response.DurationMs);
@@ -640,7 +640,7 @@ public class LocalAiAssistantService : ILocalAiAssistantService
                           "  \"RecommendedActions\": [\"Action 1\", \"Action 2\"]\n" +
                           "}";
 
-        var request = new LocalAiInferenceRequest(systemPrompt, context, Operation: "REPORT_INSIGHTS");
+        var request = new LocalAiInferenceRequest(systemPrompt, context, FeatureTag: "REPORT_INSIGHTS");
         var response = await _engine.ExecuteInferenceAsync(request, cancellationToken);
 
         await LogAuditAsync("REPORT_INSIGHTS", response.ContextTokens, response.OutputTokens, response.DurationMs);

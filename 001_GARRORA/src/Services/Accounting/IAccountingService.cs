@@ -20,7 +20,7 @@ public interface IAccountingService
         Guid createdByUserId,
         string voucherType,
         string narration,
-        List<(Guid AccountId, decimal Debit, decimal Credit, string? LineNarration)> lines);
+        List<(Guid AccountId, decimal DebitAmount, decimal CreditAmount, string? LineNarration)> lines);
 
     Task<List<JournalVoucher>> GetDaybookAsync(Guid organizationId, DateTime fromDate, DateTime toDate);
     Task<List<JournalVoucherLine>> GetAccountLedgerAsync(Guid organizationId, Guid accountId, DateTime fromDate, DateTime toDate);

@@ -52,7 +52,7 @@ public class PlatformAdminService : IPlatformAdminService
         var expiredSubs = await _db.OrganizationSubscriptions.CountAsync(s => s.Status != "ACTIVE" || s.EndDate < DateTime.UtcNow);
 
         // Only PAID invoices count, and a null paid amount adds zero instead of dropping the row.
-        var totalRevenue = await _db.Invoices.Where(i => i.Status == "PAID").SumAsync(i => i.PaidAmountInr ?? 0m);
+        var totalRevenue = await _db.Invoices.Where(i => i.Status == "PAID").SumAsync(i => i.PaidAmountInr);
 
         var activePartners = await _db.PartnerProfiles.CountAsync(p => p.IsActive);
         var openLeads = await _db.Leads.CountAsync(l => l.Status != "CONVERTED" && l.Status != "LOST");

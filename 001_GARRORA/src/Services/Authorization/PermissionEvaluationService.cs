@@ -60,8 +60,8 @@ public class PermissionEvaluationService : IPermissionEvaluationService
             // TargetOrganizationId.
             var targetedGrantsQuery = grantsQuery.Where(recordType switch
             {
-                RecordType.ComplianceStep => g => g.TargetComplianceStepId == (Guid?)recordId,
-                RecordType.ComplianceJob => g => g.TargetComplianceJobId == (Guid?)recordId,
+                RecordType.WorkflowStep => g => g.TargetComplianceStepId == (Guid?)recordId,
+                RecordType.Compliance => g => g.TargetComplianceJobId == (Guid?)recordId,
                 RecordType.Document => g => g.TargetDocumentId == (Guid?)recordId,
                 _ => g => g.TargetOrganizationId == (Guid?)recordId
             });
@@ -73,14 +73,14 @@ public class PermissionEvaluationService : IPermissionEvaluationService
             // CanApprove is ranked as Edit, the highest level a grant can give; Admin comes only
             // from roles.
             if (targetedGrants.Any(g => g.CanApprove || g.CanEdit))
-                return PermissionLevel.Edit;
+                return PermissionLevel.Update;
             if (targetedGrants.Any(g => g.CanComment))
                 return PermissionLevel.Comment;
             if (targetedGrants.Any(g => g.CanRead))
-                return PermissionLevel.Read;
+                return PermissionLevel.View;
 
             // 2. Inherited permissions
-            if (recordType == RecordType.ComplianceStep)
+            if (recordType == RecordType.WorkflowStep)
             {
                 var step = await _context.ComplianceSteps.AsNoTracking()
                     .Include(s => s.Job)
@@ -93,21 +93,21 @@ public class PermissionEvaluationService : IPermissionEvaluationService
                 
                 // Steps give no plain org-member read: only the approver or a task assignee gets
                 // access, and that access is Edit.
-                if (step.ApprovedByUserId == userId) return PermissionLevel.Edit;
+                if (step.ApprovedByUserId == userId) return PermissionLevel.Update;
                 
                 bool isAssigned = step.Tasks.Any(t => t.AssignedUserId == userId);
-                if (isAssigned) return PermissionLevel.Edit; // Assignee can edit their task
+                if (isAssigned) return PermissionLevel.Update; // Assignee can edit their task
                 
                 return PermissionLevel.None;
             }
             
-            if (recordType == RecordType.ComplianceJob) // Job-level
+            if (recordType == RecordType.Compliance) // Job-level
             {
                 // The job must be owned or controlled by the organization being evaluated, so
                 // checking against an unrelated organization yields None.
                 var job = await _context.ComplianceJobs.AsNoTracking().FirstOrDefaultAsync(j => j.Id == recordId && (j.OwningOrganizationId == organizationId || j.ControllingOrganizationId == organizationId));
                 if (job == null) return PermissionLevel.None;
-                return PermissionLevel.Read; // Org member can read jobs
+                return PermissionLevel.View; // Org member can read jobs
             }
             
             if (recordType == RecordType.Document)
@@ -120,12 +120,12 @@ public class PermissionEvaluationService : IPermissionEvaluationService
                 if (doc.Classification == "CONFIDENTIAL_FINANCIAL" || doc.Classification == "RESTRICTED_LEGAL")
                     return PermissionLevel.None; // Requires explicit grant
                     
-                return PermissionLevel.Read;
+                return PermissionLevel.View;
             }
 
             // Any record type not handled above, such as an organization record, gets Read for
             // every active member.
-            return PermissionLevel.Read; // Default org-internal read access
+            return PermissionLevel.View; // Default org-internal read access
         }
         catch (Exception ex)
         {
@@ -136,7 +136,7 @@ public class PermissionEvaluationService : IPermissionEvaluationService
         }
     }
 
-    public async Task<bool> CanAccessWorkflowStepAsync(Guid userId, Guid stepId, PermissionLevel requiredLevel = PermissionLevel.Read)
+    public async Task<bool> CanAccessWorkflowStepAsync(Guid userId, Guid stepId, PermissionLevel requiredLevel = PermissionLevel.View)
     {
         var step = await _context.ComplianceSteps.AsNoTracking()
             .Include(s => s.Job)
@@ -146,13 +146,13 @@ public class PermissionEvaluationService : IPermissionEvaluationService
         
         // Steps are evaluated against the job's controlling organization, not the owning one, so
         // membership in the owner alone does not count.
-        var level = await EvaluatePermissionAsync(userId, step.Job.ControllingOrganizationId, RecordType.ComplianceStep, stepId);
+        var level = await EvaluatePermissionAsync(userId, step.Job.ControllingOrganizationId, RecordType.WorkflowStep, stepId);
         // This relies on PermissionLevel values being ordered so that a higher level satisfies a
         // lower requirement.
         return level >= requiredLevel;
     }
 
-    public async Task<bool> CanAccessDocumentAsync(Guid userId, Guid documentId, PermissionLevel requiredLevel = PermissionLevel.Read)
+    public async Task<bool> CanAccessDocumentAsync(Guid userId, Guid documentId, PermissionLevel requiredLevel = PermissionLevel.View)
     {
         var doc = await _context.DocumentMetadata.AsNoTracking().FirstOrDefaultAsync(d => d.Id == documentId);
         if (doc == null) return false;
@@ -161,12 +161,12 @@ public class PermissionEvaluationService : IPermissionEvaluationService
         return level >= requiredLevel;
     }
 
-    public async Task<bool> CanAccessComplianceAsync(Guid userId, Guid complianceJobId, PermissionLevel requiredLevel = PermissionLevel.Read)
+    public async Task<bool> CanAccessComplianceAsync(Guid userId, Guid complianceJobId, PermissionLevel requiredLevel = PermissionLevel.View)
     {
         var job = await _context.ComplianceJobs.AsNoTracking().FirstOrDefaultAsync(j => j.Id == complianceJobId);
         if (job == null) return false;
         
-        var level = await EvaluatePermissionAsync(userId, job.ControllingOrganizationId, RecordType.ComplianceJob, complianceJobId);
+        var level = await EvaluatePermissionAsync(userId, job.ControllingOrganizationId, RecordType.Compliance, complianceJobId);
         return level >= requiredLevel;
     }
 }

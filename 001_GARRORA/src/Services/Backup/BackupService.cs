@@ -10,15 +10,6 @@ using GARRORA.Data.Entities;
 
 namespace GARRORA.Services.Backup;
 
-public interface IBackupService
-{
-    Task<BackupResult> CreateBackupAsync(string? targetDirectory = null, bool compress = true);
-    Task<List<BackupFileInfoDto>> GetBackupHistoryAsync(string? directory = null);
-    Task<bool> DeleteBackupAsync(string filePath);
-    Task PruneOldBackupsAsync(int maxRetained, string? directory = null);
-    string GetDefaultBackupDirectory();
-}
-
 public record BackupResult(
     bool Success,
     string Message,

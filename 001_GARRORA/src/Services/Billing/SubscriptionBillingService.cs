@@ -181,22 +181,22 @@ public class SubscriptionBillingService : ISubscriptionBillingService
             // A managed corporate client shows the starter plan's features and quotas under the
             // MANAGED_CLIENT code, not the managing organization's plan.
             return new OrganizationSubscriptionDetailDto(
-                Id: Guid.Empty,
+                SubscriptionId: Guid.Empty,
                 OrganizationId: organizationId,
                 OrganizationName: org.LegalName,
                 OrgTypeCode: org.OrgTypeCode,
                 PlanId: starterPlan?.Id ?? Guid.Empty,
                 PlanCode: hasCaOverlord ? "MANAGED_CLIENT" : starterPlan?.PlanCode ?? "NONE",
                 PlanName: hasCaOverlord ? "Managed Client (No Direct License)" : starterPlan?.PlanName ?? "Not Subscribed",
-                PlanMonthlyPrice: starterPlan?.MonthlyPriceInr ?? 0m,
-                PlanAnnualPrice: starterPlan?.AnnualPriceInr ?? 0m,
+                MonthlyPriceInr: starterPlan?.MonthlyPriceInr ?? 0m,
+                AnnualPriceInr: starterPlan?.AnnualPriceInr ?? 0m,
                 Status: hasCaOverlord ? "ACTIVE" : "NOT_SUBSCRIBED",
                 StartDate: DateTime.UtcNow.AddMonths(-1),
                 EndDate: DateTime.UtcNow.AddYears(1),
                 DaysRemaining: 365,
-                IsNearExpiry: false,
+                IsExpiringSoon: false,
                 IsExpired: false,
-                Entitlements: BuildEntitlements(starterPlan?.Features.ToList() ?? new List<PlanFeature>(), usages),
+                Features: BuildEntitlements(starterPlan?.Features.ToList() ?? new List<PlanFeature>(), usages),
                 Quotas: BuildQuotas(starterPlan?.Features.ToList() ?? new List<PlanFeature>(), usages)
             );
         }
@@ -213,22 +213,22 @@ public class SubscriptionBillingService : ISubscriptionBillingService
         string statusStr = expired ? "EXPIRED" : active.Status;
 
         return new OrganizationSubscriptionDetailDto(
-            Id: active.Id,
+            SubscriptionId: active.Id,
             OrganizationId: organizationId,
             OrganizationName: org.LegalName,
             OrgTypeCode: org.OrgTypeCode,
             PlanId: active.PlanId,
             PlanCode: active.Plan.PlanCode,
             PlanName: active.Plan.PlanName,
-            PlanMonthlyPrice: active.Plan.MonthlyPriceInr,
-            PlanAnnualPrice: active.Plan.AnnualPriceInr,
+            MonthlyPriceInr: active.Plan.MonthlyPriceInr,
+            AnnualPriceInr: active.Plan.AnnualPriceInr,
             Status: statusStr,
             StartDate: active.StartDate,
             EndDate: active.EndDate,
             DaysRemaining: daysRem,
-            IsNearExpiry: nearExpiry,
+            IsExpiringSoon: nearExpiry,
             IsExpired: expired,
-            Entitlements: BuildEntitlements(active.Plan.Features.ToList(), usages),
+            Features: BuildEntitlements(active.Plan.Features.ToList(), usages),
             Quotas: BuildQuotas(active.Plan.Features.ToList(), usages)
         );
     }

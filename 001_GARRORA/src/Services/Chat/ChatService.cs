@@ -365,9 +365,10 @@ namespace GARRORA.Services.Chat
 
                 var alertOrgId = conversation.ClientOrganizationId ?? conversation.OrganizationId;
                 await _alertService.RaiseAlertAsync(
-                    jobCode: "NEW_MESSAGE",
+                    alertCode: "NEW_MESSAGE",
                     organizationId: alertOrgId,
-                    contextOverrides: new Dictionary<string, string>
+                    recipientUserId: null,
+                    placeholderValues: new Dictionary<string, string>
                     {
                         ["SenderName"] = senderUser?.FullName ?? "Team Member",
                         ["ConversationTitle"] = conversation.Title,

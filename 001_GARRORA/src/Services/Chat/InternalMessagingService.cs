@@ -169,7 +169,7 @@ namespace GARRORA.Services.Chat
         /// </summary>
         public async Task<Conversation> GetOrCreateStepConversationAsync(Guid stepId, Guid currentUserId, Guid organizationId)
         {
-            if (!await _permissionService.CanAccessWorkflowStepAsync(currentUserId, stepId, PermissionLevel.VIEW))
+            if (!await _permissionService.CanAccessWorkflowStepAsync(currentUserId, stepId, PermissionLevel.View))
             {
                 throw new UnauthorizedAccessException("User does not have authorization to access this workflow step conversation.");
             }
@@ -246,7 +246,7 @@ namespace GARRORA.Services.Chat
 
         public async Task<Conversation> GetOrCreateJobConversationAsync(Guid jobId, Guid currentUserId, Guid organizationId)
         {
-            if (!await _permissionService.CanAccessComplianceAsync(currentUserId, jobId, PermissionLevel.VIEW))
+            if (!await _permissionService.CanAccessComplianceAsync(currentUserId, jobId, PermissionLevel.View))
             {
                 throw new UnauthorizedAccessException("User does not have authorization to access this compliance conversation.");
             }

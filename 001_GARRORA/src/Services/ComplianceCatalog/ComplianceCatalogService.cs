@@ -85,7 +85,7 @@ namespace GARRORA.Services.ComplianceCatalog
             return true;
         }
 
-        public async Task<(List<ComplianceDefinitionListItemDto> Items, int TotalCount)> GetDefinitionsAsync(ComplianceCatalogFilterDto filter)
+        public async Task<(List<ComplianceDefinitionListItemDto> Definitions, int TotalCount)> GetDefinitionsAsync(ComplianceCatalogFilterDto filter)
         {
             var query = _context.ComplianceDefinitions
                 .Include(d => d.Category)
@@ -731,12 +731,12 @@ namespace GARRORA.Services.ComplianceCatalog
                         def.Category.Code,
                         def.Frequency,
                         IsApplicable: true,
-                        MatchReason: "Universal Statutory Baseline: No limiting criteria configured.",
-                        Criteria: new List<CriteriaEvaluationDetailDto>(),
-                        CurrentTemplateId: currentTemplate?.Id,
-                        CurrentTemplateVersion: currentTemplate?.VersionNumber,
-                        HasSchedule: activeSchedule != null,
-                        ScheduleDueDayOffset: dueDayOffset
+                        ReasonSummary: "Universal Statutory Baseline: No limiting criteria configured.",
+                        CriteriaEvaluations: new List<CriteriaEvaluationDetailDto>(),
+                        MatchingTemplateId: currentTemplate?.Id,
+                        TemplateVersionNumber: currentTemplate?.VersionNumber,
+                        HasActiveSchedule: activeSchedule != null,
+                        DueDayOffset: dueDayOffset
                     ));
                     continue;
                 }
@@ -808,12 +808,12 @@ namespace GARRORA.Services.ComplianceCatalog
                     def.Category.Code,
                     def.Frequency,
                     IsApplicable: anyRuleMet,
-                    MatchReason: string.Join(" | ", reasons),
-                    Criteria: criteriaDetails,
-                    CurrentTemplateId: currentTemplate?.Id,
-                    CurrentTemplateVersion: currentTemplate?.VersionNumber,
-                    HasSchedule: activeSchedule != null,
-                    ScheduleDueDayOffset: dueDayOffset
+                    ReasonSummary: string.Join(" | ", reasons),
+                    CriteriaEvaluations: criteriaDetails,
+                    MatchingTemplateId: currentTemplate?.Id,
+                    TemplateVersionNumber: currentTemplate?.VersionNumber,
+                    HasActiveSchedule: activeSchedule != null,
+                    DueDayOffset: dueDayOffset
                 ));
             }
 

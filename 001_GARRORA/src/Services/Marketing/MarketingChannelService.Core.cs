@@ -3,7 +3,6 @@ using GARRORA.Services;
 using GARRORA.DTOs;
 using GARRORA.Data;
 using GARRORA.Data.Entities;
-using GARRORA.Interfaces;
 using System.Security.Cryptography;
 
 namespace GARRORA.Services.Marketing;

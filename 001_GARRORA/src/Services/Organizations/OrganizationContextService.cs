@@ -2,18 +2,6 @@ using Microsoft.AspNetCore.Components;
 
 namespace GARRORA.Services.Organizations;
 
-public interface IOrganizationContextService
-{
-    ActiveUserContext? CurrentContext { get; }
-    bool IsAuthenticated { get; }
-    void SetContext(ActiveUserContext context);
-    void ClearContext();
-    bool HasPermission(string permissionCode);
-    bool HasRole(string roleCode);
-    bool CanUse(string featureCode);
-    event Action? OnContextChanged;
-}
-
 public class OrganizationContextService : IOrganizationContextService
 {
     private ActiveUserContext? _currentContext;

@@ -3,7 +3,6 @@ using GARRORA.Data;
 using GARRORA.Data.Entities;
 using GARRORA.DTOs;
 using GARRORA.Services.Organizations;
-using GARRORA.Services.Identity;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -13,7 +13,6 @@ using GARRORA.Services.Network;
 using GARRORA.Services.Users;
 using GARRORA.Services.Backup;
 using GARRORA.Services.System;
-using GARRORA.Services.Notifications;
 using System.Net.Http.Json;
 
 namespace GARRORA.Components.Pages.Settings;
