@@ -145,8 +145,9 @@ namespace GARRORA
                 {
                     npgsqlOptions.EnableRetryOnFailure(5, System.TimeSpan.FromSeconds(3), null);
                 })
-                .ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning))
-                .AddInterceptors(auditInterceptor);
+                // The options of AddDbContext above apply here too, and they already add the audit
+                // interceptor; adding it twice would write every audit row twice.
+                .ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning));
             }, ServiceLifetime.Scoped);
 
             builder.Services.AddScoped<IAuthService, AuthService>();
@@ -226,6 +227,12 @@ namespace GARRORA
             }
 
             var app = builder.Build();
+
+            using (var scope = app.Services.CreateScope())
+            {
+                scope.ServiceProvider.GetRequiredService<GarroraDbContext>().Database.EnsureCreated();
+                ActivatorUtilities.CreateInstance<DatabaseSeeder>(scope.ServiceProvider).SeedAsync().GetAwaiter().GetResult();
+            }
 
             if (!app.Environment.IsDevelopment())
             {

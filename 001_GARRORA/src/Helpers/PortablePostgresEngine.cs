@@ -35,9 +35,11 @@ public static class PortablePostgresEngine
                 && Run(Path.Combine(bin, "initdb" + exe), "-D", data, "-U", "postgres", "-A", "trust", "-E", "UTF8") != 0)
                 return false;
 
+            // TCP on 127.0.0.1 only; -k "" turns off the Unix socket, whose compiled-in folder
+            // may not be writable.
             if (!CanConnect())
                 Run(Path.Combine(bin, "pg_ctl" + exe), "-D", data, "-l", Path.Combine(root, "postgres.log"),
-                    "-o", $"-p {Port} -h 127.0.0.1", "-w", "-t", "60", "start");
+                    "-o", $"-p {Port} -h 127.0.0.1 -k \"\"", "-w", "-t", "60", "start");
             if (!CanConnect()) return false;
 
             using var connection = new NpgsqlConnection(AdminConnection);

@@ -293,7 +293,7 @@ public class CreateFilingJobDialog : ComponentBase
             var orgId = ControllingOrgId != Guid.Empty ? ControllingOrgId : OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
 
             // 1. Load clients mapped to this organization
-            _clients = await ClientService.GetClientsAsync(organizationId: orgId);
+            _clients = await ClientService.GetClientsAsync(controllingOrgId: orgId);
             if (_clients.Any())
             {
                 // Preselecting the first entry lets the duplicate check below run with a full key
@@ -303,8 +303,8 @@ public class CreateFilingJobDialog : ComponentBase
 
             // 2. Load compliance definitions
             var (list, _) = await CatalogService.GetDefinitionsAsync(new ComplianceCatalogFilterDto(
-                SearchString: null, CategoryId: null, Jurisdiction: null,
-                IsActive: null, MandatoryOnly: null, Page: 1, PageSize: 100));
+                Search: null, CategoryId: null, JurisdictionState: null,
+                IsActive: null, IsStatutory: null, Page: 1, PageSize: 100));
             // Only the first page of up to 100 definitions is loaded; any beyond that never appear
             // in the select.
             _definitions = list;
@@ -455,7 +455,7 @@ public class CreateFilingJobDialog : ComponentBase
 
     private async Task SubmitAsync()
     {
-        await _form.ValidateAsync();
+        await _form.Validate();
         if (!_form.IsValid)
         {
             return;
@@ -479,9 +479,9 @@ public class CreateFilingJobDialog : ComponentBase
             var userId = OrgContext.CurrentContext?.UserId ?? Guid.Empty;
 
             var dto = new CreateComplianceJobDto(
-                OwningOrganizationId: _selectedClientId,
+                ClientOrganizationId: _selectedClientId,
                 ComplianceDefinitionId: _selectedDefinitionId,
-                TaxRuleId: null,
+                TemplateVersionId: null,
                 FinancialYearId: _selectedFyId,
                 PeriodId: _selectedPeriodId,
                 DueDate: _dueDate ?? DateTime.UtcNow.AddDays(15),

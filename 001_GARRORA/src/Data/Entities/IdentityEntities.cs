@@ -36,6 +36,7 @@ public class Role
     public Guid? OrganizationId { get; set; }
     public string RoleCode { get; set; } = string.Empty;
     public string RoleName { get; set; } = string.Empty;
+    public string? Description { get; set; }
     public ICollection<OrganizationMembershipRole> MembershipRoles { get; set; } = new List<OrganizationMembershipRole>();
     public ICollection<RolePermission> RolePermissions { get; set; } = new List<RolePermission>();
 }
@@ -44,6 +45,8 @@ public class Permission
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Code { get; set; } = string.Empty;
+    public string? Name { get; set; }
+    public string? Category { get; set; }
 }
 
 public class RolePermission

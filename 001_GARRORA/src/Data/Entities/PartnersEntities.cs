@@ -68,7 +68,7 @@ public class LeadFollowUp
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid LeadId { get; set; }
-    public Guid? UserId { get; set; }
+    public Guid UserId { get; set; }
     public DateTime InteractionAt { get; set; }
     public string? InteractionNotes { get; set; }
     public DateTime? NextFollowUpDate { get; set; }
@@ -82,14 +82,14 @@ public class LeadFollowUp
 public class Opportunity
 {
     public Guid Id { get; set; } = Guid.NewGuid();
-    public Guid? LeadId { get; set; }
+    public Guid LeadId { get; set; }
     public Guid? PartnerOrgId { get; set; }
     public Guid? AssignedSalesRepId { get; set; }
     public Guid? PlanId { get; set; }
     public string Title { get; set; } = string.Empty;
     public string Stage { get; set; } = "PROSPECTING";
     public decimal EstimatedValueInr { get; set; }
-    public DateTime? ExpectedCloseDate { get; set; }
+    public DateTime ExpectedCloseDate { get; set; }
     public DateTime? ClosedAt { get; set; }
     public string? WinLossReason { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;

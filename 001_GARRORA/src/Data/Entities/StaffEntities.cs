@@ -7,6 +7,10 @@ public class Department
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid OrganizationId { get; set; }
     public string Name { get; set; } = string.Empty;
+    public string Code { get; set; } = string.Empty;
+    public string? Description { get; set; }
+    public bool IsActive { get; set; } = true;
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     public ICollection<UserDepartmentRole> DepartmentRoles { get; set; } = new List<UserDepartmentRole>();
 }
 
@@ -16,6 +20,9 @@ public class HierarchyLevel
     public Guid OrganizationId { get; set; }
     public string Title { get; set; } = string.Empty;
     public int RankOrder { get; set; }
+    public bool CanApproveFilings { get; set; }
+    public bool CanSignDocuments { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     public ICollection<UserDepartmentRole> DepartmentRoles { get; set; } = new List<UserDepartmentRole>();
 }
 
@@ -37,6 +44,7 @@ public class UserDepartmentRole
 public class Skill
 {
     public Guid Id { get; set; } = Guid.NewGuid();
+    public string Code { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public string? Category { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;

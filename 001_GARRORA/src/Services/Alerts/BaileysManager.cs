@@ -12,7 +12,7 @@ public class BaileysManager(
     IGatewayConfigService gatewayConfig,
     IHttpClientFactory httpClientFactory,
     IConfiguration configuration,
-    ILogger<BaileysManager> logger) : IBaileysManager
+    ILogger<BaileysManager> logger) : IBaileysManager, IDisposable
 {
     private readonly SemaphoreSlim _lock = new(1, 1);
     private Process? _process;
@@ -101,5 +101,14 @@ public class BaileysManager(
             return false;
         }
         finally { _lock.Release(); }
+    }
+
+    /// <summary>
+    /// A process this service started is ended with the app (the container disposes singletons).
+    /// </summary>
+    public void Dispose()
+    {
+        try { if (_process is { HasExited: false }) _process.Kill(entireProcessTree: true); } catch { }
+        _process?.Dispose();
     }
 }

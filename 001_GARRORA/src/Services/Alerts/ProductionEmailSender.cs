@@ -1,7 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Net.Mail;
+using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace GARRORA.Services.Alerts;
@@ -46,7 +47,7 @@ public class ProductionEmailSender(
                     using (var request = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}/v3/mail/send"))
                     {
                         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.SendGridApiKey);
-                        request.Content = JsonContent.Create(new
+                        request.Content = Json(new
                         {
                             personalizations = new[] { new { to = new[] { new { email = toEmail } } } },
                             from = new { email = settings.FromEmail, name = settings.FromDisplayName },
@@ -76,4 +77,9 @@ public class ProductionEmailSender(
             return false;
         }
     }
+
+    /// <summary>
+    /// JSON with a Content-Length (JsonContent would send it chunked, which simple gateways reject).
+    /// </summary>
+    private static StringContent Json(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
 }

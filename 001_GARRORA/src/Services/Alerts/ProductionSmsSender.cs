@@ -1,6 +1,6 @@
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json;
 
 namespace GARRORA.Services.Alerts;
 
@@ -31,7 +31,7 @@ public class ProductionSmsSender(
                     var msg91Base = (configuration["Gateways:Msg91BaseUrl"] ?? "https://api.msg91.com").TrimEnd('/');
                     request = new HttpRequestMessage(HttpMethod.Post, $"{msg91Base}/api/v5/flow/")
                     {
-                        Content = JsonContent.Create(new Dictionary<string, object?>
+                        Content = Json(new Dictionary<string, object?>
                         {
                             ["template_id"] = settings.Msg91FlowId,
                             ["sender"] = settings.Msg91SenderId,
@@ -67,7 +67,7 @@ public class ProductionSmsSender(
                     }
                     request = new HttpRequestMessage(HttpMethod.Post, customUrl)
                     {
-                        Content = JsonContent.Create(new { to = toPhone, message, dltTemplateId })
+                        Content = Json(new { to = toPhone, message, dltTemplateId })
                     };
                     break;
 
@@ -96,4 +96,9 @@ public class ProductionSmsSender(
             return false;
         }
     }
+
+    /// <summary>
+    /// JSON with a Content-Length (JsonContent would send it chunked, which simple gateways reject).
+    /// </summary>
+    private static StringContent Json(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
 }

@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 
 namespace GARRORA.Services.Alerts;
 
@@ -43,7 +44,7 @@ public class ProductionWhatsAppSender(
                 case "BAILEYS":
                     request = new HttpRequestMessage(HttpMethod.Post, $"{GetBaileysBaseUrl(settings.BaileysApiUrl)}/api/send")
                     {
-                        Content = JsonContent.Create(new { number = digits, message = text })
+                        Content = Json(new { number = digits, message = text })
                     };
                     if (!string.IsNullOrWhiteSpace(settings.BaileysApiKey))
                     {
@@ -60,7 +61,7 @@ public class ProductionWhatsAppSender(
                     var msg91Base = (configuration["Gateways:Msg91BaseUrl"] ?? "https://api.msg91.com").TrimEnd('/');
                     request = new HttpRequestMessage(HttpMethod.Post, $"{msg91Base}/api/v5/whatsapp/whatsapp-outbound-message/bulk/")
                     {
-                        Content = JsonContent.Create(new
+                        Content = Json(new
                         {
                             integrated_number = settings.Msg91IntegratedNumber,
                             content_type = "template",
@@ -84,7 +85,7 @@ public class ProductionWhatsAppSender(
                     var metaBase = (configuration["Gateways:MetaBaseUrl"] ?? "https://graph.facebook.com").TrimEnd('/');
                     request = new HttpRequestMessage(HttpMethod.Post, $"{metaBase}/v19.0/{settings.MetaPhoneNumberId}/messages")
                     {
-                        Content = JsonContent.Create(new { messaging_product = "whatsapp", to = digits, type = "text", text = new { body = text } })
+                        Content = Json(new { messaging_product = "whatsapp", to = digits, type = "text", text = new { body = text } })
                     };
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.MetaAccessToken);
                     break;
@@ -117,4 +118,9 @@ public class ProductionWhatsAppSender(
             return false;
         }
     }
+
+    /// <summary>
+    /// JSON with a Content-Length (JsonContent would send it chunked, which simple gateways reject).
+    /// </summary>
+    private static StringContent Json(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
 }

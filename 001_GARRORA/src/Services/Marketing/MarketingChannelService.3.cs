@@ -89,7 +89,7 @@ public partial class MarketingChannelService : IMarketingChannelService
             // null.
             decimal earnedMargin = await _db.MarginTransactions
                 .Where(m => m.PartnerOrgId == p.OrganizationId)
-                .SumAsync(m => m.EarnedMarginInr) ?? 0m;
+                .SumAsync(m => m.EarnedMarginInr);
 
             // A type code missing from the definitions table shows as the code with underscores
             // turned to spaces, e.g. "SUB_DEALER" becomes "SUB DEALER".
@@ -140,7 +140,7 @@ public partial class MarketingChannelService : IMarketingChannelService
 
         decimal earnedMargin = await _db.MarginTransactions
             .Where(m => m.PartnerOrgId == p.OrganizationId)
-            .SumAsync(m => m.EarnedMarginInr) ?? 0m;
+            .SumAsync(m => m.EarnedMarginInr);
 
         // Unlike the list view, an unknown type code here is shown unchanged, with underscores
         // kept.

@@ -236,6 +236,41 @@ public partial class MarketingChannelService : IMarketingChannelService
         );
     }
 
+    public async Task<MarginCalculationBreakdownDto?> CalculateMarginAsync(decimal saleAmount, Guid planId, string partnerTypeCode, int hierarchyLevel, DateTime? transactionDate = null)
+    {
+        // The active rule for this partner type and level in force on the date: highest
+        // RulePriority first, then a rule for this plan over one with no plan (any plan).
+        var onDate = transactionDate ?? DateTime.UtcNow;
+        var rule = await _db.MarginRules
+            .AsNoTracking()
+            .Where(r => r.IsActive
+                     && r.PartnerTypeCode == partnerTypeCode
+                     && r.HierarchyLevel == hierarchyLevel
+                     && (r.PlanId == null || r.PlanId == planId)
+                     && r.EffectiveFrom <= onDate
+                     && (r.EffectiveTo == null || r.EffectiveTo >= onDate))
+            .OrderByDescending(r => r.RulePriority)
+            .ThenByDescending(r => r.PlanId != null)
+            .FirstOrDefaultAsync();
+        if (rule == null) return null;
+
+        // The margin is MarginPercent of the sale; the up-line gets SharePercent of that margin
+        // and the partner keeps the rest. For example 10,000 at 20% gives 2,000, 5% of which
+        // (100) goes up-line, leaving 1,900.
+        var margin = Math.Round(saleAmount * rule.MarginPercent / 100m, 2);
+        var upLineShare = Math.Round(margin * rule.SharePercent / 100m, 2);
+        return new MarginCalculationBreakdownDto(
+            saleAmount,
+            rule.PartnerTypeCode,
+            rule.HierarchyLevel,
+            rule.MarginPercent,
+            margin,
+            rule.SharePercent,
+            upLineShare,
+            margin - upLineShare,
+            $"{rule.PartnerTypeCode} level {rule.HierarchyLevel}{(rule.PlanId == null ? " (any plan)" : "")}: {rule.MarginPercent}% of {saleAmount:N2} = {margin:N2}; up-line {rule.SharePercent}% of margin = {upLineShare:N2}; net {margin - upLineShare:N2}");
+    }
+
     // ==========================================
     // 3. Partner Commission Workbench
     // ==========================================

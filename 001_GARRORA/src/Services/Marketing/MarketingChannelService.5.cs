@@ -168,8 +168,8 @@ namespace GARRORA.Services.Marketing
             }
 
             return rules.Select(r => new GARRORA.DTOs.IncentiveRuleDto(
-                r.Id, r.BeneficiaryType, r.MetricType, r.MinAchievementPercent, r.MaxAchievementPercent,
-                r.IncentiveAmountInr, r.IncentivePercent, r.EffectiveFrom, r.EffectiveTo, r.IsActive)).ToList();
+                r.Id, r.BeneficiaryType, r.MetricType, r.MinAchievementPercent, r.MaxAchievementPercent ?? 0,
+                r.IncentiveAmountInr ?? 0, r.IncentivePercent ?? 0, r.EffectiveFrom, r.EffectiveTo, r.IsActive)).ToList();
         }
 
         public async Task<GARRORA.DTOs.IncentiveRuleDto> SaveIncentiveRuleAsync(GARRORA.DTOs.SaveIncentiveRuleRequest request)
@@ -219,8 +219,8 @@ namespace GARRORA.Services.Marketing
 
             await _db.SaveChangesAsync();
             return new GARRORA.DTOs.IncentiveRuleDto(
-                rule.Id, rule.BeneficiaryType, rule.MetricType, rule.MinAchievementPercent, rule.MaxAchievementPercent,
-                rule.IncentiveAmountInr, rule.IncentivePercent, rule.EffectiveFrom, rule.EffectiveTo, rule.IsActive);
+                rule.Id, rule.BeneficiaryType, rule.MetricType, rule.MinAchievementPercent, rule.MaxAchievementPercent ?? 0,
+                rule.IncentiveAmountInr ?? 0, rule.IncentivePercent ?? 0, rule.EffectiveFrom, rule.EffectiveTo, rule.IsActive);
         }
     }
 }

@@ -8,7 +8,7 @@ namespace GARRORA.Services.Marketing
 {
     public partial class MarketingChannelService : IMarketingChannelService
     {
-        public async Task<MarketingDashboardKpisDto> GetDashboardKpisAsync(Guid? partnerOrgId)
+        public async Task<MarketingDashboardKpisDto> GetMarketingDashboardKpisAsync(Guid? partnerOrgId)
         {
             var leadsQ = _db.Leads.AsNoTracking();
             var oppQ   = _db.Opportunities.AsNoTracking();
@@ -35,16 +35,16 @@ namespace GARRORA.Services.Marketing
 
             var activeOpps   = await oppQ.CountAsync(o => o.Stage != "WON" && o.Stage != "LOST");
             // Nullable sums give null on an empty set, so the coalesce turns that into 0.
-            var oppPipeline  = await oppQ.Where(o => o.Stage != "WON" && o.Stage != "LOST").SumAsync(o => o.EstimatedValueInr) ?? 0;
+            var oppPipeline  = await oppQ.Where(o => o.Stage != "WON" && o.Stage != "LOST").SumAsync(o => o.EstimatedValueInr);
 
             // This counts all active partner profiles, even when a partner filter is set.
             var activePartners = await _db.PartnerProfiles.CountAsync(p => p.IsActive);
             var openOrders     = await ordQ.CountAsync();
-            var orderValue     = await ordQ.SumAsync(o => o.TotalAmountInr) ?? 0;
+            var orderValue     = await ordQ.SumAsync(o => o.TotalAmountInr);
 
-            var earnedMargins  = await marginsQ.SumAsync(m => m.EarnedMarginInr) ?? 0;
-            var grossComm      = await commQ.SumAsync(c => c.GrossCommissionInr) ?? 0;
-            var pendingPayouts = await commQ.Where(c => c.Status == "PENDING").SumAsync(c => c.NetPayoutInr) ?? 0;
+            var earnedMargins  = await marginsQ.SumAsync(m => m.EarnedMarginInr);
+            var grossComm      = await commQ.SumAsync(c => c.GrossCommissionInr);
+            var pendingPayouts = await commQ.Where(c => c.Status == "PENDING").SumAsync(c => c.NetPayoutInr);
 
             // Targets
             var targetsQuery = _db.TargetDefinitions.AsNoTracking();

@@ -61,14 +61,14 @@ namespace GARRORA.Services.Reporting
                     StaffUserId: staff.UserId,
                     StaffName: staff.FullName,
                     StaffEmail: staff.Email,
-                    Department: "Audit & Tax Practice",
-                    Designation: staff.PrimaryRole,
+                    DepartmentName: "Audit & Tax Practice",
+                    RoleName: staff.PrimaryRole,
                     TotalAssignedTasks: myTasks.Count,
                     CompletedTasks: myTasks.Count(t => t.Status == "COMPLETED"),
                     InProgressTasks: myTasks.Count(t => t.Status == "IN_PROGRESS"),
                     PendingTasks: myTasks.Count(t => t.Status == "PENDING" || t.Status == "ASSIGNED"),
                     OverdueTasks: myTasks.Count(t => t.Status != "COMPLETED" && t.Status != "CANCELLED" && t.DueDate.HasValue && t.DueDate.Value.Date < now.Date),
-                    PendingApprovalsCount: staff.PrimaryRole.Contains("Partner", StringComparison.OrdinalIgnoreCase) ? pendingApprovalsCount : 0
+                    PendingApprovalSteps: staff.PrimaryRole.Contains("Partner", StringComparison.OrdinalIgnoreCase) ? pendingApprovalsCount : 0
                 ));
             }
 

@@ -6,9 +6,7 @@ namespace GARRORA.Services.Reporting;
 
 public partial class ReportService : IReportService
 {
-    private readonly IDbContextFactory<GarroraDbContext> _contextFactory;
-
-    public async Task<byte[]?> GenerateCsvReportAsync(RequestReportExportDto exportReq, Guid orgId, bool isClientView)
+    public async Task<byte[]> GenerateReportCsvExportAsync(Guid orgId, RequestReportExportDto exportReq, bool isClientView = false)
     {
         await using var context = await _contextFactory.CreateDbContextAsync();
         var sb = new System.Text.StringBuilder();
@@ -111,57 +109,5 @@ public partial class ReportService : IReportService
         await context.SaveChangesAsync();
 
         return System.Text.Encoding.UTF8.GetBytes(sb.ToString());
-    }
-
-    public async Task<List<CategoryComplianceSummaryDto>> GetCategoryComplianceStatsAsync(Guid? orgId, ReportFilterDto? filter, bool isClientView)
-    {
-        await using var context = await _contextFactory.CreateDbContextAsync();
-
-        var query = context.ClientComplianceJobs
-            .Include(j => j.ComplianceMaster)
-                .ThenInclude(m => m!.Category)
-            .AsNoTracking()
-            .AsQueryable();
-
-        if (isClientView && orgId.HasValue)
-        {
-            query = query.Where(j => j.ClientOrganizationId == orgId.Value);
-        }
-
-        if (filter?.FinancialYearId.HasValue == true)
-        {
-            query = query.Where(j => j.ComplianceMaster!.FinancialYearId == filter.FinancialYearId.Value);
-        }
-
-        var categoryGroups = await query
-            .GroupBy(j => new { 
-                CatId = j.ComplianceMaster!.CategoryId, 
-                CatName = j.ComplianceMaster!.Category!.Name,
-                CatIcon = j.ComplianceMaster!.Category!.Icon
-            })
-            .Select(g => new { 
-                g.Key.CatId,
-                g.Key.CatName,
-                g.Key.CatIcon,
-                Total = g.Count(),
-                Completed = g.Count(j => j.Status == "COMPLETED"),
-                Pending = g.Count(j => j.Status == "PENDING" || j.Status == "IN_PROGRESS"),
-                Overdue = g.Count(j => (j.Status == "PENDING" || j.Status == "IN_PROGRESS") && j.DueDate < DateTime.UtcNow)
-            })
-            .ToListAsync();
-
-        return categoryGroups
-            .OrderByDescending(g => g.Total)
-            .Select(g => new CategoryComplianceSummaryDto(
-                g.CatId,
-                g.CatName,
-                g.CatIcon,
-                g.Total,
-                g.Completed,
-                g.Pending,
-                g.Overdue,
-                g.Total > 0 ? Math.Round((decimal)g.Completed * 100 / g.Total, 1) : 0
-            ))
-            .ToList();
     }
 }

@@ -126,22 +126,20 @@ public partial class ReportService : IReportService
                         x.ToOrganizationId,
                         out var docCount);
 
-                    return new ClientReportItemDto
-                    {
-                        OrganizationId = x.ToOrganizationId,
-                        LegalName = x.LegalName ?? "",
-                        TradeName = x.TradeName ?? "",
-                        Pan = x.Pan,
-                        Gstin = x.Gstin ?? "",
-                        OrgType = x.OrgTypeCode,
-                        IsActive = x.IsActive,
-                        ClientProfile = x.ClientProfile,
-                        Since = x.StartDate,
-
-                        ActiveJobs = jobStats?.ActiveJobs ?? 0,
-                        OverdueJobs = jobStats?.OverdueJobs ?? 0,
-                        Documents = docCount
-                    };
+                    return new ClientReportItemDto(
+                        x.ToOrganizationId,
+                        x.LegalName ?? "",
+                        x.TradeName ?? "",
+                        x.Pan,
+                        x.Gstin ?? "",
+                        x.OrgTypeCode,
+                        x.IsActive,
+                        x.ClientProfile?.AnnualTurnoverInr,
+                        x.ClientProfile?.EmployeeCountBracket,
+                        jobStats?.ActiveJobs ?? 0,
+                        jobStats?.OverdueJobs ?? 0,
+                        docCount,
+                        x.StartDate);
                 })
                 .ToList();
 

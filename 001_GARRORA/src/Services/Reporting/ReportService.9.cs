@@ -11,7 +11,7 @@ public partial class ReportService : IReportService
     /// Returns one page of compliance jobs plus the total match count. isClientView switches which
     /// organisation column orgId is matched against and disables the client filter.
     /// </summary>
-    public async Task<PagedReportResultDto<ComplianceDueOverdueItemDto>> GetDueOverdueAsync(Guid? orgId, ReportFilterDto filter, bool isClientView)
+    public async Task<PagedReportResultDto<ComplianceDueOverdueItemDto>> GetDueOverdueReportAsync(Guid? orgId, ReportFilterDto filter, bool isClientView = false)
     {
         await using var _context = await _contextFactory.CreateDbContextAsync();
         var query = _context.ComplianceJobs
@@ -66,30 +66,28 @@ public partial class ReportService : IReportService
             FY = j.FinancialYear.Code, 
             j.DueDate, 
             j.Status,
-            FirstTask = j.Steps.SelectMany(s => s.Tasks).FirstOrDefault(t => t.AssignedUser != null),
+            FirstAssignedName = j.Steps.SelectMany(s => s.Tasks).Where(t => t.AssignedUser != null).Select(t => t.AssignedUser!.FullName).FirstOrDefault(),
             NeedsApproval = j.Steps.Any(s => s.RequiresApproval),
             PendingApproval = j.Steps.Any(s => s.RequiresApproval && s.Status == "UNDER_REVIEW")
         }).ToListAsync();
 
-        // Days past due is computed in memory after the query. It is null for completed or
-        // not-yet-due jobs and truncates partial days, so 2.9 days overdue shows as 2.
-        var items = results.Select(x => new ComplianceDueOverdueItemDto
-        { 
-            JobId = x.JobId, 
-            ClientName = x.ClientName, 
-            Code = x.Code, 
-            Title = x.Title, 
-            Category = x.Category, 
-            Period = x.Period, 
-            FY = x.FY, 
-            DueDate = x.DueDate, 
-            DaysPastDue = x.DueDate < now && x.Status != "COMPLETED" ? (int)(now - x.DueDate).TotalDays : null, 
-            Status = x.Status,
-            FirstAssignedTaskId = x.FirstTask?.Id,
-            FirstAssignedUsername = x.FirstTask?.AssignedUser?.Username,
-            NeedsApproval = x.NeedsApproval,
-            PendingApproval = x.PendingApproval
-        }).ToList();
+        // Days past due (or, for a job not overdue, days remaining) is computed in memory after the
+        // query and truncates partial days, so 2.9 days overdue shows as 2.
+        var items = results.Select(x => new ComplianceDueOverdueItemDto(
+            x.JobId,
+            x.ClientName,
+            x.Code,
+            x.Title,
+            x.Category,
+            x.Period,
+            x.FY,
+            x.DueDate,
+            x.Status,
+            x.FirstAssignedName ?? "Unassigned",
+            x.DueDate < now && x.Status != "COMPLETED" ? (int)(now - x.DueDate).TotalDays : (int)(x.DueDate - now).TotalDays,
+            x.DueDate < now && x.Status != "COMPLETED",
+            x.NeedsApproval,
+            x.PendingApproval ? "UNDER_REVIEW" : null)).ToList();
         return new PagedReportResultDto<ComplianceDueOverdueItemDto>(items, totalCount, page, pageSize);
     }
 }

@@ -252,7 +252,7 @@ public partial class DocumentVaultService : IDocumentVaultService
                 s.SharedWithOrgId,
                 s.SharedWithOrg?.TradeName ?? s.SharedWithOrg?.LegalName,
                 s.CanDownload,
-                s.MaxDownloadCount,
+                s.MaxDownloadCount ?? 0,
                 s.CurrentDownloadCount,
                 s.ExpiresAt,
                 s.ExpiresAt.HasValue && s.ExpiresAt.Value < DateTime.UtcNow,
@@ -486,6 +486,55 @@ public partial class DocumentVaultService : IDocumentVaultService
         Guid documentId, Guid currentUserId, Guid currentOrgId, string ipAddress)
     {
         return await DownloadDocumentAsync(documentId, null, currentUserId, currentOrgId, ipAddress);
+    }
+
+    public async Task<StorageDownloadResult?> DownloadDocumentAsync(
+        Guid documentId, int? versionNumber, Guid currentUserId, Guid currentOrgId, string? ipAddress = null)
+    {
+        var doc = await _context.DocumentMetadata
+            .Include(d => d.StorageConfig)
+            .Include(d => d.Versions)
+            .Include(d => d.Shares)
+            .FirstOrDefaultAsync(d => d.Id == documentId && d.DeletedAt == null);
+        if (doc == null) return null;
+
+        // The owning and client organizations always may download; anyone else needs a share that
+        // allows download, has not expired and has downloads left (a limit of 0 or none means no
+        // limit), and each such download counts.
+        var now = DateTime.UtcNow;
+        DocumentShare? share = null;
+        if (doc.OwningOrganizationId != currentOrgId && doc.ClientOrganizationId != currentOrgId)
+        {
+            share = doc.Shares.FirstOrDefault(s =>
+                (s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId) &&
+                s.CanDownload &&
+                (s.ExpiresAt == null || s.ExpiresAt > now) &&
+                (s.MaxDownloadCount is null or <= 0 || s.CurrentDownloadCount < s.MaxDownloadCount));
+            if (share == null) return null;
+        }
+
+        // A null version number means the current version.
+        var version = doc.Versions.FirstOrDefault(v => v.VersionNumber == (versionNumber ?? doc.CurrentVersionNumber));
+        if (version == null) return null;
+
+        var config = doc.StorageConfig ?? await _configService.GetActiveConfigAsync(doc.OwningOrganizationId);
+        if (config == null) return null;
+
+        var provider = _providerFactory.GetProvider(config.ProviderType);
+        var result = await provider.DownloadAsync(config, version.StorageKey);
+
+        if (share != null) share.CurrentDownloadCount++;
+        await _context.DocumentAccessLogs.AddAsync(new DocumentAccessLog
+        {
+            DocumentId = doc.Id,
+            UserId = currentUserId,
+            ActionType = "DOWNLOAD",
+            IpAddress = ipAddress,
+            AccessedAt = now
+        });
+        await _context.SaveChangesAsync();
+
+        return result;
     }
 
     public async Task<bool> ShareDocumentAsync(

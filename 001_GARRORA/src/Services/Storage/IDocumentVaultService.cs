@@ -23,7 +23,7 @@ public interface IDocumentVaultService
     /// A null versionNumber means no specific version was asked for; the IP address is recorded
     /// with the download.
     /// </summary>
-    Task<StorageDownloadResult> DownloadDocumentAsync(Guid documentId, int? versionNumber, Guid currentUserId, Guid currentOrgId, string ipAddress);
+    Task<StorageDownloadResult?> DownloadDocumentAsync(Guid documentId, int? versionNumber, Guid currentUserId, Guid currentOrgId, string? ipAddress = null);
     
     // Sharing & Workflow Ops
     Task<bool> ShareDocumentAsync(Guid documentId, Guid currentUserId, Guid currentOrgId, CreateDocumentShareRequest request);

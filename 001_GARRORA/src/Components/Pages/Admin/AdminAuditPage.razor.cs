@@ -45,9 +45,9 @@ public partial class AdminAuditPage : ComponentBase
                 OrganizationId: null,
                 UserId: null,
                 SourceType: string.IsNullOrWhiteSpace(_selectedSource) ? null : _selectedSource,
-                FromDateUtc: null,
-                ToDateUtc: null,
-                PageNumber: state.Page + 1,
+                FromDate: null,
+                ToDate: null,
+                Page: state.Page + 1,
                 PageSize: state.PageSize,
                 SortBy: state.SortLabel ?? "CreatedAt",
                 SortDescending: state.SortDirection == SortDirection.Descending

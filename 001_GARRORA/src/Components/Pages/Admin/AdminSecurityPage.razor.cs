@@ -79,7 +79,7 @@ public class AdminSecurityPage : ComponentBase
             // The reload runs when SelectedValuesChanged fires, while ServerReload reads
             // _selectedEventType set by ValueChanged. The result depends on ValueChanged having
             // fired first.
-            filters.AddComponentParameter(35, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<string>>(this, _ => ReloadDataAsync()));
+            filters.AddComponentParameter(35, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<string>>(this, _ => ReloadDataAsync()));
             filters.AddComponentParameter(36, "Value", _selectedEventType);
             filters.AddComponentParameter(37, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _selectedEventType = value));
             filters.AddAttribute(38, "ChildContent", (RenderFragment)(options =>
@@ -332,14 +332,14 @@ public class AdminSecurityPage : ComponentBase
             // Blank search or type becomes null so the service sees "no filter" instead of an
             // empty-string match.
             var filter = new SecurityEventFilterDto(
-                SearchTerm: string.IsNullOrWhiteSpace(_searchQuery) ? null : _searchQuery,
+                Search: string.IsNullOrWhiteSpace(_searchQuery) ? null : _searchQuery,
                 EventType: string.IsNullOrWhiteSpace(_selectedEventType) ? null : _selectedEventType,
                 UserId: null,
                 FromDate: null,
                 ToDate: null,
                 Page: state.Page + 1,
                 PageSize: state.PageSize,
-                SortColumn: state.SortLabel ?? "CreatedAt",
+                SortBy: state.SortLabel ?? "CreatedAt",
                 SortDescending: state.SortDirection == SortDirection.Descending
             );
 

@@ -99,13 +99,13 @@ public class AdminUsersPage : ComponentBase
             filters.AddComponentParameter(5, "Class", "ml-2");
             // A selection change triggers a reload, and ValueChanged below keeps _selectedRole in
             // step. ServerReload reads the field rather than this callback's argument.
-            filters.AddComponentParameter(6, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<string>>(this, _ => ReloadDataAsync()));
+            filters.AddComponentParameter(6, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<string>>(this, _ => ReloadDataAsync()));
             filters.AddComponentParameter(7, "Value", _selectedRole);
             filters.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _selectedRole = value));
             filters.AddComponentParameter(9, "ChildContent", (RenderFragment)(items =>
             {
                 // The empty string stands for "all roles". ServerReload turns empty or whitespace
-                // into a null RoleName, so no role filter is sent.
+                // into a null RoleCode, so no role filter is sent.
                 AddSelectItem(items, 0, "", "All Roles");
                 AddSelectItem(items, 10, "PLATFORM_ADMIN", "Platform Admin");
                 AddSelectItem(items, 20, "CA_PARTNER", "Managing CA Partner");
@@ -122,7 +122,7 @@ public class AdminUsersPage : ComponentBase
             filters.AddComponentParameter(23, "Margin", Margin.Dense);
             filters.AddComponentParameter(24, "Dense", true);
             filters.AddComponentParameter(25, "Class", "ml-2");
-            filters.AddComponentParameter(26, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<bool?>>(this, _ => ReloadDataAsync()));
+            filters.AddComponentParameter(26, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<bool?>>(this, _ => ReloadDataAsync()));
             filters.AddComponentParameter(27, "Value", _selectedActive);
             filters.AddComponentParameter(28, "ValueChanged", EventCallback.Factory.Create<bool?>(this, value => _selectedActive = value));
             filters.AddComponentParameter(29, "ChildContent", (RenderFragment)(items =>
@@ -423,9 +423,9 @@ public class AdminUsersPage : ComponentBase
             // TableState.Page counts from zero and the filter gets it plus one. The first page
             // goes out as Page 1, and zero-based page 2 with size 25 goes out as Page 3.
             var filter = new AdminUserFilterDto(
-                SearchTerm: searchTerm,
-                OrgId: null,
-                RoleName: roleFilter,
+                Search: searchTerm,
+                OrganizationId: null,
+                RoleCode: roleFilter,
                 IsActive: _selectedActive,
                 Page: state.Page + 1,
                 PageSize: state.PageSize,

@@ -237,13 +237,13 @@ public class ComplianceRulesPage : ComponentBase
 
         try
         {
-            // A null RuleId marks a create and a set one marks an edit, taken from _editingRuleId
-            // set by the open methods. Organisation type and the effective dates are always sent
+            // A null Id marks a create and a set one marks an edit, taken from _editingRuleId
+            // set by the open methods. The organisation and the effective dates are always sent
             // as null from this page.
             var saveDto = new SaveComplianceRuleDto(
-                RuleId: _editingRuleId,
+                Id: _editingRuleId,
                 ComplianceDefinitionId: _selectedDefinitionId.Value,
-                OrganizationTypeId: null,
+                OrganizationId: null,
                 RuleCode: _ruleCode,
                 Description: _ruleDescription,
                 IsActive: _ruleIsActive,
@@ -428,7 +428,7 @@ public class ComplianceRulesPage : ComponentBase
                     // ValueChanged having already stored the new id in _selectedDefinitionId. If
                     // the two callbacks are merged or reordered, the detail and rules would load
                     // for the previously selected definition.
-                    item.AddComponentParameter(17, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<Guid?>>(this, _ => OnDefinitionChangedAsync()));
+                    item.AddComponentParameter(17, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<Guid?>>(this, _ => OnDefinitionChangedAsync()));
                     item.AddComponentParameter(18, "Value", _selectedDefinitionId);
                     // This callback only records the id; the fetch is done by the
                     // SelectedValuesChanged handler above. Clearing the select sets the id to

@@ -196,7 +196,7 @@ public class ComplianceSchedulesPage : ComponentBase
                     // OnDefinitionChangedAsync reads _selectedDefinitionId rather than the value
                     // passed in. It therefore needs the ValueChanged handler below to have stored
                     // the new id before it runs.
-                    item.AddAttribute(47, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<Guid?>>(this, (IReadOnlyCollection<Guid?> _) => OnDefinitionChangedAsync()));
+                    item.AddAttribute(47, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<Guid?>>(this, (IEnumerable<Guid?> _) => OnDefinitionChangedAsync()));
                     item.AddAttribute(48, "Value", _selectedDefinitionId);
                     item.AddAttribute(49, "ValueChanged", EventCallback.Factory.Create<Guid?>(this, (Guid? value) => { _selectedDefinitionId = value; }));
                     item.AddAttribute(50, "ChildContent", (RenderFragment)(options =>

@@ -183,7 +183,7 @@ public class ComplianceTemplatesPage : ComponentBase
         builder.AddComponentParameter(3, "Margin", Margin.Dense);
         // `ValueChanged` has already stored the new id by the time this fires. The reload then
         // reads `_selectedDefinitionId`, and clearing the selection resets the page.
-        builder.AddComponentParameter(4, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<Guid?>>(this, _ => OnDefinitionChangedAsync()));
+        builder.AddComponentParameter(4, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<Guid?>>(this, _ => OnDefinitionChangedAsync()));
         builder.AddComponentParameter(5, "Value", _selectedDefinitionId);
         builder.AddComponentParameter(6, "ValueChanged", EventCallback.Factory.Create<Guid?>(this, value => { _selectedDefinitionId = value; }));
         builder.AddAttribute(7, "ChildContent", (RenderFragment)(options =>

@@ -39,7 +39,7 @@ namespace GARRORA.Components.Pages.Auth
         {
             // The form exists only while the page is not in the success state, so the reference is
             // set whenever the button can be clicked.
-            await _form!.ValidateAsync();
+            await _form!.Validate();
             if (!_form.IsValid) return;
 
             if (_newPassword.Length < 6)

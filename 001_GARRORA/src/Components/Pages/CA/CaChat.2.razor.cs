@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.JSInterop;
 using MudBlazor;
-using GARRORA.Components.Shared;
 using GARRORA.Data;
 using GARRORA.Data.Entities;
 using GARRORA.DTOs;
@@ -199,10 +198,10 @@ public partial class CaChat : ComponentBase, IDisposable
             var request = new CreateConversationRequest(
                 Title: _newConvTitle,
                 ContextType: _newConvContextType,
-                ClientOrganizationId: _newConvClientOrgId,
-                EngagementId: null,
-                ParticipantUserIds: participantUserIds.Any() ? participantUserIds : null,
-                InitialMessage: _newConvInitialMessage);
+                ClientOrgId: _newConvClientOrgId,
+                ComplianceJobId: null,
+                MemberUserIds: participantUserIds,
+                InitialMessage: _newConvInitialMessage ?? "");
 
             var created = await ChatService.CreateConversationAsync(currentUserId, currentOrgId, IsClientUser, request);
 
@@ -255,7 +254,7 @@ public partial class CaChat : ComponentBase, IDisposable
         {
             var currentUserId = OrgContext.CurrentContext?.UserId ?? Guid.Empty;
             var currentOrgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
-            var res = await DocumentVault.DownloadDocumentAsync(docId, null, currentUserId, currentOrgId);
+            var res = await DocumentVault.DownloadDocumentAsync(docId, null, currentUserId, currentOrgId, ipAddress: null);
             
             if (res == null)
             {

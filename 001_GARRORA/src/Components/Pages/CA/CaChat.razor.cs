@@ -5,8 +5,6 @@ using Microsoft.JSInterop;
 using MudBlazor;
 using GARRORA.DTOs;
 using GARRORA.Services.Chat;
-using GARRORA.Services.Dms;
-using GARRORA.Services.Files;
 using GARRORA.Services.Organizations;
 
 namespace GARRORA.Components.Pages.CA
@@ -62,7 +60,7 @@ namespace GARRORA.Components.Pages.CA
             ChatNotifier.OnMessageDeletedBroadcast += HandleMessageDeleted;
             ChatNotifier.OnConversationReadBroadcast += HandleConversationRead;
 
-            await LoadMetadataAsync();
+            await LoadClientsAndStaffMetadata();
             await LoadConversationsAsync();
 
             // If query JobId exists, auto-open/create job thread
@@ -217,8 +215,8 @@ namespace GARRORA.Components.Pages.CA
                 var request = new SendMessageRequest(
                     ConversationId: _selectedConversationId.Value,
                     Content: _composedMessage,
-                    MessageType: _isInternalNote ? "INTERNAL_ONLY" : "CLIENT_VISIBLE",
-                    AttachmentDocIds: _pendingAttachmentDocs.Select(d => d.Id).ToList()
+                    VisibilityScope: _isInternalNote ? "INTERNAL_ONLY" : "CLIENT_VISIBLE",
+                    AttachedDocumentIds: _pendingAttachmentDocs.Select(d => d.Id).ToList()
                 );
 
                 // Clear composer instantly for high responsiveness

@@ -152,7 +152,7 @@ public class CaComplianceReportsPage : ComponentBase
         builder.AddComponentParameter(84, "Elevation", 1);
         builder.AddComponentParameter(85, "Rounded", true);
         builder.AddComponentParameter(86, "ApplyEffectsToContainer", true);
-        builder.AddComponentParameter(87, "TabPanelsClass", "pa-4 bg-white border border-solid rounded-b-lg");
+        builder.AddComponentParameter(87, "PanelClass", "pa-4 bg-white border border-solid rounded-b-lg");
         builder.AddComponentParameter(88, "Style", "border-color: #E2E8F0;");
         builder.AddAttribute(89, "ChildContent", (RenderFragment)(tabs =>
         {
@@ -622,7 +622,7 @@ public class CaComplianceReportsPage : ComponentBase
             var filter = new ReportFilterDto(
                 FinancialYearId: financialYearId,
                 Status: string.IsNullOrWhiteSpace(_selectedStatus) ? null : _selectedStatus,
-                SearchTerm: string.IsNullOrWhiteSpace(_searchQuery) ? null : _searchQuery,
+                Search: string.IsNullOrWhiteSpace(_searchQuery) ? null : _searchQuery,
                 Page: state.Page + 1,
                 PageSize: state.PageSize,
                 SortBy: state.SortLabel,
@@ -697,8 +697,8 @@ public class CaComplianceReportsPage : ComponentBase
             // The export uses the year and status filters only. The search text and the table's
             // sort and paging do not affect the file.
             var request = new RequestReportExportDto(
-                ReportTypeCode: "COMP_OVERDUE",
-                FormatCode: "CSV",
+                ReportCode: "COMP_OVERDUE",
+                ExportFormat: "CSV",
                 FinancialYearId: financialYearId,
                 Status: string.IsNullOrWhiteSpace(_selectedStatus) ? null : _selectedStatus
             );

@@ -70,7 +70,7 @@ public partial class CaTaskReportsPage : ComponentBase
             var filter = new ReportFilterDto(
                 FinancialYearId: fyId,
                 Status: string.IsNullOrWhiteSpace(_selectedStatus) ? null : _selectedStatus,
-                SearchQuery: string.IsNullOrWhiteSpace(_searchQuery) ? null : _searchQuery,
+                Search: string.IsNullOrWhiteSpace(_searchQuery) ? null : _searchQuery,
                 Page: state.Page + 1,
                 PageSize: state.PageSize
             );

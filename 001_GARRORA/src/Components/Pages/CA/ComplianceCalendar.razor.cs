@@ -160,7 +160,7 @@ public class ComplianceCalendar : ComponentBase
         builder.AddComponentParameter(30, "Elevation", 1);
         builder.AddComponentParameter(31, "Rounded", true);
         builder.AddComponentParameter(32, "ApplyEffectsToContainer", true);
-        builder.AddComponentParameter(33, "TabPanelsClass", "pa-4 pa-sm-6");
+        builder.AddComponentParameter(33, "PanelClass", "pa-4 pa-sm-6");
         builder.AddComponentParameter(34, "Color", Color.Surface);
         builder.AddComponentParameter(35, "ActivePanelIndexChanged", EventCallback.Factory.Create<int>(this, OnTabChanged));
         builder.AddComponentParameter(36, "Style", "background-color: #FFFFFF; border: 1px solid #E2E8F0; border-radius: 8px;");
@@ -640,17 +640,15 @@ public class ComplianceCalendar : ComponentBase
             CalendarFilterDto filter = new CalendarFilterDto(
                 Page: _agendaPage,
                 PageSize: _agendaPageSize,
-                SearchQuery: string.IsNullOrWhiteSpace(_agendaSearch) ? null : _agendaSearch,
+                Search: string.IsNullOrWhiteSpace(_agendaSearch) ? null : _agendaSearch,
                 SortBy: "DueDate",
                 SortDescending: false,
-                FromDate: null,
-                ToDate: null,
-                ClientAccountId: null,
-                OrganizationId: null,
-                ComplianceStatus: _agendaStatusFilter,
-                AssigneeId: null,
-                ComplianceDefinitionId: null,
-                IsOverdue: _agendaOverdueFilter
+                StartDate: null,
+                EndDate: null,
+                ClientOrgId: null,
+                Status: _agendaStatusFilter,
+                AssigneeUserId: null,
+                OnlyOverdue: _agendaOverdueFilter
             );
 
             _agendaResult = await CalendarService.GetCalendarAgendaListAsync(orgId, IsClientUser, filter);

@@ -604,8 +604,8 @@ public class ComplianceRegistry : ComponentBase
             var filters = new ComplianceRegistryFilterDto(
                 Search: string.IsNullOrWhiteSpace(_search) ? null : _search,
                 Status: _selectedStatus,
-                Category: _selectedCategory,
-                FinancialYear: _selectedFy,
+                CategoryCode: _selectedCategory,
+                FinancialYearCode: _selectedFy,
                 Page: _page,
                 PageSize: _pageSize
             );

@@ -912,7 +912,7 @@ public class ClientChat : ComponentBase, IDisposable
             var userId = OrgContext.CurrentContext?.UserId ?? Guid.Empty;
             var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
 
-            _allConversations = await ChatService.GetConversationsAsync(userId, orgId, isClientPortal: true, searchQuery: _searchTerm);
+            _allConversations = await ChatService.GetConversationsAsync(userId, orgId, isClientUser: true, searchTerm: _searchTerm);
             ApplyFilters();
 
             // Auto-select first conversation if non is selected and on desktop
@@ -961,10 +961,10 @@ public class ClientChat : ComponentBase, IDisposable
             var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
 
             // Load conversation details & messages via the service layer
-            _activeConversationDetails = await ChatService.GetConversationDetailsAsync(conversationId, userId, orgId, isClientPortal: true);
+            _activeConversationDetails = await ChatService.GetConversationDetailsAsync(conversationId, userId, orgId, isClientUser: true);
             // Only page 1 of 50 messages is loaded. Older messages are not held, so live events
             // for them have nothing to update.
-            var pagedMessages = await ChatService.GetMessagesPagedAsync(conversationId, userId, orgId, isClientPortal: true, page: 1, pageSize: 50);
+            var pagedMessages = await ChatService.GetMessagesPagedAsync(conversationId, userId, orgId, isClientUser: true, page: 1, pageSize: 50);
             _messagesList = pagedMessages.Messages;
 
             // Locally clear the unread counter in the conversation list
@@ -1004,8 +1004,8 @@ public class ClientChat : ComponentBase, IDisposable
             var request = new SendMessageRequest(
                 ConversationId: _selectedConversationId.Value,
                 Content: _composedMessage,
-                VisibilityType: "CLIENT_VISIBLE",
-                AttachmentDocumentIds: _pendingAttachmentDocs.Select(d => d.Id).ToList()
+                VisibilityScope: "CLIENT_VISIBLE",
+                AttachedDocumentIds: _pendingAttachmentDocs.Select(d => d.Id).ToList()
             );
 
             // Clear input immediately for smooth UX
@@ -1014,7 +1014,7 @@ public class ClientChat : ComponentBase, IDisposable
 
             // The sent message is not added to the list here; it appears when the notifier's
             // broadcast reaches HandleMessageReceived.
-            await ChatService.SendMessageAsync(userId, orgId, isClientPortal: true, request: request);
+            await ChatService.SendMessageAsync(userId, orgId, isClientUser: true, request: request);
         }
         catch (Exception ex)
         {
@@ -1102,11 +1102,13 @@ public class ClientChat : ComponentBase, IDisposable
             var request = new CreateConversationRequest(
                 Title: _newQueryTitle,
                 ContextType: "CLIENT_GENERAL",
-                ClientOrganizationId: orgId,
+                ClientOrgId: orgId,
+                ComplianceJobId: null,
+                MemberUserIds: new List<Guid>(),
                 InitialMessage: _newQueryInitialMessage
             );
 
-            var created = await ChatService.CreateConversationAsync(userId, orgId, isClientPortal: true, request: request);
+            var created = await ChatService.CreateConversationAsync(userId, orgId, isClientUser: true, request: request);
             _showNewQueryModal = false;
 
             Snackbar.Add("Query submitted successfully to your CA firm!", Severity.Success);
@@ -1137,19 +1139,17 @@ public class ClientChat : ComponentBase, IDisposable
             var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
 
             var filter = new DocumentFilterDto(
-                SearchTerm: null,
-                ClientOrganizationId: orgId,
-                GstRegistrationId: null,
+                Search: null,
+                ClientId: orgId,
                 Classification: "ALL",
-                ProcessingStatus: "ALL",
-                Tags: null,
+                Status: "ALL",
                 SortBy: "UploadedAt",
                 SortDescending: true,
                 Page: 1,
                 PageSize: 20
             );
 
-            var res = await DocumentVault.GetDocumentsAsync(userId, orgId, isClientPortal: true, filter);
+            var res = await DocumentVault.GetDocumentsAsync(userId, orgId, isClientUser: true, filter);
             _availableVaultDocs = res.Items;
             _showAttachVaultModal = true;
         }

@@ -19,7 +19,7 @@ namespace GARRORA.Components.Pages.Client;
 /// upload dialog and a details dialog on top of the list.
 /// </summary>
 [Route("/client/documents")]
-[RenderModeInteractiveServer]
+[ClientDocuments.InteractiveServerRenderMode]
 public class ClientDocuments : ComponentBase
 {
     [Inject] private IJSRuntime JS { get; set; } = default!;
@@ -970,21 +970,20 @@ public class ClientDocuments : ComponentBase
             // The client view is fixed to all uploaders, active status, every financial year and
             // every document type. Only search, sort and paging come from the page.
             var filter = new DocumentFilterDto(
-                SearchTerm: _searchTerm,
-                OrganizationId: orgId,
+                Search: _searchTerm,
+                ClientId: orgId,
                 FinancialYearId: null,
-                UploadedByMode: "ALL",
+                Classification: null,
                 Status: "ACTIVE",
-                DocumentType: null,
                 SortBy: _sortBy,
                 SortDescending: _sortDescending,
-                PageNumber: _currentPage,
+                Page: _currentPage,
                 PageSize: _pageSize
             );
 
-            // isClientPortal is true here, matching the details call, so the service applies its
+            // isClientUser is true here, matching the details call, so the service applies its
             // client-portal rules.
-            _pagedResult = await DocumentVault.GetDocumentsAsync(userId, orgId, isClientPortal: true, filter);
+            _pagedResult = await DocumentVault.GetDocumentsAsync(userId, orgId, isClientUser: true, filter);
         }
         catch (Exception ex)
         {
@@ -1044,18 +1043,18 @@ public class ClientDocuments : ComponentBase
             var userId = OrgContext.CurrentContext?.UserId ?? Guid.Empty;
             var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
 
-            // The two positional nulls fill the request's parameters between DocumentType and
-            // Remarks. Their order must match the record's constructor.
+            // The two positional nulls fill the request's parameters between Classification and
+            // InitialRemarks. Their order must match the record's constructor.
             var request = new UploadDocumentRequest(
                 FileName: _selectedFile.Name,
                 ContentType: _selectedFile.ContentType,
-                SizeBytes: _selectedFile.Size,
-                OrganizationId: orgId,
+                FileSizeBytes: _selectedFile.Size,
+                ClientOrgId: orgId,
                 FinancialYearId: _uploadFinancialYearId,
-                DocumentType: "STANDARD",
+                Classification: "STANDARD",
                 null,
                 null,
-                Remarks: _uploadRemarks
+                InitialRemarks: _uploadRemarks
             );
 
             // The browser stream is capped at 15 MiB, which is 15 × 1024 × 1024 = 15,728,640
@@ -1093,7 +1092,7 @@ public class ClientDocuments : ComponentBase
             var userId = OrgContext.CurrentContext?.UserId ?? Guid.Empty;
             var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
 
-            _activeDetails = await DocumentVault.GetDocumentDetailsAsync(docId, userId, orgId, isClientPortal: true);
+            _activeDetails = await DocumentVault.GetDocumentDetailsAsync(docId, userId, orgId, isClientUser: true);
             if (_activeDetails != null)
             {
                 _showDetailsModal = true;
@@ -1184,5 +1183,10 @@ public class ClientDocuments : ComponentBase
             ".doc" or ".docx" => Color.Primary,
             _ => Color.Default
         };
+    }
+
+    private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
+    {
+        public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
     }
 }

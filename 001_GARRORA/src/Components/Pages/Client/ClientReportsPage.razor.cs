@@ -472,9 +472,9 @@ public class ClientReportsPage : ComponentBase
             var filter = new ReportFilterDto(
                 FinancialYearId: OrgContext.CurrentContext?.FinancialYearId);
 
-            // isClientRequest is true on every service call in this page: summary, table and
+            // isClientView is true on every service call in this page: summary, table and
             // export.
-            _summary = await ReportService.GetComplianceStatusSummaryAsync(tenantId, filter, isClientRequest: true);
+            _summary = await ReportService.GetComplianceStatusSummaryAsync(tenantId, filter, isClientView: true);
 
             // The table is reloaded only once it exists. A Refresh click after the first render
             // updates both the cards and the current table page.
@@ -502,12 +502,12 @@ public class ClientReportsPage : ComponentBase
             var tenantId = OrgContext.CurrentContext?.OrganizationId;
             var filter = new ReportFilterDto(
                 FinancialYearId: OrgContext.CurrentContext?.FinancialYearId,
-                PageNumber: state.Page + 1,
+                Page: state.Page + 1,
                 PageSize: state.PageSize,
                 SortBy: state.SortLabel,
                 SortDescending: state.SortDirection == SortDirection.Descending);
 
-            var result = await ReportService.GetDueOverdueReportAsync(tenantId, filter, isClientRequest: true);
+            var result = await ReportService.GetDueOverdueReportAsync(tenantId, filter, isClientView: true);
             // This stores the count for the toolbar before the rows are handed back.
             _totalCount = result.TotalCount;
 
@@ -552,7 +552,7 @@ public class ClientReportsPage : ComponentBase
                 "CSV",
                 OrgContext.CurrentContext?.FinancialYearId);
 
-            var bytes = await ReportService.GenerateReportCsvExportAsync(tenantId, request, isClientRequest: true);
+            var bytes = await ReportService.GenerateReportCsvExportAsync(tenantId, request, isClientView: true);
             // The CSV bytes are Base64-encoded so they can be embedded in a data: URI, with no
             // server download endpoint.
             var base64 = Convert.ToBase64String(bytes);

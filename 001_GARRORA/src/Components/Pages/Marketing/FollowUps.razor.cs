@@ -335,8 +335,8 @@ public class FollowUpsPage : ComponentBase
             var filter = new FollowUpFilterDto(
                 null,
                 IsCompleted: null,
-                IsOverdue: null,
-                UserId: null,
+                IsOverdueOnly: null,
+                SalesRepId: null,
                 Page: 1,
                 PageSize: 50,
                 SortBy: "NextFollowUpDate",

@@ -9,10 +9,7 @@ using GARRORA.Data.Entities;
 using GARRORA.DTOs;
 using GARRORA.Services.Organizations;
 using GARRORA.Services.Billing;
-using GARRORA.Services.Network;
-using GARRORA.Services.Users;
 using GARRORA.Services.Backup;
-using GARRORA.Services.System;
 using System.Net.Http.Json;
 
 namespace GARRORA.Components.Pages.Settings;
@@ -23,7 +20,7 @@ public partial class FirmSettingsPage
     /// Always clears _isLoading in finally, so the page leaves its loading state whether loading
     /// succeeds or throws.
     /// </summary>
-    private async Task LoadSettings()
+    private async Task LoadSettingsAsync()
     {
         _isLoading = true;
         try

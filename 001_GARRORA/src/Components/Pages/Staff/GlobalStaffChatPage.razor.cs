@@ -225,7 +225,6 @@ namespace GARRORA.Components.Pages.Staff
                 else
                 {
                     paper.OpenComponent<MudList<ConversationListItemDto>>(105);
-                    paper.AddAttribute(106, "Clickable", "true");
                     paper.AddComponentParameter(107, "Dense", true);
                     paper.AddAttribute(108, "ChildContent", (RenderFragment)RenderConversationItems);
                     paper.CloseComponent();
@@ -484,7 +483,6 @@ namespace GARRORA.Components.Pages.Staff
         private void RenderNewChatDialog(RenderTreeBuilder builder)
         {
             builder.OpenComponent<MudDialog>(242);
-            builder.AddAttribute(243, "CloseButton", "false");
             builder.AddComponentParameter(244, "Options", new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true, CloseButton = false });
             // Visible mirrors the flag. VisibleChanged writes it back when the dialog closes
             // itself.
@@ -617,7 +615,7 @@ namespace GARRORA.Components.Pages.Staff
                 var userId = orgCtx?.UserId ?? Guid.Empty;
                 var orgId = orgCtx?.OrganizationId ?? Guid.Empty;
 
-                _conversations = await ChatService.GetConversationsAsync(userId, orgId, false);
+                _conversations = await ChatService.GetConversationsAsync(userId, orgId, false, null);
                 
                 // Once a conversation has been opened, a reload keeps it open. Only the first load
                 // picks the first conversation in the list. An empty list leaves the right panel
@@ -759,9 +757,9 @@ namespace GARRORA.Components.Pages.Staff
                 var createRequest = new CreateConversationRequest(
                     _newChatTitle,
                     "INTERNAL_FIRM",
-                    ClientCompanyId: null,
-                    FilingInstanceId: null,
-                    InitialMemberIds: new List<Guid> { _newChatRecipientId.Value },
+                    ClientOrgId: null,
+                    ComplianceJobId: null,
+                    MemberUserIds: new List<Guid> { _newChatRecipientId.Value },
                     InitialMessage: $"Initial discussion topic created: {_newChatTitle}"
                 );
 

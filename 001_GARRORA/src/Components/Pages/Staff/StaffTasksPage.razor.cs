@@ -698,9 +698,8 @@ public class StaffTasksPage : ComponentBase
     private void RenderAssignDialog(RenderTreeBuilder builder)
     {
         builder.OpenComponent<MudDialog>(593);
-        // The close button is also turned off through Options. The custom X in the title closes
+        // The close button is turned off through Options. The custom X in the title closes
         // the dialog instead.
-        builder.AddComponentParameter(594, "CloseButton", "false");
         builder.AddComponentParameter(595, "Options", new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true, CloseButton = false });
         builder.AddComponentParameter(596, "Visible", _showAssignModal);
         // Two-way binding keeps _showAssignModal in step when the dialog closes itself.

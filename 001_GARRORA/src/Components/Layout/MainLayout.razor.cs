@@ -1,0 +1,124 @@
+using Microsoft.AspNetCore.Components;
+using MudBlazor;
+using GARRORA.Services.Organizations;
+
+namespace GARRORA.Components.Layout;
+
+/// <summary>
+/// Frame for every signed-in page: app bar with the user and organization, sign-out, and a drawer
+/// whose links follow the user's roles. Without a signed-in user it sends the browser to /login.
+/// </summary>
+public partial class MainLayout : LayoutComponentBase, IDisposable
+{
+    [Inject] private NavigationManager Nav { get; set; } = default!;
+    [Inject] private IOrganizationContextService OrgContext { get; set; } = default!;
+
+    private bool _drawerOpen = true;
+
+    private readonly MudTheme _theme = new()
+    {
+        PaletteLight = new PaletteLight
+        {
+            Primary = "#2563EB",
+            Secondary = "#475569",
+            AppbarBackground = "#1E293B",
+            Background = "#F8FAFC",
+            Surface = "#FFFFFF",
+            LinesDefault = "#E2E8F0",
+            Success = "#16A34A",
+            Warning = "#D97706",
+            Error = "#DC2626",
+            Info = "#0284C7"
+        }
+    };
+
+    private sealed record NavGroup(string Title, List<(string Text, string Href, string Icon)> Links);
+
+    protected override void OnInitialized()
+    {
+        OrgContext.OnContextChanged += OnContextChanged;
+        if (!OrgContext.IsAuthenticated)
+        {
+            Nav.NavigateTo("/login", replace: true);
+        }
+    }
+
+    private void OnContextChanged() => InvokeAsync(StateHasChanged);
+
+    private void SignOut()
+    {
+        OrgContext.ClearContext();
+        Nav.NavigateTo("/login");
+    }
+
+    private IEnumerable<NavGroup> NavGroups()
+    {
+        var isAdmin = OrgContext.HasRole("PLATFORM_ADMIN");
+        var isPartner = OrgContext.HasRole("CA_PARTNER");
+        var isCa = isPartner || OrgContext.HasRole("CA_STAFF");
+        var isClient = OrgContext.CurrentContext?.Roles.Any(r => r.StartsWith("CLIENT_")) ?? false;
+
+        if (isCa)
+        {
+            yield return new("Practice", [
+                ("Dashboard", "/ca/dashboard", Icons.Material.Filled.Dashboard),
+                ("Clients", "/clients", Icons.Material.Filled.Business),
+                ("Compliance", "/ca/compliance", Icons.Material.Filled.AssignmentTurnedIn),
+                ("Calendar", "/ca/calendar", Icons.Material.Filled.CalendarMonth),
+                ("Tasks", "/ca/tasks", Icons.Material.Filled.Task),
+                ("Client Chat", "/ca/chat", Icons.Material.Filled.Chat),
+                ("Notifications", "/notifications", Icons.Material.Filled.Notifications)]);
+            yield return new("Reports", [
+                ("Compliance", "/ca/reports/compliance", Icons.Material.Filled.Assessment),
+                ("Clients", "/ca/reports/clients", Icons.Material.Filled.People),
+                ("Tasks", "/ca/reports/tasks", Icons.Material.Filled.Checklist),
+                ("Documents", "/ca/reports/documents", Icons.Material.Filled.Folder)]);
+            yield return new("Team", [
+                ("Staff", "/staff", Icons.Material.Filled.Badge),
+                ("Staff Chat", "/staff/chat", Icons.Material.Filled.Forum),
+                ("Messages", "/staff/messages", Icons.Material.Filled.Mail)]);
+            yield return new("Firm", [
+                ("Settings", "/settings", Icons.Material.Filled.Settings),
+                ("Billing", "/billing", Icons.Material.Filled.Receipt)]);
+        }
+
+        if (isAdmin || isPartner)
+        {
+            yield return new("Compliance Setup", [
+                ("Templates", "/admin/compliance/templates", Icons.Material.Filled.AccountTree),
+                ("Schedules", "/admin/compliance/schedules", Icons.Material.Filled.Schedule),
+                ("Applicability", "/admin/compliance/preview", Icons.Material.Filled.Rule),
+                ("Storage", "/admin/storage", Icons.Material.Filled.Storage)]);
+        }
+
+        if (isAdmin)
+        {
+            yield return new("Administration", [
+                ("Alerts & Gateways", "/admin/alerts", Icons.Material.Filled.NotificationsActive),
+                ("Notification Providers", "/admin/notifications", Icons.Material.Filled.Campaign),
+                ("Users", "/admin/users", Icons.Material.Filled.ManageAccounts),
+                ("Audit Log", "/admin/audit", Icons.Material.Filled.History),
+                ("Security", "/admin/security", Icons.Material.Filled.Security),
+                ("Reports", "/admin/reports", Icons.Material.Filled.Insights),
+                ("Billing", "/billing", Icons.Material.Filled.Receipt)]);
+            yield return new("Marketing", [
+                ("Dashboard", "/marketing/dashboard", Icons.Material.Filled.TrendingUp),
+                ("Follow-ups", "/marketing/follow-ups", Icons.Material.Filled.EventNote),
+                ("Margins", "/admin/margins", Icons.Material.Filled.Percent),
+                ("Commissions", "/partner/commissions", Icons.Material.Filled.Payments),
+                ("Dealer", "/dealer/dashboard", Icons.Material.Filled.Storefront)]);
+        }
+
+        if (isClient)
+        {
+            yield return new("My Company", [
+                ("Dashboard", "/client/dashboard", Icons.Material.Filled.Dashboard),
+                ("Documents", "/client/documents", Icons.Material.Filled.Folder),
+                ("Chat", "/client/chat", Icons.Material.Filled.Chat),
+                ("Reports", "/client/reports", Icons.Material.Filled.Assessment),
+                ("Notifications", "/notifications", Icons.Material.Filled.Notifications)]);
+        }
+    }
+
+    public void Dispose() => OrgContext.OnContextChanged -= OnContextChanged;
+}
