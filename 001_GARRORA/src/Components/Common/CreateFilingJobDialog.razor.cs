@@ -223,7 +223,7 @@ public class CreateFilingJobDialog : ComponentBase
         builder.OpenComponent<MudSelect<Guid>>(0);
         // The handler ignores the collection it receives and reads the field written through
         // ValueChanged instead.
-        builder.AddComponentParameter(1, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<Guid>>(this, onChanged));
+        builder.AddComponentParameter(1, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<Guid>>(this, onChanged));
         builder.AddComponentParameter(2, "ToStringFunc", toStringFunc);
         builder.AddComponentParameter(3, "Label", label);
         builder.AddComponentParameter(4, "Variant", Variant.Outlined);

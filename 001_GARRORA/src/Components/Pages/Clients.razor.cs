@@ -114,8 +114,7 @@ public class Clients : ComponentBase
     private async Task OpenOnboardingDialog()
     {
         var parameters = new DialogParameters<CreateClientDialog>();
-        // The dialog always gets _sampleFirmId, not the id that LoadClientsAsync resolves.
-        parameters.Add(x => x.ControllingOrgId, _sampleFirmId);
+        parameters.Add(x => x.ControllingOrgId, OrgContext.CurrentContext?.OrganizationId ?? _sampleFirmId);
 
         var options = new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.Medium, FullWidth = true };
         var dialog = await DialogService.ShowAsync<CreateClientDialog>("Onboard Client", parameters, options);
@@ -307,7 +306,7 @@ public class Clients : ComponentBase
         builder.AddComponentParameter(4, "Dense", true);
         // This triggers the reload, but LoadClientsAsync reads _selectedState. The new value is
         // only used if ValueChanged below has already run.
-        builder.AddComponentParameter(5, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<string>>(this, LoadClientsAsync));
+        builder.AddComponentParameter(5, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<string>>(this, LoadClientsAsync));
         builder.AddComponentParameter(6, "Value", _selectedState);
         // This keeps _selectedState in step with the select. The reload above depends on it.
         builder.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => { _selectedState = value; }));

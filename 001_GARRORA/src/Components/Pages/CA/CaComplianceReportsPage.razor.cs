@@ -197,7 +197,7 @@ public class CaComplianceReportsPage : ComponentBase
             filters.AddComponentParameter(5, "Class", "ml-2");
             // ValueChanged stores the new status first, then this triggers the reload, so
             // ServerReload reads the updated _selectedStatus.
-            filters.AddComponentParameter(6, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<string>>(this, _ => ReloadTableAsync()));
+            filters.AddComponentParameter(6, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<string>>(this, _ => ReloadTableAsync()));
             filters.AddComponentParameter(7, "Value", _selectedStatus);
             filters.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => { _selectedStatus = value; }));
             filters.AddAttribute(9, "ChildContent", (RenderFragment)(options =>

@@ -293,7 +293,7 @@ public class StaffTasksPage : ComponentBase
                     item.AddComponentParameter(247, "Clearable", true);
                     // The status value is stored by ValueChanged, while this callback re-runs the
                     // filters when the selection changes.
-                    item.AddComponentParameter(248, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<string>>(this, OnFilterChanged));
+                    item.AddComponentParameter(248, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<string>>(this, OnFilterChanged));
                     item.AddComponentParameter(249, "Value", _selectedStatus);
                     item.AddComponentParameter(250, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _selectedStatus = value));
                     item.AddComponentParameter(251, "ChildContent", (RenderFragment)(select =>
