@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace GARRORA.Data.Migrations
 {
-    [DbContext(typeof(GarroraDbContext))]
     public partial class Phase5I_AuditLogAndSettingsExtension : Migration
     {
     }
