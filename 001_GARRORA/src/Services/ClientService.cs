@@ -2,6 +2,8 @@ using Microsoft.EntityFrameworkCore;
 using GARRORA.Data;
 using GARRORA.Data.Entities;
 using GARRORA.DTOs;
+using GARRORA.Services.Authentication;
+using System.Security.Cryptography;
 
 namespace GARRORA.Services;
 
@@ -246,7 +248,7 @@ public class ClientService : IClientService
         {
             Organization = clientOrg,
             AddressType = "REGISTERED",
-            AddressLine1 = dto.AddressLine,
+            AddressLine1 = dto.AddressLine ?? "",
             City = dto.City,
             State = dto.State,
             PostalCode = dto.PostalCode,
@@ -258,7 +260,7 @@ public class ClientService : IClientService
         var contact = new OrganizationContact
         {
             Organization = clientOrg,
-            ContactName = dto.ContactName,
+            ContactName = dto.ContactName ?? "",
             Designation = "Authorized Signatory",
             Email = dto.ContactEmail,
             PhoneNumber = dto.ContactPhone,
@@ -274,6 +276,19 @@ public class ClientService : IClientService
             Status = "ACTIVE",
             StartDate = DateTime.UtcNow
         };
+
+        // 6. The primary contact becomes the client's CLIENT_ADMIN user; the random password is
+        //    replaced through the password-reset flow. An email that already has a user is skipped.
+        var adminEmail = dto.ContactEmail?.Trim();
+        if (!string.IsNullOrEmpty(adminEmail) && !await _context.Users.AnyAsync(u => u.Email.ToLower() == adminEmail.ToLower()))
+        {
+            var user = new User { Email = adminEmail, FullName = dto.ContactName ?? dto.LegalName, PhoneNumber = dto.ContactPhone };
+            user.Credential = new UserCredential { UserId = user.Id, PasswordHash = AuthService.HashPassword(Convert.ToBase64String(RandomNumberGenerator.GetBytes(24))), MustResetPassword = true };
+            var membership = new OrganizationMembership { Organization = clientOrg, User = user, IsPrimaryOrganization = true };
+            membership.MembershipRoles.Add(new OrganizationMembershipRole { Role = await _context.Roles.FirstAsync(r => r.RoleCode == "CLIENT_ADMIN" && r.OrganizationId == null) });
+            await _context.Users.AddAsync(user);
+            await _context.OrganizationMemberships.AddAsync(membership);
+        }
 
         await _context.Organizations.AddAsync(clientOrg);
         await _context.ClientProfiles.AddAsync(profile);

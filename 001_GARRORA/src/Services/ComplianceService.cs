@@ -863,6 +863,7 @@ public class ComplianceService : IComplianceService
                     StepOrder = tStep.StepSequence,
                     Title = tStep.Title,
                     RequiresApproval = tStep.RequiresApproval,
+                    RequiredApprovalLevelRank = tStep.RequiredApprovalLevelRank,
                     Status = "PENDING",
                     CreatedAt = DateTime.UtcNow
                 };

@@ -262,9 +262,10 @@ public class CreateFilingJobDialog : ComponentBase
         builder.AddComponentParameter(6, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SubmitAsync));
         builder.AddComponentParameter(7, "Variant", Variant.Filled);
         builder.AddComponentParameter(8, "Color", Color.Primary);
-        // Submission is blocked while loading or saving, while the form is invalid, and while a
-        // job with the same client, definition and period already exists.
-        builder.AddComponentParameter(9, "Disabled", !_isValid || _isSaving || _isLoadingInitialData || _isJobAlreadyScheduled);
+        // Submission is blocked while loading or saving and while a job with the same client,
+        // definition and period already exists; SubmitAsync validates the form (MudForm reports a
+        // form with required fields invalid until one is touched, even when all are preselected).
+        builder.AddComponentParameter(9, "Disabled", _isSaving || _isLoadingInitialData || _isJobAlreadyScheduled);
         builder.AddComponentParameter(10, "Class", "font-weight-bold");
         builder.AddAttribute(11, "ChildContent", (RenderFragment)(content =>
         {

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using GARRORA.Services.Organizations;
+using Microsoft.EntityFrameworkCore;
 
 namespace GARRORA.Components.Layout;
 
@@ -12,8 +13,10 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 {
     [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private IOrganizationContextService OrgContext { get; set; } = default!;
+    [Inject] private IDbContextFactory<GARRORA.Data.GarroraDbContext> DbFactory { get; set; } = default!;
 
     private bool _drawerOpen = true;
+    private bool _isChannelPartner;
 
     private readonly MudTheme _theme = new()
     {
@@ -34,19 +37,34 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 
     private sealed record NavGroup(string Title, List<(string Text, string Href, string Icon)> Links);
 
-    protected override void OnInitialized()
+    protected override async Task OnInitializedAsync()
     {
         OrgContext.OnContextChanged += OnContextChanged;
         if (!OrgContext.IsAuthenticated)
         {
             Nav.NavigateTo("/login", replace: true);
+            return;
         }
+        var orgId = OrgContext.CurrentContext!.OrganizationId;
+        await using var db = await DbFactory.CreateDbContextAsync();
+        _isChannelPartner = await db.PartnerProfiles.AnyAsync(p => p.OrganizationId == orgId && p.IsActive);
     }
 
     private void OnContextChanged() => InvokeAsync(StateHasChanged);
 
-    private void SignOut()
+    [Inject] private IDialogService DialogService { get; set; } = default!;
+    [Inject] private GARRORA.Data.GarroraDbContext Db { get; set; } = default!;
+
+    /// <summary>When the organization's PromptBackupOnExit is on, ExitBackupDialog asks first; Cancel stays signed in.</summary>
+    private async Task SignOut()
     {
+        var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
+        if ((await Db.OrganizationSettings.FindAsync(orgId))?.PromptBackupOnExit == true)
+        {
+            var dialog = await DialogService.ShowAsync<GARRORA.Components.Common.ExitBackupDialog>("Database Backup & Exit",
+                new DialogParameters<GARRORA.Components.Common.ExitBackupDialog> { { x => x.OrganizationId, orgId } });
+            if ((await dialog.Result)?.Canceled != false) return;
+        }
         OrgContext.ClearContext();
         Nav.NavigateTo("/login");
     }
@@ -103,10 +121,20 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
                 ("Billing", "/billing", Icons.Material.Filled.Receipt)]);
             yield return new("Marketing", [
                 ("Dashboard", "/marketing/dashboard", Icons.Material.Filled.TrendingUp),
+                ("Leads", "/marketing/leads", Icons.Material.Filled.People),
                 ("Follow-ups", "/marketing/follow-ups", Icons.Material.Filled.EventNote),
+                ("Partners", "/marketing/partners", Icons.Material.Filled.AccountTree),
+                ("Orders", "/partner/orders", Icons.Material.Filled.VpnKey),
                 ("Margins", "/admin/margins", Icons.Material.Filled.Percent),
                 ("Commissions", "/partner/commissions", Icons.Material.Filled.Payments),
                 ("Dealer", "/dealer/dashboard", Icons.Material.Filled.Storefront)]);
+        }
+
+        if (_isChannelPartner && !isAdmin)
+        {
+            yield return new("Partner", [
+                ("Orders", "/partner/orders", Icons.Material.Filled.VpnKey),
+                ("Commissions", "/partner/commissions", Icons.Material.Filled.Payments)]);
         }
 
         if (isClient)

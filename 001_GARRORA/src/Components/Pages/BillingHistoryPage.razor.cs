@@ -147,8 +147,7 @@ public class BillingHistoryPage : ComponentBase
 
     private async Task OnSearchKeyDown(KeyboardEventArgs e)
     {
-        // Only Enter triggers a search. Other keys just edit the text, and the field is not
-        // Immediate.
+        // Only Enter triggers a search. Other keys just edit the stored term.
         if (e.Key == "Enter")
         {
             _currentPage = 1;
@@ -323,9 +322,10 @@ public class BillingHistoryPage : ComponentBase
                 item.AddComponentParameter(1, "Placeholder", "Search invoice # or entity...");
                 item.AddComponentParameter(2, "Adornment", Adornment.Start);
                 item.AddComponentParameter(3, "AdornmentIcon", SearchIcon);
-                // With Immediate off, ValueChanged fires on change or blur, not on every
-                // keystroke. The search itself runs from OnBlur or Enter.
-                item.AddComponentParameter(4, "Immediate", false);
+                // Immediate stores the term on every keystroke, so Enter (whose key event comes
+                // before the change event) searches what was typed. The search itself runs from
+                // OnBlur or Enter.
+                item.AddComponentParameter(4, "Immediate", true);
                 item.AddComponentParameter(5, "OnBlur", EventCallback.Factory.Create<FocusEventArgs>(this, OnSearchChanged));
                 item.AddComponentParameter(6, "OnKeyDown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnSearchKeyDown));
                 item.AddComponentParameter(7, "Variant", Variant.Outlined);

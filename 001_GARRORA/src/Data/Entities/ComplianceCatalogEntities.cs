@@ -64,6 +64,7 @@ public class TemplateStep
     public bool RequiresApproval { get; set; }
     public int? RequiredApprovalLevelRank { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    public ComplianceTemplate Template { get; set; } = null!;
     public ICollection<TemplateEvidenceRequirement> EvidenceRequirements { get; set; } = new List<TemplateEvidenceRequirement>();
 }
 
@@ -104,6 +105,7 @@ public class RuleCriteria
     public string Operator { get; set; } = string.Empty;
     public string TargetValue { get; set; } = string.Empty;
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    public ComplianceRule Rule { get; set; } = null!;
 }
 
 [Table("RuleEvaluationLogs")]

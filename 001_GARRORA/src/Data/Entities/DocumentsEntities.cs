@@ -42,9 +42,9 @@ public class DocumentMetadata
     public FinancialYear? FinancialYear { get; set; }
     public StorageProviderConfig? StorageConfig { get; set; }
     public User? UploadedByUser { get; set; }
-    public ICollection<DocumentVersion> Versions { get; set; } = new List<DocumentVersion>();
-    public ICollection<DocumentShare> Shares { get; set; } = new List<DocumentShare>();
-    public ICollection<DocumentAccessLog> AccessLogs { get; set; } = new List<DocumentAccessLog>();
+    [ForeignKey(nameof(DocumentVersion.DocumentId))] public ICollection<DocumentVersion> Versions { get; set; } = new List<DocumentVersion>();
+    [ForeignKey(nameof(DocumentShare.DocumentId))] public ICollection<DocumentShare> Shares { get; set; } = new List<DocumentShare>();
+    [ForeignKey(nameof(DocumentAccessLog.DocumentId))] public ICollection<DocumentAccessLog> AccessLogs { get; set; } = new List<DocumentAccessLog>();
     public ICollection<TaskEvidence> TaskEvidenceLinks { get; set; } = new List<TaskEvidence>();
 }
 

@@ -28,6 +28,7 @@ public class ComplianceJob
     public ComplianceDefinition ComplianceDefinition { get; set; } = null!;
     public FinancialYear FinancialYear { get; set; } = null!;
     public CompliancePeriod? Period { get; set; }
+    public ComplianceTemplate? TemplateVersion { get; set; }
     public ICollection<ComplianceStep> Steps { get; set; } = new List<ComplianceStep>();
     public ICollection<WorkflowStateTransition> StateTransitions { get; set; } = new List<WorkflowStateTransition>();
 }
@@ -96,6 +97,7 @@ public class TaskAssignmentHistory
     public Guid? AssignedByUserId { get; set; }
     public string? Reason { get; set; }
     public DateTime TransitionedAt { get; set; }
+    public ComplianceTask Task { get; set; } = null!;
 }
 
 [Table("task_evidence")]
@@ -126,4 +128,5 @@ public class WorkflowStateTransition
     public Guid? TransitionedByUserId { get; set; }
     public DateTime TransitionedAt { get; set; }
     public User? TransitionedByUser { get; set; }
+    public ComplianceJob Job { get; set; } = null!;
 }

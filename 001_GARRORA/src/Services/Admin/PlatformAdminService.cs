@@ -3,6 +3,7 @@ using GARRORA.Data;
 using GARRORA.Data.Entities;
 using GARRORA.DTOs;
 using GARRORA.Services.Organizations;
+using GARRORA.Services.Alerts;
 
 namespace GARRORA.Services.Admin;
 
@@ -14,11 +15,13 @@ public class PlatformAdminService : IPlatformAdminService
 {
     private readonly GarroraDbContext _db;
     private readonly IOrganizationContextService _orgContext;
+    private readonly IGatewayConfigService _gatewayConfig;
 
-    public PlatformAdminService(GarroraDbContext db, IOrganizationContextService orgContext)
+    public PlatformAdminService(GarroraDbContext db, IOrganizationContextService orgContext, IGatewayConfigService gatewayConfig)
     {
         _db = db;
         _orgContext = orgContext;
+        _gatewayConfig = gatewayConfig;
     }
 
     /// <summary>
@@ -449,6 +452,9 @@ public class PlatformAdminService : IPlatformAdminService
         var credential = await _db.UserCredentials.FirstOrDefaultAsync(c => c.UserId == userId);
         // This returns false when the user has no credential row, even if the user exists.
         if (credential == null) return false;
+        // Sign-in writes the lockout straight to the database, so a copy this context already
+        // tracks may be stale; without the reload a repeated unlock would save nothing.
+        await _db.Entry(credential).ReloadAsync();
 
         // Both the lockout end and the failure count are cleared. The next failed sign-in then
         // starts counting from zero.
@@ -654,21 +660,20 @@ public class PlatformAdminService : IPlatformAdminService
     {
         EnsurePlatformAdmin();
 
-        // HasConfiguredSecret is true when any settings row carries the email marker, whichever
-        // organization owns it.
-        var settings = await _db.OrganizationSettings.FirstOrDefaultAsync(s => s.DefaultStorageProvider == "EMAIL_CONFIGURED");
+        // The provider pages read and write the gateway settings the senders use (also edited on
+        // /admin/alerts).
+        var s = await _gatewayConfig.GetSettingsAsync();
 
         return new EmailProviderConfigDto
         {
-            ProviderName = "SMTP",
-            Host = "smtp.office365.com",
-            Port = 587,
-            SenderName = "GARRORA Compliance Alerts",
-            SenderEmail = "alerts@compliance-mail.example",
-            Username = "alerts@compliance-mail.example",
-            EnableSsl = true,
-            IsActive = true,
-            HasConfiguredSecret = settings != null
+            ProviderName = s.EmailProvider,
+            Host = s.SmtpHost,
+            Port = s.SmtpPort,
+            SenderName = s.FromDisplayName,
+            SenderEmail = s.FromEmail,
+            Username = s.SmtpUsername,
+            EnableSsl = s.SmtpEnableSsl,
+            HasConfiguredSecret = !string.IsNullOrEmpty(s.EmailProvider == "SENDGRID" ? s.SendGridApiKey : s.SmtpPassword)
         };
     }
 
@@ -676,29 +681,22 @@ public class PlatformAdminService : IPlatformAdminService
     {
         EnsurePlatformAdmin();
 
-        // With no current organization context, the settings row is keyed by Guid.Empty.
-        var orgId = _orgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
-        var settings = await _db.OrganizationSettings.FirstOrDefaultAsync(s => s.OrganizationId == orgId);
-        
-        if (settings == null)
+        var s = await _gatewayConfig.GetSettingsAsync();
+        s.EmailProvider = config.ProviderName;
+        s.SmtpHost = config.Host;
+        s.SmtpPort = config.Port;
+        s.FromDisplayName = config.SenderName;
+        s.FromEmail = config.SenderEmail;
+        s.SmtpUsername = config.Username;
+        s.SmtpEnableSsl = config.EnableSsl;
+        // A blank secret keeps the stored one (the page clears the field after saving).
+        if (!string.IsNullOrEmpty(passwordSecret))
         {
-            settings = new OrganizationSetting
-            {
-                OrganizationId = orgId,
-                DefaultStorageProvider = "EMAIL_CONFIGURED",
-                UpdatedAt = DateTime.UtcNow
-            };
-            // The new row is only tracked at this point. It is written by the SaveChangesAsync
-            // below.
-            await _db.OrganizationSettings.AddAsync(settings);
-        }
-        else
-        {
-            settings.DefaultStorageProvider = "EMAIL_CONFIGURED";
-            settings.UpdatedAt = DateTime.UtcNow;
+            if (config.ProviderName == "SENDGRID") s.SendGridApiKey = passwordSecret;
+            else s.SmtpPassword = passwordSecret;
         }
 
-        await _db.SaveChangesAsync();
+        await _gatewayConfig.SaveSettingsAsync(s);
         return true;
     }
 
@@ -706,16 +704,14 @@ public class PlatformAdminService : IPlatformAdminService
     {
         EnsurePlatformAdmin();
 
-        // HasConfiguredSecret is true when any settings row carries the SMS marker.
-        var settings = await _db.OrganizationSettings.FirstOrDefaultAsync(s => s.DefaultStorageProvider == "SMS_CONFIGURED");
+        var s = await _gatewayConfig.GetSettingsAsync();
 
         return new SmsProviderConfigDto
         {
-            ProviderName = "MSG91",
-            SenderId = "GARRORA",
-            DltEntityId = "YOUR_DLT_ENTITY_ID",
-            IsActive = true,
-            HasConfiguredSecret = settings != null
+            ProviderName = s.SmsProvider,
+            SenderId = s.Msg91SenderId,
+            DltEntityId = s.DltEntityId,
+            HasConfiguredSecret = !string.IsNullOrEmpty(s.SmsProvider == "TWILIO" ? s.TwilioAuthToken : s.Msg91SmsAuthKey)
         };
     }
 
@@ -723,28 +719,17 @@ public class PlatformAdminService : IPlatformAdminService
     {
         EnsurePlatformAdmin();
 
-        // With no current organization context, Guid.Empty is used as the key, the same as for
-        // email.
-        var orgId = _orgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
-        var settings = await _db.OrganizationSettings.FirstOrDefaultAsync(s => s.OrganizationId == orgId);
-        
-        if (settings == null)
+        var s = await _gatewayConfig.GetSettingsAsync();
+        s.SmsProvider = config.ProviderName;
+        s.Msg91SenderId = config.SenderId;
+        s.DltEntityId = config.DltEntityId;
+        if (!string.IsNullOrEmpty(apiKeySecret))
         {
-            settings = new OrganizationSetting
-            {
-                OrganizationId = orgId,
-                DefaultStorageProvider = "SMS_CONFIGURED",
-                UpdatedAt = DateTime.UtcNow
-            };
-            await _db.OrganizationSettings.AddAsync(settings);
-        }
-        else
-        {
-            settings.DefaultStorageProvider = "SMS_CONFIGURED";
-            settings.UpdatedAt = DateTime.UtcNow;
+            if (config.ProviderName == "TWILIO") s.TwilioAuthToken = apiKeySecret;
+            else s.Msg91SmsAuthKey = apiKeySecret;
         }
 
-        await _db.SaveChangesAsync();
+        await _gatewayConfig.SaveSettingsAsync(s);
         return true;
     }
 
@@ -752,16 +737,15 @@ public class PlatformAdminService : IPlatformAdminService
     {
         EnsurePlatformAdmin();
 
-        // HasConfiguredSecret is true when any settings row carries the WhatsApp marker.
-        var settings = await _db.OrganizationSettings.FirstOrDefaultAsync(s => s.DefaultStorageProvider == "WHATSAPP_CONFIGURED");
+        // This page's META_CLOUD_API is the senders' META_DIRECT.
+        var s = await _gatewayConfig.GetSettingsAsync();
 
         return new WhatsAppProviderConfigDto
         {
-            ProviderName = "META_CLOUD_API",
-            AccountPhoneNumber = "+910000000000",
-            BusinessAccountId = "YOUR_WHATSAPP_BUSINESS_ACCOUNT_ID",
-            IsActive = true,
-            HasConfiguredSecret = settings != null
+            ProviderName = s.WhatsAppProvider == "META_DIRECT" ? "META_CLOUD_API" : s.WhatsAppProvider,
+            AccountPhoneNumber = s.MetaPhoneNumberId,
+            BusinessAccountId = s.MetaWabaId,
+            HasConfiguredSecret = !string.IsNullOrEmpty(s.MetaAccessToken)
         };
     }
 
@@ -769,28 +753,13 @@ public class PlatformAdminService : IPlatformAdminService
     {
         EnsurePlatformAdmin();
 
-        // With no current organization context, Guid.Empty is used as the key, the same as for
-        // email.
-        var orgId = _orgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
-        var settings = await _db.OrganizationSettings.FirstOrDefaultAsync(s => s.OrganizationId == orgId);
-        
-        if (settings == null)
-        {
-            settings = new OrganizationSetting
-            {
-                OrganizationId = orgId,
-                DefaultStorageProvider = "WHATSAPP_CONFIGURED",
-                UpdatedAt = DateTime.UtcNow
-            };
-            await _db.OrganizationSettings.AddAsync(settings);
-        }
-        else
-        {
-            settings.DefaultStorageProvider = "WHATSAPP_CONFIGURED";
-            settings.UpdatedAt = DateTime.UtcNow;
-        }
+        var s = await _gatewayConfig.GetSettingsAsync();
+        s.WhatsAppProvider = config.ProviderName == "META_CLOUD_API" ? "META_DIRECT" : config.ProviderName;
+        s.MetaPhoneNumberId = config.AccountPhoneNumber;
+        s.MetaWabaId = config.BusinessAccountId;
+        if (!string.IsNullOrEmpty(authTokenSecret)) s.MetaAccessToken = authTokenSecret;
 
-        await _db.SaveChangesAsync();
+        await _gatewayConfig.SaveSettingsAsync(s);
         return true;
     }
 }

@@ -36,6 +36,7 @@ public class GatewaySettings
     public string Msg91SmsAuthKey { get; set; } = "";
     public string Msg91SenderId { get; set; } = "";
     public string Msg91FlowId { get; set; } = "";
+    public string DltEntityId { get; set; } = "";
     public string TwilioAccountSid { get; set; } = "";
     public string TwilioAuthToken { get; set; } = "";
 

@@ -44,7 +44,7 @@ public class BackupService : IBackupService
 
     public string GetDefaultBackupDirectory()
     {
-        var userDocs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        var userDocs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
         var backupDir = Path.Combine(userDocs, "GARRORA", "Backups");
         if (!Directory.Exists(backupDir))
         {
@@ -68,7 +68,7 @@ public class BackupService : IBackupService
         // The stamp is UTC with one-second resolution, so two backups in the same second get the
         // same name.
         var timestamp = DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
-        var connStr = _config.GetConnectionString("DefaultConnection") ?? string.Empty;
+        var connStr = _dbContext.Database.GetConnectionString() ?? string.Empty;
         var builder = new NpgsqlConnectionStringBuilder(connStr);
         // The fallback name only feeds the file name. pg_dump gets no --dbname when the connection
         // string has none.
@@ -209,6 +209,7 @@ public class BackupService : IBackupService
     private static string? FindPgDumpExecutable()
     {
         var candidates = new List<string>();
+        var exeName = OperatingSystem.IsWindows() ? "pg_dump.exe" : "pg_dump";
 
         // 1. Standard PostgreSQL Installations
         var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
@@ -217,7 +218,7 @@ public class BackupService : IBackupService
         {
             foreach (var dir in Directory.GetDirectories(pgRoot))
             {
-                var exe = Path.Combine(dir, "bin", "pg_dump.exe");
+                var exe = Path.Combine(dir, "bin", exeName);
                 if (File.Exists(exe))
                 {
                     candidates.Add(exe);
@@ -226,11 +227,13 @@ public class BackupService : IBackupService
         }
 
         // 2. App embedded binaries fallback path
-        candidates.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pgsql", "bin", "pg_dump.exe"));
-        candidates.Add(Path.Combine(Directory.GetCurrentDirectory(), "pgsql", "bin", "pg_dump.exe"));
+        candidates.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pgsql", "bin", exeName));
+        candidates.Add(Path.Combine(Directory.GetCurrentDirectory(), "pgsql", "bin", exeName));
+        // 3. The PATH (Debian's postgresql-client puts pg_dump in /usr/bin)
+        candidates.AddRange((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries).Select(d => Path.Combine(d, exeName)));
 
         // The first path that exists wins. Program Files installs come before the bundled copies,
-        // in the order GetDirectories returns them.
+        // in the order GetDirectories returns them, and the PATH comes last.
         return candidates.FirstOrDefault(File.Exists);
     }
 

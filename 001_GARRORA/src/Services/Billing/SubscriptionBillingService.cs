@@ -771,6 +771,11 @@ public class SubscriptionBillingService : ISubscriptionBillingService
 
         foreach (var sub in soonExpiring)
         {
+            // The worker runs this sweep every minute, so the reminder is skipped when a billing alert
+            // (stored with the /subscription link) already reached this organization today.
+            if (await _db.Notifications.AnyAsync(n => n.OrganizationId == sub.OrganizationId && n.NavigationUrl == "/subscription" && n.CreatedAt >= DateTime.UtcNow.Date))
+                continue;
+
             // The value is floored at 1 so that an end date a few minutes away still reads as 1
             // day rather than 0.
             int days = (int)Math.Max(1, Math.Ceiling((sub.EndDate - DateTime.UtcNow).TotalDays));

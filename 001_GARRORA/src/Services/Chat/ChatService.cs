@@ -558,7 +558,8 @@ namespace GARRORA.Services.Chat
                 SenderUserId = currentUserId,
                 Content = $"Filing discussion thread initialized for {job.ComplianceDefinition.Title} ({job.Period.PeriodName}). Upload queries or evidence here.",
                 VisibilityScope = "CLIENT_VISIBLE",
-                CreatedAt = DateTime.UtcNow
+                CreatedAt = DateTime.UtcNow,
+                Reads = { new MessageRead { UserId = currentUserId, ReadAt = DateTime.UtcNow } }
             };
             conv.Messages.Add(initialMsg);
 
@@ -570,10 +571,18 @@ namespace GARRORA.Services.Chat
 
         public async Task<ConversationDetailsDto> CreateConversationAsync(Guid currentUserId, Guid currentOrgId, bool isClientUser, CreateConversationRequest request)
         {
+            // A client's query belongs to the firm that manages the client, so the firm's team sees it.
+            var managingFirmId = isClientUser
+                ? await _context.OrganizationRelationships
+                    .Where(r => r.ToOrganizationId == currentOrgId && r.RelationshipType == "CA_MANAGES_CLIENT" && r.Status == "ACTIVE")
+                    .Select(r => (Guid?)r.FromOrganizationId)
+                    .FirstOrDefaultAsync()
+                : null;
+
             var conv = new Conversation
             {
                 Id = Guid.NewGuid(),
-                OrganizationId = currentOrgId,
+                OrganizationId = managingFirmId ?? currentOrgId,
                 ClientOrganizationId = request.ClientOrgId,
                 ComplianceJobId = request.ComplianceJobId,
                 ContextType = request.ContextType,
@@ -613,7 +622,9 @@ namespace GARRORA.Services.Chat
                     SenderUserId = currentUserId,
                     Content = request.InitialMessage.Trim(),
                     VisibilityScope = "CLIENT_VISIBLE",
-                    CreatedAt = DateTime.UtcNow
+                    CreatedAt = DateTime.UtcNow,
+                    // The sender has read their own message, as in SendMessageAsync.
+                    Reads = { new MessageRead { UserId = currentUserId, ReadAt = DateTime.UtcNow } }
                 });
             }
 

@@ -305,8 +305,9 @@ namespace GARRORA.Services.ComplianceCatalog
             definition.JurisdictionState = string.IsNullOrWhiteSpace(dto.JurisdictionState) ? null : dto.JurisdictionState.Trim();
             definition.IsStatutory = dto.IsStatutory;
             definition.IsActive = dto.IsActive;
-            definition.EffectiveFrom = dto.EffectiveFrom;
-            definition.EffectiveTo = dto.EffectiveTo;
+            // Date pickers give local or unspecified kinds; PostgreSQL takes UTC only.
+            definition.EffectiveFrom = dto.EffectiveFrom is { } from ? DateTime.SpecifyKind(from, DateTimeKind.Utc) : null;
+            definition.EffectiveTo = dto.EffectiveTo is { } to ? DateTime.SpecifyKind(to, DateTimeKind.Utc) : null;
 
             await _context.SaveChangesAsync();
 
@@ -1076,6 +1077,12 @@ namespace GARRORA.Services.ComplianceCatalog
             // year's other periods are not used here.
             var defaultPeriod = fy.CompliancePeriods.OrderBy(p => p.StartDate).First();
 
+            // Guid.Empty (a platform admin) hands the jobs to the CA firm that manages the client.
+            var controllingOrgId = request.ControllingOrganizationId != Guid.Empty ? request.ControllingOrganizationId
+                : await _context.OrganizationRelationships
+                    .Where(r => r.ToOrganizationId == request.ClientOrganizationId && r.RelationshipType == "CA_MANAGES_CLIENT" && r.Status == "ACTIVE")
+                    .Select(r => r.FromOrganizationId).FirstOrDefaultAsync();
+
             foreach (var defId in request.SelectedDefinitionIds)
             {
                 var def = await _context.ComplianceDefinitions
@@ -1132,7 +1139,7 @@ namespace GARRORA.Services.ComplianceCatalog
                 {
                     Id = Guid.NewGuid(),
                     OwningOrganizationId = request.ClientOrganizationId,
-                    ControllingOrganizationId = request.ControllingOrganizationId,
+                    ControllingOrganizationId = controllingOrgId,
                     ComplianceDefinitionId = def.Id,
                     TemplateVersionId = template.Id,
                     FinancialYearId = fy.Id,

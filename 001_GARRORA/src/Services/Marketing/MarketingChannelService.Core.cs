@@ -80,9 +80,10 @@ public partial class MarketingChannelService : IMarketingChannelService
             .FirstOrDefaultAsync(p => p.OrganizationId == partnerOrg.Id);
 
         string partnerTypeCode = partnerProfile?.PartnerTypeCode ?? "SUB_DEALER";
-        int hierarchyLevel = partnerProfile?.HierarchyLevel ?? 1;
+        int hierarchyLevel = partnerProfile?.HierarchyLevel ?? 3;
 
-        var marginBreakdown = await CalculateMarginAsync(request.TotalAmountInr, plan.Id, partnerTypeCode, hierarchyLevel, DateTime.UtcNow);
+        var marginBreakdown = await CalculateMarginAsync(request.TotalAmountInr, plan.Id, partnerTypeCode, hierarchyLevel, DateTime.UtcNow)
+            ?? throw new InvalidOperationException($"No active margin rule for {partnerTypeCode} level {hierarchyLevel}.");
 
         var marginTx = new MarginTransaction
         {

@@ -22,6 +22,12 @@ public partial class ReportService : IReportService
 
         switch (exportReq.ReportCode.ToUpperInvariant())
         {
+            case "COMP_STATUS":
+                var st = await GetComplianceStatusSummaryAsync(orgId, filter, isClientView);
+                sb.AppendLine("Total Jobs,Completed,In Progress,Pending,Overdue,Cancelled,Completion %,On-Time %");
+                sb.AppendLine($"{st.TotalJobs},{st.CompletedJobs},{st.InProgressJobs},{st.PendingJobs},{st.OverdueJobs},{st.CancelledJobs},{st.CompletionRatePercentage}%,{st.OnTimeFilingRatePercentage}%");
+                break;
+
             case "COMP_OVERDUE":
             case "COMPLIANCE":
                 var dueList = await GetDueOverdueReportAsync(orgId, filter, isClientView);
@@ -29,7 +35,7 @@ public partial class ReportService : IReportService
                 int csl = 1;
                 foreach (var item in dueList.Items)
                 {
-                    sb.AppendLine($"{csl++},\"{EscapeCsv(item.ClientLegalName)}\",\"{item.ComplianceCode}\",\"{EscapeCsv(item.ComplianceTitle)}\",\"{item.CategoryName}\",\"{item.PeriodCode}\",\"{item.FinancialYearCode}\",\"{item.DueDate:yyyy-MM-dd}\",\"{item.Status}\",\"{EscapeCsv(item.AssignedStaffName ?? "Unassigned")}\",{item.DaysRemainingOrOverdue},\"{item.ApprovalStatus}\"");
+                    sb.AppendLine($"{csl++},\"{EscapeCsv(item.ClientLegalName)}\",\"{EscapeCsv(item.ComplianceCode)}\",\"{EscapeCsv(item.ComplianceTitle)}\",\"{EscapeCsv(item.CategoryName)}\",\"{item.PeriodCode}\",\"{item.FinancialYearCode}\",\"{item.DueDate:yyyy-MM-dd}\",\"{item.Status}\",\"{EscapeCsv(item.AssignedStaffName ?? "Unassigned")}\",{item.DaysRemainingOrOverdue},\"{item.ApprovalStatus}\"");
                 }
                 break;
 

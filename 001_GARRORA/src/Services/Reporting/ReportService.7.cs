@@ -99,10 +99,12 @@ public partial class ReportService : IReportService
                 .ToDictionaryAsync(x => x.ClientId);
 
         // -------- BATCH LOAD DOC METRICS --------
+        // A client's vault documents are those filed for it by this firm or by the client itself.
         var docMetrics =
             await db.DocumentMetadata
-                .Where(d => clientIds.Contains(d.OwningOrganizationId))
-                .GroupBy(d => d.OwningOrganizationId)
+                .Where(d => d.ClientOrganizationId.HasValue && clientIds.Contains(d.ClientOrganizationId.Value) &&
+                            (d.OwningOrganizationId == caOrgId || d.OwningOrganizationId == d.ClientOrganizationId))
+                .GroupBy(d => d.ClientOrganizationId!.Value)
                 .Select(g => new
                 {
                     ClientId = g.Key,

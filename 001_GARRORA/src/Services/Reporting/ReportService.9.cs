@@ -72,7 +72,9 @@ public partial class ReportService : IReportService
         }).ToListAsync();
 
         // Days past due (or, for a job not overdue, days remaining) is computed in memory after the
-        // query and truncates partial days, so 2.9 days overdue shows as 2.
+        // query and truncates partial days, so 2.9 days overdue shows as 2. Only the open statuses
+        // can be overdue, as in the compliance summary.
+        bool Overdue(DateTime due, string status) => due < now && status is "PENDING" or "IN_PROGRESS" or "UNDER_REVIEW";
         var items = results.Select(x => new ComplianceDueOverdueItemDto(
             x.JobId,
             x.ClientName,
@@ -84,8 +86,8 @@ public partial class ReportService : IReportService
             x.DueDate,
             x.Status,
             x.FirstAssignedName ?? "Unassigned",
-            x.DueDate < now && x.Status != "COMPLETED" ? (int)(now - x.DueDate).TotalDays : (int)(x.DueDate - now).TotalDays,
-            x.DueDate < now && x.Status != "COMPLETED",
+            Overdue(x.DueDate, x.Status) ? (int)(now - x.DueDate).TotalDays : (int)(x.DueDate - now).TotalDays,
+            Overdue(x.DueDate, x.Status),
             x.NeedsApproval,
             x.PendingApproval ? "UNDER_REVIEW" : null)).ToList();
         return new PagedReportResultDto<ComplianceDueOverdueItemDto>(items, totalCount, page, pageSize);

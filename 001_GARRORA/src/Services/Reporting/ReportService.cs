@@ -135,6 +135,11 @@ namespace GARRORA.Services.Reporting
             {
                 query = query.Where(t => t.Status == filter.Status);
             }
+            if (!string.IsNullOrWhiteSpace(filter.Search))
+            {
+                string term = filter.Search.Trim().ToLower();
+                query = query.Where(t => t.Title.ToLower().Contains(term) || t.Step.Title.ToLower().Contains(term) || t.Step.Job.OwningOrganization.LegalName.ToLower().Contains(term));
+            }
 
             var now = DateTime.UtcNow;
 
@@ -256,7 +261,7 @@ namespace GARRORA.Services.Reporting
                     d.Classification,
                     d.StorageConfig.ProviderType,
                     d.UploadedByUser.FullName,
-                    d.OwningOrganization.LegalName,
+                    d.ClientOrganization != null ? d.ClientOrganization.LegalName : d.OwningOrganization.LegalName,
                     d.CreatedAt
                 ))
                 .ToListAsync();

@@ -63,6 +63,7 @@ public partial class DocumentVaultService : IDocumentVaultService
             query = query.Where(d => 
                 d.OwningOrganizationId == currentOrgId || 
                 d.ClientOrganizationId == currentOrgId ||
+                _context.OrganizationRelationships.Any(r => r.FromOrganizationId == currentOrgId && r.ToOrganizationId == d.ClientOrganizationId && r.Status == "ACTIVE") ||
                 d.Shares.Any(s => s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId));
         }
 
@@ -189,6 +190,7 @@ public partial class DocumentVaultService : IDocumentVaultService
                 .ThenInclude(e => e.Task)
                     .ThenInclude(t => t.Step)
                         .ThenInclude(s => s.Job)
+                            .ThenInclude(j => j.ComplianceDefinition)
             .Include(d => d.TaskEvidenceLinks)
                 .ThenInclude(e => e.VerifiedByUser)
             .Include(d => d.AccessLogs)
@@ -200,7 +202,8 @@ public partial class DocumentVaultService : IDocumentVaultService
         // Check security isolation
         bool hasAccess = doc.OwningOrganizationId == currentOrgId || 
                          doc.ClientOrganizationId == currentOrgId ||
-                         doc.Shares.Any(s => s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId);
+                         doc.Shares.Any(s => s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId) ||
+                         await ManagesClientAsync(currentOrgId, doc.ClientOrganizationId);
         if (!hasAccess) return null;
 
         // Check restricted legal
@@ -498,12 +501,12 @@ public partial class DocumentVaultService : IDocumentVaultService
             .FirstOrDefaultAsync(d => d.Id == documentId && d.DeletedAt == null);
         if (doc == null) return null;
 
-        // The owning and client organizations always may download; anyone else needs a share that
-        // allows download, has not expired and has downloads left (a limit of 0 or none means no
-        // limit), and each such download counts.
+        // The owning and client organizations and the firm managing the client always may
+        // download; anyone else needs a share that allows download, has not expired and has
+        // downloads left (a limit of 0 or none means no limit), and each such download counts.
         var now = DateTime.UtcNow;
         DocumentShare? share = null;
-        if (doc.OwningOrganizationId != currentOrgId && doc.ClientOrganizationId != currentOrgId)
+        if (doc.OwningOrganizationId != currentOrgId && doc.ClientOrganizationId != currentOrgId && !await ManagesClientAsync(currentOrgId, doc.ClientOrganizationId))
         {
             share = doc.Shares.FirstOrDefault(s =>
                 (s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId) &&
@@ -655,6 +658,9 @@ public partial class DocumentVaultService : IDocumentVaultService
     // ─────────────────────────────────────────────────────────────────────────
     // PRIVATE UTILITY METHODS
     // ─────────────────────────────────────────────────────────────────────────
+
+    private Task<bool> ManagesClientAsync(Guid firmOrgId, Guid? clientOrgId) =>
+        _context.OrganizationRelationships.AnyAsync(r => r.FromOrganizationId == firmOrgId && r.ToOrganizationId == clientOrgId && r.Status == "ACTIVE");
 
     private static string FormatBytes(long bytes)
     {

@@ -146,9 +146,10 @@ namespace GARRORA.Services.Storage
 
         public async Task<bool> SetActiveConfigAsync(Guid organizationId, Guid configId)
         {
-            // Activate the chosen config and deactivate all other configs for this org
+            // Activate the chosen config and deactivate all other configs for this org (Guid.Empty: the system-wide ones)
+            Guid? scopeOrgId = organizationId != Guid.Empty ? organizationId : null;
             await _context.StorageProviderConfigs
-                .Where(c => c.OrganizationId == organizationId)
+                .Where(c => c.OrganizationId == scopeOrgId)
                 .ExecuteUpdateAsync(s => s.SetProperty(x => x.IsActive, x => x.Id == configId));
 
             return true;

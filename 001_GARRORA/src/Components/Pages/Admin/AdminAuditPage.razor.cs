@@ -82,7 +82,7 @@ public partial class AdminAuditPage : ComponentBase
     private int CalculateSerialNo(AuditLogListItemDto item)
     {
         if (_table == null) return 0;
-        var list = _table.Items?.ToList();
+        var list = _table.FilteredItems?.ToList();
         // IndexOf compares references, so the item must come from the table's current Items.
         int index = list?.IndexOf(item) ?? 0;
         return (_table.CurrentPage * _table.RowsPerPage) + index + 1;

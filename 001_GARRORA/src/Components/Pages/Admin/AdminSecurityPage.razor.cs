@@ -373,7 +373,7 @@ public class AdminSecurityPage : ComponentBase
         if (_table == null) return 0;
         // IndexOf relies on item equality against the table's current Items. If the item is not
         // found it returns -1, and the number shown is one less than the page start.
-        var index = _table.Items?.ToList().IndexOf(item) ?? 0;
+        var index = _table.FilteredItems?.ToList().IndexOf(item) ?? 0;
         return _table.CurrentPage * _table.RowsPerPage + index + 1;
     }
 

@@ -466,7 +466,7 @@ public class AdminUsersPage : ComponentBase
         if (_table == null) return 0;
         // IndexOf matches by the DTO's equality, so it finds the row among the current page's
         // items.
-        var items = _table.Items?.ToList();
+        var items = _table.FilteredItems?.ToList();
         var indexInPage = items?.IndexOf(item) ?? 0;
         return (_table.CurrentPage * _table.RowsPerPage) + indexInPage + 1;
     }

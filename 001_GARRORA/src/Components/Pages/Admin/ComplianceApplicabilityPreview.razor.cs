@@ -428,8 +428,9 @@ public class ComplianceApplicabilityPreviewPage : ComponentBase
     {
         try
         {
-            // With no current organization context, null is passed through to GetClientsAsync.
-            var currentOrgId = OrgContext.CurrentContext?.OrganizationId;
+            // With no current organization context, null is passed through to GetClientsAsync. A
+            // platform admin manages no clients itself, so it is shown every client too.
+            var currentOrgId = OrgContext.HasRole("PLATFORM_ADMIN") ? null : OrgContext.CurrentContext?.OrganizationId;
             _clients = await CatalogService.GetClientsAsync(currentOrgId);
             _financialYears = await CatalogService.GetFinancialYearsAsync();
             
@@ -536,8 +537,9 @@ public class ComplianceApplicabilityPreviewPage : ComponentBase
             return;
         }
 
-        // Without an organization context, Guid.Empty is sent as the partner id.
-        var partnerId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
+        // Without an organization context, or for a platform admin, Guid.Empty is sent as the
+        // partner id and the service gives the jobs to the firm that manages the client.
+        var partnerId = OrgContext.HasRole("PLATFORM_ADMIN") ? Guid.Empty : OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
         
         try
         {

@@ -24,6 +24,9 @@ public partial class MarginsAdmin : ComponentBase
     [Inject]
     private IMarketingChannelService MarketingService { get; set; } = null!;
 
+    [Inject]
+    private NavigationManager Nav { get; set; } = null!;
+
     private List<MarginRuleDto> _rules = new();
     private bool _isLoading;
     private bool _isSaving;
@@ -46,6 +49,12 @@ public partial class MarginsAdmin : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
+        if (!OrgContext.HasRole("PLATFORM_ADMIN"))
+        {
+            Nav.NavigateTo(OrgContext.IsAuthenticated ? "/ca/dashboard" : "/login");
+            return;
+        }
+
         await LoadRulesAsync();
     }
 
@@ -99,8 +108,8 @@ public partial class MarginsAdmin : ComponentBase
                 _marginPercent,
                 _sharePercent,
                 _priority,
-                _effectiveFromDate ?? DateTime.UtcNow,
-                _effectiveToDate,
+                DateTime.SpecifyKind(_effectiveFromDate ?? DateTime.UtcNow, DateTimeKind.Utc),
+                _effectiveToDate.HasValue ? DateTime.SpecifyKind(_effectiveToDate.Value, DateTimeKind.Utc) : null,
                 true
             );
 

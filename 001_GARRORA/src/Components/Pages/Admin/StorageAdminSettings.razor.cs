@@ -30,6 +30,8 @@ public partial class StorageAdminSettings : ComponentBase
     private string? _modalCredentialsJson;
     private bool _modalIsActive = true;
 
+    private Guid ScopeOrgId => OrgContext.HasRole("PLATFORM_ADMIN") ? Guid.Empty : OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
+
     /// <summary>
     /// Returning after a redirect leaves the configuration list empty and does not call the
     /// service.
@@ -60,9 +62,11 @@ public partial class StorageAdminSettings : ComponentBase
         _isLoading = true;
         try
         {
-            // With no current organization context the lookup runs against Guid.Empty rather than
-            // stopping, and the same fallback is used by set-active and save.
-            var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
+            // A platform admin works on the system-wide configs (Guid.Empty, which every
+            // organization without its own active config falls back to); with no current
+            // organization context the lookup also runs against Guid.Empty, and the same scope is
+            // used by set-active and save.
+            var orgId = ScopeOrgId;
             _configs = await StorageConfig.GetConfigsAsync(orgId);
         }
         catch (Exception ex)
@@ -104,7 +108,7 @@ public partial class StorageAdminSettings : ComponentBase
     {
         try
         {
-            var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
+            var orgId = ScopeOrgId;
             if (await StorageConfig.SetActiveConfigAsync(orgId, configId))
             {
                 Snackbar.Add("Active storage provider updated for your organization.", Severity.Success);
@@ -169,7 +173,7 @@ public partial class StorageAdminSettings : ComponentBase
 
         try
         {
-            var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
+            var orgId = ScopeOrgId;
             var req = new SaveStorageConfigRequest(
                 _editingConfigId,
                 _modalProviderType,

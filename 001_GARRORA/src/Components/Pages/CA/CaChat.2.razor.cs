@@ -312,11 +312,16 @@ public partial class CaChat : ComponentBase, IDisposable
 
     private void HandleMessageReceived(Guid conversationId, MessageDto msg)
     {
-        InvokeAsync(() =>
+        InvokeAsync(async () =>
         {
+            // The broadcast carries the sender's view of the message: a client never sees an
+            // internal note, and another member's message is shown as theirs and marked read while
+            // its thread is open.
+            if (IsClientUser && msg.VisibilityScope == "INTERNAL_ONLY") return;
+            var userId = OrgContext.CurrentContext?.UserId ?? Guid.Empty;
             if (_selectedConversationId == conversationId && !_messagesList.Any(m => m.Id == msg.Id))
             {
-                _messagesList.Add(msg);
+                _messagesList.Add(msg.SenderUserId == userId ? msg : msg with { IsCurrentSender = false, SenderRoleName = null! });
             }
 
             var convIdx = _allConversations.FirstOrDefault(c => c.Id == conversationId);
@@ -337,6 +342,7 @@ public partial class CaChat : ComponentBase, IDisposable
             }
 
             StateHasChanged();
+            if (_selectedConversationId == conversationId && msg.SenderUserId != userId) await ChatService.MarkConversationAsReadAsync(conversationId, userId);
         });
     }
 
@@ -349,7 +355,7 @@ public partial class CaChat : ComponentBase, IDisposable
                 var idx = _messagesList.FindIndex(m => m.Id == msg.Id);
                 if (idx >= 0)
                 {
-                    _messagesList[idx] = msg;
+                    _messagesList[idx] = msg.SenderUserId == OrgContext.CurrentContext?.UserId ? msg : msg with { IsCurrentSender = false, SenderRoleName = null! };
                     StateHasChanged();
                 }
             }
@@ -372,8 +378,11 @@ public partial class CaChat : ComponentBase, IDisposable
     {
         InvokeAsync(() =>
         {
-            if (_selectedConversationId == conversationId)
+            // Another member's read adds their receipt to the open thread, so its read ticks advance.
+            if (_selectedConversationId == conversationId && userId != OrgContext.CurrentContext?.UserId)
             {
+                _messagesList = _messagesList.Select(m => m.ReadReceipts.Any(r => r.UserId == userId) ? m
+                    : m with { ReadReceipts = [.. m.ReadReceipts, new MessageReadStatusDto(userId, "", DateTime.UtcNow)] }).ToList();
                 StateHasChanged();
             }
         });

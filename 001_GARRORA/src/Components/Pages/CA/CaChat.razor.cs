@@ -24,6 +24,7 @@ namespace GARRORA.Components.Pages.CA
 
         // Composer fields
         private bool _isInternalNote = false;
+        private MudTextField<string> _composerField = default!;
 
         // New Conversation Modal states
         private bool _showNewConversationModal = false;
@@ -220,6 +221,8 @@ namespace GARRORA.Components.Pages.CA
                 );
 
                 // Clear composer instantly for high responsiveness
+                // Clear also empties the text field while it has focus (after Enter).
+                await _composerField.Clear();
                 _composedMessage = "";
                 _pendingAttachmentDocs.Clear();
                 _isInternalNote = false;

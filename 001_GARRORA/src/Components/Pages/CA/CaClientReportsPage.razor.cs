@@ -87,7 +87,7 @@ public partial class CaClientReportsPage
         // IndexOf compares by reference or record equality; an item not found gives -1, so the
         // serial becomes the page offset itself. Example: page 2 (zero-based), 25 rows, index 4
         // gives 2*25+4+1 = 55.
-        var index = _table.Items?.ToList().IndexOf(item) ?? 0;
+        var index = _table.FilteredItems?.ToList().IndexOf(item) ?? 0;
         return _table.CurrentPage * _table.RowsPerPage + index + 1;
     }
 

@@ -679,7 +679,7 @@ public class CaComplianceReportsPage : ComponentBase
         // Returns 0 before the table reference exists.
         if (_table == null) return 0;
 
-        var itemsList = _table.Items?.ToList();
+        var itemsList = _table.FilteredItems?.ToList();
         // With no item list the index counts as 0. An item not found gives -1, so the result is
         // just the page offset.
         int index = itemsList?.IndexOf(item) ?? 0;

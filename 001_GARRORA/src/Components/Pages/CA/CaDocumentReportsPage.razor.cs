@@ -125,7 +125,7 @@ public partial class CaDocumentReportsPage : ComponentBase
         if (_table == null) return 0;
         // Index within the current page only, so numbering continues across pages: page index 1
         // with 25 rows, third row gives 1*25+2+1 = 28.
-        var idx = _table.Items?.ToList().IndexOf(item) ?? 0;
+        var idx = _table.FilteredItems?.ToList().IndexOf(item) ?? 0;
         return (_table.CurrentPage * _table.RowsPerPage) + idx + 1;
     }
 

@@ -115,7 +115,7 @@ public partial class CaTaskReportsPage : ComponentBase
         // Finds the row's position within the current page only. IndexOf returns -1 when the item
         // is not found, which yields the page offset itself. Example: CurrentPage 2, RowsPerPage
         // 25, index 3 gives 2*25+3+1 = 54.
-        var index = _table.Items?.ToList().IndexOf(item) ?? 0;
+        var index = _table.FilteredItems?.ToList().IndexOf(item) ?? 0;
         return (_table.CurrentPage * _table.RowsPerPage) + index + 1;
     }
 

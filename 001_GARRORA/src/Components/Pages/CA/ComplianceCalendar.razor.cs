@@ -167,15 +167,14 @@ public class ComplianceCalendar : ComponentBase
         builder.AddAttribute(37, "ChildContent", (RenderFragment)RenderTabPanels);
         builder.CloseComponent();
 
-        // A dialog is emitted only when its flag and its item are both set. The flag is also
-        // passed as Visible, so closing the dialog through VisibleChanged removes it from the
-        // tree.
-        if (_showQuickViewModal && _quickViewItem != null)
+        // A dialog is emitted once its item is set and stays in the tree; its flag is passed as
+        // Visible, so clearing the flag closes it (a dialog removed while visible stays open).
+        if (_quickViewItem != null)
         {
             RenderQuickViewDialog(builder);
         }
 
-        if (_showScheduleModal && _editingSchedule != null)
+        if (_editingSchedule != null)
         {
             RenderScheduleDialog(builder);
         }

@@ -43,6 +43,7 @@ public class ClientChat : ComponentBase, IDisposable
 
     // Composer state
     private string _composedMessage = "";
+    private MudTextField<string> _composerField = null!;
     private List<DocumentItemDto> _pendingAttachmentDocs = new();
 
     // New Query Dialog state
@@ -629,9 +630,13 @@ public class ClientChat : ComponentBase, IDisposable
         builder.AddComponentParameter(363, "Variant", Variant.Outlined);
         builder.AddComponentParameter(364, "Margin", Margin.Dense);
         builder.AddComponentParameter(365, "Class", "flex-grow-1");
-        builder.AddComponentParameter(366, "OnKeyDown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnComposerKeyDown));
+        // Enter is handled on key up, after the text field has sent its text; Immediate keeps
+        // _composedMessage current for the Send button.
+        builder.AddComponentParameter(366, "OnKeyUp", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnComposerKeyDown));
         builder.AddComponentParameter(367, "Value", _composedMessage);
         builder.AddComponentParameter(368, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _composedMessage = value));
+        builder.AddComponentParameter(369, "Immediate", true);
+        builder.AddComponentReferenceCapture(358, field => _composerField = (MudTextField<string>)field);
         builder.CloseComponent();
 
         builder.OpenComponent<MudButton>(370);
@@ -650,11 +655,8 @@ public class ClientChat : ComponentBase, IDisposable
 
     private void RenderNewQueryDialog(RenderTreeBuilder builder)
     {
-        // The dialog is left out of the render tree while closed, so its fields are rebuilt from
-        // state each time it opens.
-        if (!_showNewQueryModal)
-            return;
-
+        // The dialog stays in the render tree; Visible opens and closes it (an inline dialog
+        // removed from the tree stays open).
         builder.OpenComponent<MudDialog>(379);
         builder.AddComponentParameter(380, "Options", new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
         builder.AddComponentParameter(381, "Visible", _showNewQueryModal);
@@ -719,9 +721,6 @@ public class ClientChat : ComponentBase, IDisposable
 
     private void RenderAttachVaultDialog(RenderTreeBuilder builder)
     {
-        if (!_showAttachVaultModal)
-            return;
-
         builder.OpenComponent<MudDialog>(426);
         builder.AddComponentParameter(427, "Options", new DialogOptions { MaxWidth = MaxWidth.Medium, FullWidth = true });
         builder.AddComponentParameter(428, "Visible", _showAttachVaultModal);
@@ -810,10 +809,6 @@ public class ClientChat : ComponentBase, IDisposable
 
     private void RenderEditDialog(RenderTreeBuilder builder)
     {
-        // Without a message to edit, nothing is rendered even if the flag is set.
-        if (!_showEditModal || _editingMessage == null)
-            return;
-
         builder.OpenComponent<MudDialog>(481);
         builder.AddComponentParameter(482, "Visible", _showEditModal);
         builder.AddComponentParameter(483, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => _showEditModal = value));
@@ -1008,7 +1003,9 @@ public class ClientChat : ComponentBase, IDisposable
                 AttachedDocumentIds: _pendingAttachmentDocs.Select(d => d.Id).ToList()
             );
 
-            // Clear input immediately for smooth UX
+            // Clear input immediately for smooth UX; Clear also empties the text field while it
+            // has focus (after Enter).
+            await _composerField.Clear();
             _composedMessage = "";
             _pendingAttachmentDocs.Clear();
 
@@ -1274,14 +1271,17 @@ public class ClientChat : ComponentBase, IDisposable
     {
         await InvokeAsync(async () =>
         {
+            // Internal notes never reach the client portal.
+            if (message.VisibilityScope == "INTERNAL_ONLY") return;
             // Only the open thread receives the message body; other threads are updated through
             // their list row below.
             if (_selectedConversationId == conversationId)
             {
-                // Add if not a duplicate
+                // Add if not a duplicate; the broadcast carries the sender's view, so another
+                // member's message is shown as theirs.
                 if (!_messagesList.Any(m => m.Id == message.Id))
                 {
-                    _messagesList.Add(message);
+                    _messagesList.Add(message.SenderUserId == OrgContext.CurrentContext?.UserId ? message : message with { IsCurrentSender = false, SenderRoleName = null! });
                     StateHasChanged();
                 }
             }
@@ -1317,6 +1317,9 @@ public class ClientChat : ComponentBase, IDisposable
                 await LoadConversationsAsync();
                 StateHasChanged();
             }
+            // A message arriving in the open thread is read, so the sender's read ticks advance.
+            if (_selectedConversationId == conversationId && message.SenderUserId != OrgContext.CurrentContext?.UserId)
+                await ChatService.MarkConversationAsReadAsync(conversationId, OrgContext.CurrentContext?.UserId ?? Guid.Empty);
         });
     }
 
@@ -1334,7 +1337,7 @@ public class ClientChat : ComponentBase, IDisposable
                 if (existing != null)
                 {
                     var idx = _messagesList.IndexOf(existing);
-                    _messagesList[idx] = message;
+                    _messagesList[idx] = message.SenderUserId == OrgContext.CurrentContext?.UserId ? message : message with { IsCurrentSender = false, SenderRoleName = null! };
                     StateHasChanged();
                 }
             }

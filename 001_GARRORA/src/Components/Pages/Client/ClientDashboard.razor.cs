@@ -51,6 +51,7 @@ public class ClientDashboard : ComponentBase
     private void UploadDocumentDialog()
     {
         Snackbar.Add("Opening Document Upload Vault...", Severity.Info);
+        Nav.NavigateTo("/client/documents");
     }
 
     /// <summary>

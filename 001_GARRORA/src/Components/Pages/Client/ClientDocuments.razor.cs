@@ -37,6 +37,7 @@ public class ClientDocuments : ComponentBase
     private PagedResult<DocumentItemDto>? _pagedResult;
     
     private string _searchTerm = "";
+    private string _loadedSearchTerm = "";
     private string _sortBy = "UploadedAt";
     private bool _sortDescending = true;
     private int _currentPage = 1;
@@ -58,9 +59,9 @@ public class ClientDocuments : ComponentBase
 
     /// <summary>
     /// Each top-level section sits in its own region, so the sequence numbers inside a Render*
-    /// helper only need to be unique within that helper. The two dialogs are added only while their
-    /// flags are set, and the details dialog also needs a loaded DTO, so a flag left true with a
-    /// null DTO renders nothing.
+    /// helper only need to be unique within that helper. The two dialogs stay in the tree and their
+    /// flags drive Visible (a MudDialog taken out of the tree stays open); the details dialog also
+    /// needs a loaded DTO, so it renders nothing until one is loaded.
     /// </summary>
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -84,14 +85,11 @@ public class ClientDocuments : ComponentBase
         RenderDocuments(builder);
         builder.CloseRegion();
 
-        if (_showUploadModal)
-        {
-            builder.OpenRegion(6);
-            RenderUploadModal(builder);
-            builder.CloseRegion();
-        }
+        builder.OpenRegion(6);
+        RenderUploadModal(builder);
+        builder.CloseRegion();
 
-        if (_showDetailsModal && _activeDetails != null)
+        if (_activeDetails != null)
         {
             builder.OpenRegion(7);
             RenderDetailsModal(builder, _activeDetails);
@@ -161,7 +159,9 @@ public class ClientDocuments : ComponentBase
                     // from firing a query per character.
                     item.AddComponentParameter(4, "Immediate", false);
                     item.AddComponentParameter(5, "OnBlur", EventCallback.Factory.Create<FocusEventArgs>(this, OnSearchChanged));
-                    item.AddComponentParameter(6, "OnKeyDown", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnSearchKeyDown));
+                    // Enter is taken on key-up: the text field sends its new text on change, which
+                    // comes after key-down.
+                    item.AddComponentParameter(6, "OnKeyUp", EventCallback.Factory.Create<KeyboardEventArgs>(this, OnSearchKeyDown));
                     item.AddComponentParameter(7, "Variant", Variant.Outlined);
                     item.AddComponentParameter(8, "Margin", Margin.Dense);
                     item.AddComponentParameter(9, "Clearable", true);
@@ -968,10 +968,11 @@ public class ClientDocuments : ComponentBase
             var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
 
             // The client view is fixed to all uploaders, active status, every financial year and
-            // every document type. Only search, sort and paging come from the page.
+            // every document type; the service limits it to the organization's own documents and
+            // those shared with it. Only search, sort and paging come from the page.
             var filter = new DocumentFilterDto(
-                Search: _searchTerm,
-                ClientId: orgId,
+                Search: _loadedSearchTerm = _searchTerm,
+                ClientId: null,
                 FinancialYearId: null,
                 Classification: null,
                 Status: "ACTIVE",
@@ -999,7 +1000,9 @@ public class ClientDocuments : ComponentBase
     /// Every change to the search or the page size resets to page 1, because the old page number
     /// may now be past the last page. A sort change keeps the page.
     /// </summary>
-    private async Task OnSearchChanged() { _currentPage = 1; await LoadDocumentsAsync(); }
+    // A blur with an unchanged term does not reload: the reload would run beside the click that
+    // caused the blur (e.g. a download) on the same DbContext.
+    private async Task OnSearchChanged() { if (_searchTerm == _loadedSearchTerm) return; _currentPage = 1; await LoadDocumentsAsync(); }
     private async Task OnSearchKeyDown(KeyboardEventArgs e) { if (e.Key == "Enter") { _currentPage = 1; await LoadDocumentsAsync(); } }
     private async Task OnSearchCleared() { _searchTerm = ""; _currentPage = 1; await LoadDocumentsAsync(); }
     /// <summary>

@@ -29,6 +29,12 @@ namespace GARRORA.Components.Pages.Marketing
         /// </summary>
         protected override async Task OnInitializedAsync()
         {
+            if (!OrgContext.HasRole("PLATFORM_ADMIN"))
+            {
+                Nav.NavigateTo(OrgContext.IsAuthenticated ? "/ca/dashboard" : "/login");
+                return;
+            }
+
             await LoadDashboardDataAsync();
         }
 
@@ -37,10 +43,9 @@ namespace GARRORA.Components.Pages.Marketing
             _isLoading = true;
             try
             {
-                // A null organization context passes a null id through to the service rather than
-                // skipping the load.
-                var orgId = OrgContext.CurrentContext?.OrganizationId;
-                _kpis = await MarketingService.GetMarketingDashboardKpisAsync(orgId);
+                // The platform admin sees the whole channel, so no partner id is passed and every
+                // figure covers all partners.
+                _kpis = await MarketingService.GetMarketingDashboardKpisAsync(null);
             }
             catch (Exception ex)
             {

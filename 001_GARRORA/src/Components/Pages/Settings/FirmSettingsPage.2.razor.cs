@@ -75,7 +75,7 @@ public partial class FirmSettingsPage : ComponentBase
     // SETTING 5: Cloud Sync Engine
     private string _syncMode = "ON_EXIT";
     private int _syncIntervalMinutes = 60;
-    private string _cloudApiUrl = "https://api.garrora.example";
+    private string _cloudApiUrl = ""; // blank: SyncService uses the CloudSync:ServerUrl setting
     private string _deviceHardwareId = "";
     private DateTime? _lastSyncUtc;
 
@@ -131,6 +131,13 @@ public partial class FirmSettingsPage : ComponentBase
     {
         _biometricEnabled = false;
         Snackbar.Add("Biometric enrollment cleared from this device.", Severity.Info);
+    }
+
+    private async Task OpenBiometricDialogAsync()
+    {
+        var parameters = new DialogParameters<GARRORA.Components.Common.BiometricSecurityDialog> { { x => x.PreloadedEmail, _biometricUser } };
+        var dialog = await DialogService.ShowAsync<GARRORA.Components.Common.BiometricSecurityDialog>("Biometric Security", parameters, new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
+        if (await dialog.Result is { Canceled: false, Data: bool enabled }) _biometricEnabled = enabled;
     }
 
     private async Task HandlePurgeOldFyDataAsync()

@@ -59,7 +59,7 @@ public partial class FirmSettingsPage
                 _maxBackupsRetained = settings.MaxBackupsRetained <= 0 ? 10 : settings.MaxBackupsRetained;
                 _syncMode = string.IsNullOrWhiteSpace(settings.SyncMode) ? "ON_EXIT" : settings.SyncMode;
                 _syncIntervalMinutes = settings.SyncIntervalMinutes <= 0 ? 60 : settings.SyncIntervalMinutes;
-                _cloudApiUrl = string.IsNullOrWhiteSpace(settings.CloudApiUrl) ? "https://api.cloud.example" : settings.CloudApiUrl;
+                _cloudApiUrl = settings.CloudApiUrl; // blank: SyncService uses the CloudSync:ServerUrl setting
                 _lastSyncUtc = settings.LastSyncUtc;
 
                 _orgCountry = settings.CountryName;

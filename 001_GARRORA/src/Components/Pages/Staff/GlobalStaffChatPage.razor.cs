@@ -95,12 +95,9 @@ namespace GARRORA.Components.Pages.Staff
             }));
             builder.CloseComponent();
 
-            // The dialog is only added to the tree while the flag is set. Clearing the flag
-            // removes it on the next render.
-            if (_showNewChatModal)
-            {
-                RenderNewChatDialog(builder);
-            }
+            // The dialog stays in the tree; Visible (the flag) opens and closes it, since an inline
+            // dialog removed from the tree stays open.
+            RenderNewChatDialog(builder);
         }
 
         private void RenderHeader(RenderTreeBuilder builder)
