@@ -7,7 +7,7 @@ namespace GARRORA.Data;
 
 /// <summary>
 /// Fills an empty database with what the code looks up by code and what the first sign-in needs:
-/// organization types, roles, subscription plans, the platform organization with its
+/// organization types, roles, subscription plans, alert templates, the platform organization with its
 /// PLATFORM_ADMIN user, one CA firm with its CA_PARTNER user, and the current financial year.
 /// The two users' emails and passwords come from the "Seed" settings. Does nothing once any
 /// organization type exists.
@@ -42,6 +42,28 @@ public class DatabaseSeeder(GarroraDbContext context, IFinancialYearService fina
                 Features = { new PlanFeature { FeatureCode = "CUSTOM_EMAIL" }, new PlanFeature { FeatureCode = "CUSTOM_WHATSAPP" } }
             },
             new SubscriptionPlan { PlanCode = "ENTERPRISE", PlanName = "Enterprise", MonthlyPriceInr = 3999m, AnnualPriceInr = 39999m, DealerMonthlyPriceInr = 3199m, DealerAnnualPriceInr = 31999m, MrpAnnualPriceInr = 47999m, MaxDevices = 10, HasWhatsappApi = true, HasOnlineDatabaseOption = true });
+
+        // The alert templates AlertService.RaiseAlertAsync looks up by code, with the placeholders
+        // their callers pass; the category picks the preference, link and SMS rule.
+        context.NotificationTemplates.AddRange(new[]
+        {
+            ("STEP_WAITING_APPROVAL", "WORKFLOW", "Approval needed: {{StepTitle}} for {{ClientName}}", "{{ComplianceCode}} step \"{{StepTitle}}\" for {{ClientName}} is waiting for your approval."),
+            ("DOCUMENT_REQUIRED", "WORKFLOW", "Document required: {{TaskName}} for {{ClientName}}", "Please provide the document for {{TaskName}} ({{ClientName}}) by {{DueDate}}."),
+            ("TASK_ASSIGNED", "WORKFLOW", "Task assigned: {{TaskName}} for {{ClientName}}", "{{UserName}}, the task {{TaskName}} for {{ClientName}} is assigned to you, due {{DueDate}}."),
+            ("COMPLIANCE_DUE_TODAY", "REMINDER", "{{ComplianceName}} for {{ClientName}} is due today", "{{ComplianceName}} for {{ClientName}} is due today ({{DueDate}})."),
+            ("COMPLIANCE_DUE_SOON", "REMINDER", "{{ComplianceName}} for {{ClientName}} due in {{DaysRemaining}} days", "{{ComplianceName}} ({{PeriodCode}}) for {{ClientName}} is due on {{DueDate}}, in {{DaysRemaining}} days."),
+            ("COMPLIANCE_ESCALATED", "ESCALATION", "Overdue: {{ComplianceName}} for {{ClientName}}", "{{ComplianceName}} for {{ClientName}} was due on {{DueDate}} and is {{DaysOverdue}} days overdue."),
+            ("BILLING_INVOICE_GENERATED", "BILLING", "Invoice {{InvoiceNumber}} for {{ClientName}}", "Invoice {{InvoiceNumber}} of {{Amount}} for {{ClientName}} is due on {{DueDate}}."),
+            ("LEAD_ASSIGNED", "MARKETING", "Lead assigned: {{LeadName}}", "{{LeadName}} of {{Company}} ({{Phone}}) is assigned to you."),
+            ("LEAD_CONVERTED", "MARKETING", "Lead converted: {{ContactName}}", "{{ContactName}} became the customer {{CustomerName}} on {{ConversionDate}}."),
+            ("PARTNER_ORDER_FULFILLED", "MARKETING", "Order {{OrderNumber}} fulfilled", "Order {{OrderNumber}} for {{PlanName}} ({{Amount}}) is fulfilled."),
+            ("NEW_MESSAGE", "CHAT", "{{SenderName}} in {{ConversationTitle}}", "{{SenderName}}: {{MessagePreview}}"),
+            ("PAYMENT_SUCCESS", "BILLING", "Payment received for {{PlanName}}", "Invoice {{InvoiceNumber}}: {{Amount}} paid by {{PaymentMethod}} (transaction {{TransactionId}})."),
+            ("PAYMENT_FAILED", "BILLING", "Payment failed for {{PlanName}}", "The payment of {{Amount}} for {{PlanName}} failed: {{ErrorMessage}}."),
+            ("SUBSCRIPTION_ACTIVATED", "BILLING", "{{PlanName}} subscription activated", "Your {{BillingCycle}} {{PlanName}} subscription runs until {{ExpiryDate}}."),
+            ("SUBSCRIPTION_EXPIRING", "BILLING", "{{PlanName}} subscription expires in {{DaysRemaining}} days", "Your {{PlanName}} subscription expires on {{ExpiryDate}}."),
+            ("SUBSCRIPTION_EXPIRED", "BILLING", "Subscription ended", "Your {{PlanName}} subscription ended on {{ExpiryDate}}. {{Reason}}")
+        }.Select(t => new NotificationTemplate { TemplateCode = t.Item1, Category = t.Item2, TitleTemplate = t.Item3, BodyTemplate = t.Item4 }));
 
         var seed = configuration.GetSection("Seed");
         AddOrganizationWithUser("PLATFORM", seed["PlatformOrganizationName"] ?? "GARRORA Platform", roles["PLATFORM_ADMIN"],
