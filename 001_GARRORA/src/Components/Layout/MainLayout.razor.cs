@@ -103,6 +103,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         if (isAdmin || isPartner)
         {
             yield return new("Compliance Setup", [
+                ("Catalogue", "/admin/compliance", Icons.Material.Filled.LibraryBooks),
                 ("Templates", "/admin/compliance/templates", Icons.Material.Filled.AccountTree),
                 ("Schedules", "/admin/compliance/schedules", Icons.Material.Filled.Schedule),
                 ("Applicability", "/admin/compliance/preview", Icons.Material.Filled.Rule),

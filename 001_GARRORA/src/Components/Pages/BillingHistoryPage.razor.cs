@@ -30,6 +30,7 @@ public class BillingHistoryPage : ComponentBase
     /// table in its loading state.
     /// </summary>
     private bool _isLoading = true;
+    private readonly SemaphoreSlim _loadGate = new(1, 1);
     /// <summary>
     /// An empty page (no items, total 0, page 1, size 10) lets the table and pager render before
     /// any data arrives without null checks.
@@ -95,6 +96,9 @@ public class BillingHistoryPage : ComponentBase
     /// </summary>
     private async Task LoadInvoicesAsync()
     {
+        // Blur and the clear button reload at the same moment; the circuit's DbContext takes one
+        // query at a time, so the second load waits for the first.
+        await _loadGate.WaitAsync();
         _isLoading = true;
         try
         {
@@ -130,6 +134,7 @@ public class BillingHistoryPage : ComponentBase
         {
             // Runs even after an error, so the table never stays stuck in its loading state.
             _isLoading = false;
+            _loadGate.Release();
         }
     }
 

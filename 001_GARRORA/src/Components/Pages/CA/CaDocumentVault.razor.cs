@@ -43,7 +43,7 @@ public partial class CaDocumentVault : ComponentBase
     // Details dialog: shares and evidence
     private bool _showDetails;
     private DocumentDetailsDto? _details;
-    private Guid _shareOrgId = Guid.Empty;
+    private Guid? _shareOrgId;
     private bool _shareCanDownload = true;
     private int _shareMaxDownloads;
     private DateTime? _shareExpires;
@@ -215,7 +215,7 @@ public partial class CaDocumentVault : ComponentBase
             Snackbar.Add("Document not found or access denied.", Severity.Error);
             return;
         }
-        _shareOrgId = Guid.Empty;
+        _shareOrgId = null;
         _evidenceRemarks = null;
         _showDetails = true;
     }
@@ -228,13 +228,13 @@ public partial class CaDocumentVault : ComponentBase
 
     private async Task ShareAsync()
     {
-        if (_details == null || _shareOrgId == Guid.Empty) return;
+        if (_details == null || _shareOrgId == null) return;
         var expires = _shareExpires.HasValue ? DateTime.SpecifyKind(_shareExpires.Value.Date.AddDays(1), DateTimeKind.Utc) : (DateTime?)null;
         var request = new CreateDocumentShareRequest(null, _shareOrgId, _shareCanDownload, _shareMaxDownloads, expires);
         if (await Vault.ShareDocumentAsync(_details.Id, UserId, OrgId, request))
         {
             Snackbar.Add("Document shared.", Severity.Success);
-            _shareOrgId = Guid.Empty;
+            _shareOrgId = null;
             await RefreshDetailsAsync();
         }
         else
