@@ -84,6 +84,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
                 ("Compliance", "/ca/compliance", Icons.Material.Filled.AssignmentTurnedIn),
                 ("Calendar", "/ca/calendar", Icons.Material.Filled.CalendarMonth),
                 ("Tasks", "/ca/tasks", Icons.Material.Filled.Task),
+                ("Documents", "/ca/documents", Icons.Material.Filled.Folder),
                 ("Client Chat", "/ca/chat", Icons.Material.Filled.Chat),
                 ("Notifications", "/notifications", Icons.Material.Filled.Notifications)]);
             yield return new("Reports", [

@@ -740,7 +740,9 @@ public class ActivateLicensePage : ComponentBase
             await Task.Delay(500);
 
             // Initialize 30-Day Evaluation Trial in the local on-device database
+            // The trial is of the Professional plan; any active plan only when there is none.
             var trialPlan = await Db.SubscriptionPlans
+                .OrderByDescending(p => p.PlanCode == "PROFESSIONAL")
                 .FirstOrDefaultAsync(p => p.PlanCode == "PROFESSIONAL" || p.IsActive);
 
             if (trialPlan != null)

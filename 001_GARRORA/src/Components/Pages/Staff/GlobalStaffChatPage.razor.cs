@@ -55,6 +55,7 @@ namespace GARRORA.Components.Pages.Staff
         private string _searchTerm = "";
         private Guid? _selectedConversationId;
         private string _newMessageText = "";
+        private MudTextField<string> _messageField = null!;
 
         // Start New Discussion Modal state variables
         private bool _showNewChatModal = false;
@@ -461,6 +462,7 @@ namespace GARRORA.Components.Pages.Staff
             }));
             builder.AddComponentParameter(213, "Value", _newMessageText);
             builder.AddComponentParameter(214, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { _newMessageText = value; }));
+            builder.AddComponentReferenceCapture(215, field => _messageField = (MudTextField<string>)field);
             builder.CloseComponent();
 
             builder.OpenComponent<MudIconButton>(216);
@@ -716,7 +718,9 @@ namespace GARRORA.Components.Pages.Staff
                 
                 _messages.Add(sentMessage);
                 // The input is cleared only after a successful send. On failure the typed text
-                // stays so it can be retried.
+                // stays so it can be retried. Clear also empties the field while it has focus
+                // (after Enter).
+                await _messageField.Clear();
                 _newMessageText = "";
                 StateHasChanged();
             }

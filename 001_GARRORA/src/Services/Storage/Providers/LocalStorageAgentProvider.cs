@@ -49,7 +49,8 @@ public class LocalStorageAgentProvider : IStorageProvider
             {
                 var httpClient = _httpClientFactory.CreateClient("LocalStorageAgent");
                 var content = new ByteArrayContent(bytes);
-                content.Headers.ContentType = new MediaTypeHeaderValue(request.ContentType);
+                // A browser gives an empty type for unknown extensions, which MediaTypeHeaderValue rejects.
+                content.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrEmpty(request.ContentType) ? "application/octet-stream" : request.ContentType);
 
                 // The key is escaped so slashes and spaces survive as a single query value.
                 var response = await httpClient.PostAsync($"{config.EndpointUrl.TrimEnd('/')}/api/agent/upload?key={Uri.EscapeDataString(request.StorageKey)}", content, ct);

@@ -46,7 +46,8 @@ public class S3CompatibleStorageProvider : IStorageProvider
             {
                 var httpClient = _httpClientFactory.CreateClient("S3Storage");
                 var content = new ByteArrayContent(bytes);
-                content.Headers.ContentType = new MediaTypeHeaderValue(request.ContentType);
+                // A browser gives an empty type for unknown extensions, which MediaTypeHeaderValue rejects.
+                content.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrEmpty(request.ContentType) ? "application/octet-stream" : request.ContentType);
 
                 // The key is inserted unescaped, so characters like spaces or '?' change the URL.
                 // A null base path would throw here and be caught, falling back to the buffer.
