@@ -98,7 +98,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
                 ("Messages", "/staff/messages", Icons.Material.Filled.Mail)]);
             yield return new("Firm", [
                 ("Settings", "/settings", Icons.Material.Filled.Settings),
-                ("Billing", "/billing", Icons.Material.Filled.Receipt)]);
+                ("Billing", "/billing", Icons.Material.Filled.Receipt),
+                ("Subscription", "/subscription", Icons.Material.Filled.WorkspacePremium)]);
         }
 
         if (isAdmin || isPartner)

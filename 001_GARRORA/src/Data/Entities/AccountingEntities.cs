@@ -58,7 +58,7 @@ public class InternalEmail
     public string Subject { get; set; } = string.Empty;
     public string BodyHtml { get; set; } = string.Empty;
     public string RecipientUserIdsJson { get; set; } = "[]";
-    public string CcUserIdsJson { get; set; } = "[]";
+    public string? CcUserIdsJson { get; set; } = "[]";
     public string Folder { get; set; } = "INBOX";
     public bool IsRead { get; set; }
     public DateTime SentAt { get; set; }

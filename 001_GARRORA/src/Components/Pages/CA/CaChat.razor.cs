@@ -177,6 +177,7 @@ namespace GARRORA.Components.Pages.CA
                 // Load messages
                 var pagination = await ChatService.GetMessagesPagedAsync(conversationId, userId, orgId, IsClientUser, 1, 50);
                 _messagesList = pagination.Messages;
+                await ChatService.MarkConversationAsReadAsync(conversationId, userId);
 
                 // Clear unread locally
                 var convItem = _allConversations.FirstOrDefault(c => c.Id == conversationId);
@@ -220,8 +221,8 @@ namespace GARRORA.Components.Pages.CA
                     AttachedDocumentIds: _pendingAttachmentDocs.Select(d => d.Id).ToList()
                 );
 
-                // Clear composer instantly for high responsiveness
-                // Clear also empties the text field while it has focus (after Enter).
+                // Clear composer instantly for high responsiveness; Clear also empties the text
+                // field while it has focus (after Enter).
                 await _composerField.Clear();
                 _composedMessage = "";
                 _pendingAttachmentDocs.Clear();
