@@ -24,9 +24,6 @@ public partial class MarginsAdmin : ComponentBase
     [Inject]
     private IMarketingChannelService MarketingService { get; set; } = null!;
 
-    [Inject]
-    private NavigationManager Nav { get; set; } = null!;
-
     private List<MarginRuleDto> _rules = new();
     private bool _isLoading;
     private bool _isSaving;
@@ -49,12 +46,6 @@ public partial class MarginsAdmin : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        if (!OrgContext.HasRole("PLATFORM_ADMIN"))
-        {
-            Nav.NavigateTo(OrgContext.IsAuthenticated ? "/ca/dashboard" : "/login");
-            return;
-        }
-
         await LoadRulesAsync();
     }
 

@@ -317,12 +317,6 @@ public class FollowUpsPage : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        if (!OrgContext.HasRole("PLATFORM_ADMIN"))
-        {
-            Nav.NavigateTo(OrgContext.IsAuthenticated ? "/ca/dashboard" : "/login");
-            return;
-        }
-
         // Blazor renders once at the first await, so the page first appears with _isLoading true
         // and an empty list.
         await LoadFollowUpsAsync();

@@ -29,12 +29,6 @@ namespace GARRORA.Components.Pages.Marketing
         /// </summary>
         protected override async Task OnInitializedAsync()
         {
-            if (!OrgContext.HasRole("PLATFORM_ADMIN"))
-            {
-                Nav.NavigateTo(OrgContext.IsAuthenticated ? "/ca/dashboard" : "/login");
-                return;
-            }
-
             await LoadDashboardDataAsync();
         }
 
@@ -43,9 +37,10 @@ namespace GARRORA.Components.Pages.Marketing
             _isLoading = true;
             try
             {
-                // The platform admin sees the whole channel, so no partner id is passed and every
-                // figure covers all partners.
-                _kpis = await MarketingService.GetMarketingDashboardKpisAsync(null);
+                // A null organization context passes a null id through to the service rather than
+                // skipping the load; the platform admin sees the whole channel.
+                var orgId = OrgContext.HasRole("PLATFORM_ADMIN") ? null : OrgContext.CurrentContext?.OrganizationId;
+                _kpis = await MarketingService.GetMarketingDashboardKpisAsync(orgId);
             }
             catch (Exception ex)
             {

@@ -9,37 +9,14 @@ namespace GARRORA.Components.Pages.Partner;
 public partial class PartnerCommissionsPage : ComponentBase
 {
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
-    [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private IOrganizationContextService OrgContext { get; set; } = default!;
     [Inject] private IMarketingChannelService MarketingService { get; set; } = default!;
 
     private List<CommissionListItemDto> _commissions = new();
     private bool _isLoading = false;
-    /// <summary>
-    /// Null for the platform admin, who sees and settles every partner's commissions; otherwise
-    /// the signed-in partner organization, which sees its own.
-    /// </summary>
-    private Guid? _partnerOrgId;
 
     protected override async Task OnInitializedAsync()
     {
-        if (!OrgContext.IsAuthenticated)
-        {
-            Nav.NavigateTo("/login");
-            return;
-        }
-
-        if (!OrgContext.HasRole("PLATFORM_ADMIN"))
-        {
-            var orgId = OrgContext.CurrentContext!.OrganizationId;
-            if (await MarketingService.GetPartnerProfileAsync(orgId) is not { IsActive: true })
-            {
-                Nav.NavigateTo("/ca/dashboard");
-                return;
-            }
-            _partnerOrgId = orgId;
-        }
-
         await LoadCommissionsAsync();
     }
 
@@ -48,7 +25,7 @@ public partial class PartnerCommissionsPage : ComponentBase
         _isLoading = true;
         try
         {
-            var result = await MarketingService.GetCommissionsPagedAsync(new CommissionFilterDto(null, _partnerOrgId, null, 1, 50, "EarnedAt", true));
+            var result = await MarketingService.GetCommissionsPagedAsync(new CommissionFilterDto(null, null, null, 1, 50, "EarnedAt", true));
             _commissions = result.Items;
         }
         catch (Exception ex)
