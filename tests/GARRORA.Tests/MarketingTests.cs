@@ -10,6 +10,16 @@ namespace GARRORA.Tests;
 [Collection("app")]
 public class MarketingTests(AppFixture app)
 {
+    /// <summary>A partner organization of a new partner type with a 25% level-1 margin rule.</summary>
+    private static async Task<Guid> AddPartnerAsync(GarroraDbContext db, IMarketingChannelService svc)
+    {
+        var type = $"T_{Guid.NewGuid():N}";
+        var partner = await AddOrgAsync(db);
+        await AddRuleAsync(svc, type, 1, 25m, 0m);
+        await svc.SavePartnerProfileAsync(new SavePartnerProfileRequest(partner, type, "STANDARD", 1, null, true));
+        return partner;
+    }
+
     private static async Task<Guid> AddOrgAsync(GarroraDbContext db, string orgTypeCode = "CORPORATE_CLIENT")
     {
         var org = new Organization { LegalName = $"Org {Guid.NewGuid():N}", OrgTypeCode = orgTypeCode };
@@ -102,10 +112,7 @@ public class MarketingTests(AppFixture app)
         await using var scope = app.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<GarroraDbContext>();
         var svc = scope.ServiceProvider.GetRequiredService<IMarketingChannelService>();
-        var type = $"T_{Guid.NewGuid():N}";
-        var partner = await AddOrgAsync(db);
-        await AddRuleAsync(svc, type, 1, 25m, 0m);
-        await svc.SavePartnerProfileAsync(new SavePartnerProfileRequest(partner, type, "STANDARD", 1, null, true));
+        var partner = await AddPartnerAsync(db, svc);
         var plan = await db.SubscriptionPlans.FirstAsync();
         await svc.CreatePartnerOrderAsync(new CreatePartnerOrderRequest(partner, await AddOrgAsync(db), null, plan.Id, 1, 2000m), Guid.Empty);
         var commission = (await svc.GetCommissionsPagedAsync(new CommissionFilterDto(PartnerOrgId: partner))).Items.Single();
@@ -125,10 +132,7 @@ public class MarketingTests(AppFixture app)
         await using var scope = app.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<GarroraDbContext>();
         var svc = scope.ServiceProvider.GetRequiredService<IMarketingChannelService>();
-        var type = $"T_{Guid.NewGuid():N}";
-        var partner = await AddOrgAsync(db);
-        await AddRuleAsync(svc, type, 1, 25m, 0m);
-        await svc.SavePartnerProfileAsync(new SavePartnerProfileRequest(partner, type, "STANDARD", 1, null, true));
+        var partner = await AddPartnerAsync(db, svc);
         foreach (var status in new[] { "NEW", "NEW", "QUALIFIED" })
             await svc.SaveLeadAsync(new SaveLeadRequest(null, "Contact", $"Kpi Co {Guid.NewGuid():N}", "k@kpi.test", "9", "REFERRAL", status, null, partner, null));
         var converted = await svc.SaveLeadAsync(new SaveLeadRequest(null, "Contact", $"Kpi Co {Guid.NewGuid():N}", "k@kpi.test", "9", "REFERRAL", "NEW", null, partner, null));

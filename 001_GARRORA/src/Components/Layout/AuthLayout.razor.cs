@@ -6,7 +6,7 @@ namespace GARRORA.Components.Layout;
 
 public class AuthLayout : LayoutComponentBase
 {
-    private readonly MudTheme _authTheme = new()
+    internal static readonly MudTheme _authTheme = new()
     {
         PaletteLight = new PaletteLight
         {

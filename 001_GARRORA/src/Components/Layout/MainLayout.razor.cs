@@ -18,23 +18,6 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
     private bool _drawerOpen = true;
     private bool _isChannelPartner;
 
-    private readonly MudTheme _theme = new()
-    {
-        PaletteLight = new PaletteLight
-        {
-            Primary = "#2563EB",
-            Secondary = "#475569",
-            AppbarBackground = "#1E293B",
-            Background = "#F8FAFC",
-            Surface = "#FFFFFF",
-            LinesDefault = "#E2E8F0",
-            Success = "#16A34A",
-            Warning = "#D97706",
-            Error = "#DC2626",
-            Info = "#0284C7"
-        }
-    };
-
     private sealed record NavGroup(string Title, List<(string Text, string Href, string Icon)> Links);
 
     protected override async Task OnInitializedAsync()
