@@ -92,18 +92,23 @@ public class MarketingTests(AppFixture app)
     }
 
     [Fact]
-    public async Task PartnerOrder_FromAPartnerWithNoProfile_UsesTheSubDealerRule()
+    public async Task PartnerList_CountsThePartnersOrdersAndSales_AndARefusedOrderIsNeverSaved()
     {
         await using var scope = app.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<GarroraDbContext>();
         var svc = scope.ServiceProvider.GetRequiredService<IMarketingChannelService>();
-        var plan = await db.SubscriptionPlans.FirstAsync(p => p.PlanCode == "ENTERPRISE");
-        await AddRuleAsync(svc, "SUB_DEALER", 3, 15m, 5m, plan.Id);
+        var (partner, unruled) = (await AddPartnerAsync(db, svc), await AddOrgAsync(db));
+        await svc.SavePartnerProfileAsync(new SavePartnerProfileRequest(unruled, $"T_{Guid.NewGuid():N}", "STANDARD", 2, null, true));
+        var plan = await db.SubscriptionPlans.FirstAsync();
+        await svc.CreatePartnerOrderAsync(new CreatePartnerOrderRequest(partner, await AddOrgAsync(db), null, plan.Id, 1, 3000m), Guid.Empty);
 
-        var order = await svc.CreatePartnerOrderAsync(new CreatePartnerOrderRequest(await AddOrgAsync(db), await AddOrgAsync(db), null, plan.Id, 1, 1000m), Guid.Empty);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.CreatePartnerOrderAsync(new CreatePartnerOrderRequest(unruled, partner, null, plan.Id, 2, 500m), Guid.Empty));
+        await db.SaveChangesAsync();
 
-        var margin = await db.MarginTransactions.SingleAsync(m => m.PartnerOrderId == order!.Id);
-        Assert.Equal(("SUB_DEALER", 3, 142.50m), (margin.PartnerTypeCode, margin.HierarchyLevel, margin.EarnedMarginInr));
+        var listed = (await svc.GetPartnersPagedAsync(new PartnerFilterDto(PageSize: 100))).Items.Single(p => p.OrganizationId == partner);
+        Assert.Equal((1, 3000m, 450m), (listed.OrderCount, listed.TotalSalesInr, listed.EarnedCommissionInr));
+        Assert.False(await db.PartnerOrders.AnyAsync(o => o.PartnerOrgId == unruled));
+        Assert.False(await db.LicenseKeys.AnyAsync(k => k.CustomerOrgId == partner));
     }
 
     [Fact]

@@ -8,6 +8,10 @@ using GARRORA.Services.Reporting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using System.Text;
+using Bunit;
+using GARRORA.Components.Pages.Admin;
+using Microsoft.AspNetCore.Components.Web;
+using MudBlazor.Services;
 
 namespace GARRORA.Tests;
 
@@ -168,6 +172,33 @@ public class ReportsAdminTests(AppFixture app)
             var csv = Encoding.UTF8.GetString(await reports.GenerateReportCsvExportAsync(firm.Id, new RequestReportExportDto(report.ReportCode, "CSV")));
             Assert.DoesNotContain("Report Code Not Found", csv);
         }
+    }
+
+    [Fact]
+    public async Task AdminReportsPage_ExportsPlatformWide_CountingAFirmsJobsAndClients()
+    {
+        await using var scope = app.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<GarroraDbContext>();
+        var (_, client, _) = await AddFirmWithJobsAsync(db, ("COMPLETED", -1), ("PENDING", 4));
+        var all = await scope.ServiceProvider.GetRequiredService<IReportService>().GetComplianceStatusSummaryAsync(Guid.Empty, new ReportFilterDto());
+        await SignInAdminAsync(scope.ServiceProvider);
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var page = ctx.Render<AdminReportsPage>();
+        page.WaitForState(() => page.FindAll("tr").Any(r => r.TextContent.Contains("CLIENT_COMP")), TimeSpan.FromSeconds(20));
+
+        async Task<string[]> Export(string code)
+        {
+            await page.InvokeAsync(() => page.FindAll("tr").First(r => r.TextContent.Contains(code)).QuerySelector("button")!.ClickAsync(new MouseEventArgs()));
+            var script = ctx.JSInterop.Invocations["eval"].Last().Arguments[0]!.ToString()!;
+            return CsvRows(Convert.FromBase64String(script.Split("base64,")[1].Split('\'')[0]), code == "COMP_STATUS" ? "Total Jobs" : "Sl No");
+        }
+
+        Assert.True(all.TotalJobs >= 2);
+        Assert.StartsWith($"{all.TotalJobs},{all.CompletedJobs},", Assert.Single(await Export("COMP_STATUS")));
+        Assert.Contains(await Export("CLIENT_COMP"), r => r.Contains(ClientCsv) && r.Contains(client.PanNumber!));
     }
 
     [Fact]

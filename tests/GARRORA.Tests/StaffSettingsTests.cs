@@ -68,6 +68,22 @@ public class StaffSettingsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task StaffService_OffersTheSeededModulePermissions_AndSavesThemForTheCaStaffRole()
+    {
+        await using var scope = app.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<GarroraDbContext>();
+        var staff = scope.ServiceProvider.GetRequiredService<IStaffService>();
+        var org = await AddFirmAsync(db);
+        var modules = (await staff.GetAllPermissionsAsync()).Where(p => p.Code is "COMPLIANCE" or "DOCUMENTS").Select(p => p.Id).ToList();
+        var caStaff = (await staff.GetAllRolesAsync(org.Id)).Single(r => r.RoleCode == "CA_STAFF");
+
+        Assert.Equal(2, modules.Count);
+        Assert.True(await staff.SaveRolePermissionsAsync(caStaff.Id, modules));
+        Assert.Equal(["COMPLIANCE", "DOCUMENTS"], (await staff.GetAllRolesAsync(org.Id)).Single(r => r.Id == caStaff.Id).PermissionCodes.Order());
+        Assert.True(await staff.SaveRolePermissionsAsync(caStaff.Id, []));
+    }
+
+    [Fact]
     public async Task FirmSettingsPage_ReadsBackTheSettingsItSaved()
     {
         Guid orgId;

@@ -7,7 +7,7 @@ namespace GARRORA.Data;
 
 /// <summary>
 /// Fills an empty database with what the code looks up by code and what the first sign-in needs:
-/// organization types, roles, subscription plans, alert templates, the platform organization with its
+/// organization types, roles, module permissions, subscription plans, alert templates, the platform organization with its
 /// PLATFORM_ADMIN user, one CA firm with its CA_PARTNER user, and the current financial year.
 /// The two users' emails and passwords come from the "Seed" settings. Does nothing once any
 /// organization type exists.
@@ -33,6 +33,19 @@ public class DatabaseSeeder(GarroraDbContext context, IFinancialYearService fina
             ("CLIENT_ADMIN", "Client Administrator"), ("CLIENT_USER", "Client User")
         }.ToDictionary(r => r.Item1, r => new Role { RoleCode = r.Item1, RoleName = r.Item2 });
         context.Roles.AddRange(roles.Values);
+
+        // One permission per module of the firm's module list (FirmSettingsPage.2's _rolePermissionsList),
+        // coded by the module's page; /staff › Roles & Permissions offers them.
+        context.Permissions.AddRange(new[]
+        {
+            ("COMPLIANCE", "Statutory Filing Registry", "GST, Income Tax, TDS, ROC Filings"),
+            ("CALENDAR", "Filing Calendar", "Calendar schedules & statutory deadlines"),
+            ("TASKS", "Staff Task Execution", "Progress work stages, checklists, and tasks"),
+            ("DOCUMENTS", "Document Vault", "Challans, workpapers, invoices and evidence"),
+            ("CHAT", "Client Collaboration Chat", "Direct messaging with clients & staff"),
+            ("REPORTS", "Compliance Analytics & Reports", "Practice compliance reports & exports"),
+            ("AI", "AI Advisory Assistant", "Local AI query engine for statutory rules")
+        }.Select(p => new Permission { Code = p.Item1, Name = p.Item2, Category = p.Item3 }));
 
         context.SubscriptionPlans.AddRange(
             new SubscriptionPlan { PlanCode = "STARTER", PlanName = "Starter", MonthlyPriceInr = 499m, AnnualPriceInr = 4999m, DealerMonthlyPriceInr = 399m, DealerAnnualPriceInr = 3999m, MrpAnnualPriceInr = 5999m, MaxDevices = 1 },

@@ -38,15 +38,30 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private IDialogService DialogService { get; set; } = default!;
     [Inject] private GARRORA.Data.GarroraDbContext Db { get; set; } = default!;
 
-    /// <summary>When the organization's PromptBackupOnExit is on, ExitBackupDialog asks first; Cancel stays signed in.</summary>
+    [Inject] private GARRORA.Services.Backup.IBackupService BackupService { get; set; } = default!;
+
+    /// <summary>When the organization's PromptBackupOnExit is on, ExitBackupDialog asks first; Cancel stays signed in, and
+    /// its silent-mode choice turns the prompt off and AutoBackupOnExit on. With AutoBackupOnExit alone the backup is taken silently.</summary>
     private async Task SignOut()
     {
         var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
-        if ((await Db.OrganizationSettings.FindAsync(orgId))?.PromptBackupOnExit == true)
+        var settings = await Db.OrganizationSettings.FindAsync(orgId);
+        if (settings?.PromptBackupOnExit == true)
         {
             var dialog = await DialogService.ShowAsync<GARRORA.Components.Common.ExitBackupDialog>("Database Backup & Exit",
-                new DialogParameters<GARRORA.Components.Common.ExitBackupDialog> { { x => x.OrganizationId, orgId } });
-            if ((await dialog.Result)?.Canceled != false) return;
+                new DialogParameters<GARRORA.Components.Common.ExitBackupDialog> { { x => x.OrganizationId, orgId }, { x => x.InitialSilentAutoBackup, settings.AutoBackupOnExit } });
+            var result = await dialog.Result;
+            if (result?.Canceled != false) return;
+            if (result.Data is GARRORA.Components.Common.ExitBackupDialog.ExitBackupResult { SilentModeSaved: true })
+            {
+                settings.AutoBackupOnExit = true;
+                settings.PromptBackupOnExit = false;
+                await Db.SaveChangesAsync();
+            }
+        }
+        else if (settings?.AutoBackupOnExit == true)
+        {
+            await BackupService.CreateBackupAsync();
         }
         OrgContext.ClearContext();
         Nav.NavigateTo("/login");
@@ -119,8 +134,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         if (_isChannelPartner && !isAdmin)
         {
             yield return new("Partner", [
-                ("Orders", "/partner/orders", Icons.Material.Filled.VpnKey),
-                ("Commissions", "/partner/commissions", Icons.Material.Filled.Payments)]);
+                ("Orders", "/partner/orders", Icons.Material.Filled.VpnKey)]);
         }
 
         if (isClient)

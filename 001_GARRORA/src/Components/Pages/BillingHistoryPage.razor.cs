@@ -55,8 +55,8 @@ public class BillingHistoryPage : ComponentBase
     // Modal State
     private bool _showInvoiceModal = false;
     /// <summary>
-    /// Holds the last opened invoice. The dialog renders only while this is non-null and
-    /// _showInvoiceModal is true.
+    /// Holds the last opened invoice. The dialog renders while this is non-null and
+    /// _showInvoiceModal is its Visible state.
     /// </summary>
     private InvoiceDetailDto? _viewInvoice = null;
 
@@ -219,6 +219,7 @@ public class BillingHistoryPage : ComponentBase
     /// </summary>
     private async Task ViewInvoiceAsync(Guid invoiceId)
     {
+        await _loadGate.WaitAsync();
         try
         {
             var currentOrgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
@@ -239,6 +240,10 @@ public class BillingHistoryPage : ComponentBase
         catch (Exception ex)
         {
             Snackbar.Add($"Error viewing invoice: {ex.Message}", Severity.Error);
+        }
+        finally
+        {
+            _loadGate.Release();
         }
     }
 
@@ -277,9 +282,9 @@ public class BillingHistoryPage : ComponentBase
         RenderPager(builder);
         builder.CloseRegion();
 
-        // The dialog region exists only while both flags hold. Setting _showInvoiceModal to false
-        // removes the whole dialog from the tree.
-        if (_showInvoiceModal && _viewInvoice != null)
+        // The dialog region stays once an invoice is opened; setting _showInvoiceModal to false
+        // passes Visible=false, which closes the dialog.
+        if (_viewInvoice != null)
         {
             builder.OpenRegion(15);
             RenderInvoiceDialog(builder, _viewInvoice);
@@ -585,8 +590,7 @@ public class BillingHistoryPage : ComponentBase
         // Medium maximum width with full width makes the dialog fill up to the medium breakpoint.
         builder.AddComponentParameter(1, "Options", new DialogOptions { MaxWidth = MaxWidth.Medium, FullWidth = true });
         builder.AddComponentParameter(2, "Visible", _showInvoiceModal);
-        // Two-way binding. When the dialog closes itself, the flag is set false, and the next
-        // render removes the dialog region.
+        // Two-way binding. When the dialog closes itself (Escape), the flag is set false.
         builder.AddComponentParameter(3, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => _showInvoiceModal = value));
         builder.AddComponentParameter(4, "TitleContent", (RenderFragment)(title =>
         {

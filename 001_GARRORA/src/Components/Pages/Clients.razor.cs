@@ -2,11 +2,13 @@ using System.Net.Http.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 using MudBlazor;
 using GARRORA.Components.Common;
 using GARRORA.DTOs;
 using GARRORA.Services;
 using GARRORA.Services.Organizations;
+using GARRORA.Services.Reporting;
 
 namespace GARRORA.Components.Pages;
 
@@ -18,6 +20,8 @@ public class Clients : ComponentBase
     [Inject] private IDialogService DialogService { get; set; } = default!;
     [Inject] private IOrganizationContextService OrgContext { get; set; } = default!;
     [Inject] private IClientService ClientService { get; set; } = default!;
+    [Inject] private IReportService ReportService { get; set; } = default!;
+    [Inject] private IJSRuntime JS { get; set; } = default!;
 
     private bool _isLoading = true;
     private string _searchTerm = "";
@@ -145,9 +149,19 @@ public class Clients : ComponentBase
         }
     }
 
-    private void ExportClients()
+    private async Task ExportClients()
     {
-        Snackbar.Add("Exporting corporate clients register (CSV)...", Severity.Success);
+        try
+        {
+            var bytes = await ReportService.GenerateReportCsvExportAsync(OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty, new RequestReportExportDto("CLIENT_COMP", "CSV"));
+            await JS.InvokeVoidAsync("eval",
+                $"let a = document.createElement('a'); a.href = 'data:text/csv;base64,{Convert.ToBase64String(bytes)}'; a.download = 'clients_register_{DateTime.UtcNow:yyyyMMdd}.csv'; a.click();");
+            Snackbar.Add("Exporting corporate clients register (CSV)...", Severity.Success);
+        }
+        catch (Exception ex)
+        {
+            Snackbar.Add($"Export failed: {ex.Message}", Severity.Error);
+        }
     }
 
     /// <summary>

@@ -399,6 +399,10 @@ public class CoreEntityConfigurations :
                .WithMany()
                .HasForeignKey(pp => pp.ParentDealerOrgId)
                .OnDelete(DeleteBehavior.Restrict);
+
+        // A partner's orders and commissions are those whose PartnerOrgId is its organization.
+        builder.HasMany(pp => pp.Orders).WithOne().HasForeignKey(o => o.PartnerOrgId).HasPrincipalKey(pp => pp.OrganizationId);
+        builder.HasMany(pp => pp.Commissions).WithOne().HasForeignKey(c => c.PartnerOrgId).HasPrincipalKey(pp => pp.OrganizationId);
     }
 
     // =====================================================================

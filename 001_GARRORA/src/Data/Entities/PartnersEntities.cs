@@ -116,6 +116,7 @@ public class PartnerOrder
     public DateTime OrderDate { get; set; }
     public DateTime? FulfilledAt { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    [ForeignKey(nameof(PartnerOrgId))]
     public Organization PartnerOrg { get; set; } = null!;
     public Organization? CustomerOrg { get; set; }
     public User? DealerStaffUser { get; set; }
@@ -138,6 +139,7 @@ public class CommissionTransaction
     public DateTime EarnedAt { get; set; }
     public DateTime? PaidAt { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    [ForeignKey(nameof(PartnerOrgId))]
     public Organization PartnerOrg { get; set; } = null!;
     public PartnerOrder? PartnerOrder { get; set; }
     public FinancialYear? FinancialYear { get; set; }

@@ -1666,8 +1666,7 @@ namespace GARRORA.Data.Migrations
                     Status = table.Column<string>(type: "text", nullable: false),
                     OrderDate = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                     FulfilledAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
-                    CreatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
-                    PartnerProfileOrganizationId = table.Column<Guid>(type: "uuid", nullable: true)
+                    CreatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -1685,10 +1684,11 @@ namespace GARRORA.Data.Migrations
                         principalColumn: "Id",
                         onDelete: ReferentialAction.Cascade);
                     table.ForeignKey(
-                        name: "FK_PartnerOrders_partner_profiles_PartnerProfileOrganizationId",
-                        column: x => x.PartnerProfileOrganizationId,
+                        name: "FK_PartnerOrders_partner_profiles_PartnerOrgId",
+                        column: x => x.PartnerOrgId,
                         principalTable: "partner_profiles",
-                        principalColumn: "OrganizationId");
+                        principalColumn: "OrganizationId",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             migrationBuilder.CreateTable(
@@ -1820,8 +1820,7 @@ namespace GARRORA.Data.Migrations
                     Status = table.Column<string>(type: "text", nullable: false),
                     EarnedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                     PaidAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
-                    CreatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
-                    PartnerProfileOrganizationId = table.Column<Guid>(type: "uuid", nullable: true)
+                    CreatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -1843,10 +1842,11 @@ namespace GARRORA.Data.Migrations
                         principalColumn: "Id",
                         onDelete: ReferentialAction.Cascade);
                     table.ForeignKey(
-                        name: "FK_CommissionTransactions_partner_profiles_PartnerProfileOrgan~",
-                        column: x => x.PartnerProfileOrganizationId,
+                        name: "FK_CommissionTransactions_partner_profiles_PartnerOrgId",
+                        column: x => x.PartnerOrgId,
                         principalTable: "partner_profiles",
-                        principalColumn: "OrganizationId");
+                        principalColumn: "OrganizationId",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             migrationBuilder.CreateTable(
@@ -2159,11 +2159,6 @@ namespace GARRORA.Data.Migrations
                 name: "IX_CommissionTransactions_PartnerOrgId",
                 table: "CommissionTransactions",
                 column: "PartnerOrgId");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_CommissionTransactions_PartnerProfileOrganizationId",
-                table: "CommissionTransactions",
-                column: "PartnerProfileOrganizationId");
 
             migrationBuilder.CreateIndex(
                 name: "IX_compliance_definitions_CategoryId",
@@ -2531,11 +2526,6 @@ namespace GARRORA.Data.Migrations
                 name: "IX_PartnerOrders_PartnerOrgId",
                 table: "PartnerOrders",
                 column: "PartnerOrgId");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_PartnerOrders_PartnerProfileOrganizationId",
-                table: "PartnerOrders",
-                column: "PartnerProfileOrganizationId");
 
             migrationBuilder.CreateIndex(
                 name: "IX_PartnerOrders_PlanId",

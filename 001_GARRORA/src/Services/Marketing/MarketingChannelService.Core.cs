@@ -30,6 +30,16 @@ public partial class MarketingChannelService : IMarketingChannelService
             .FirstOrDefaultAsync()
             ?? await _db.FinancialYears.FirstAsync();
 
+        // 8. Calculate margins based on partner type and hierarchy level
+        var partnerProfile = await _db.PartnerProfiles
+            .FirstOrDefaultAsync(p => p.OrganizationId == partnerOrg.Id);
+
+        string partnerTypeCode = partnerProfile?.PartnerTypeCode ?? "SUB_DEALER";
+        int hierarchyLevel = partnerProfile?.HierarchyLevel ?? 3;
+
+        var marginBreakdown = await CalculateMarginAsync(request.TotalAmountInr, plan.Id, partnerTypeCode, hierarchyLevel, DateTime.UtcNow)
+            ?? throw new InvalidOperationException($"No active margin rule for {partnerTypeCode} level {hierarchyLevel}.");
+
         // 5. Generate unique Order Number
         var orderNum = $"ORD-PARTNER-{DateTime.UtcNow:yyyyMM}-{Random.Shared.Next(1000, 9999)}";
 
@@ -74,16 +84,6 @@ public partial class MarketingChannelService : IMarketingChannelService
             });
         }
         await _db.LicenseKeys.AddRangeAsync(generatedKeys);
-
-        // 8. Calculate margins based on partner type and hierarchy level
-        var partnerProfile = await _db.PartnerProfiles
-            .FirstOrDefaultAsync(p => p.OrganizationId == partnerOrg.Id);
-
-        string partnerTypeCode = partnerProfile?.PartnerTypeCode ?? "SUB_DEALER";
-        int hierarchyLevel = partnerProfile?.HierarchyLevel ?? 3;
-
-        var marginBreakdown = await CalculateMarginAsync(request.TotalAmountInr, plan.Id, partnerTypeCode, hierarchyLevel, DateTime.UtcNow)
-            ?? throw new InvalidOperationException($"No active margin rule for {partnerTypeCode} level {hierarchyLevel}.");
 
         var marginTx = new MarginTransaction
         {

@@ -17,7 +17,7 @@ public partial class ReportService : IReportService
         var now = DateTime.UtcNow;
 
         var jobs = ctx.ComplianceJobs
-            .Where(j => j.ControllingOrganizationId == caOrgId)
+            .Where(j => caOrgId == Guid.Empty || j.ControllingOrganizationId == caOrgId)
             .AsNoTracking();
 
         // A null or empty FinancialYearId means every financial year is included.

@@ -297,13 +297,12 @@ public class StaffService : IStaffService
     }
 
     /// <summary>
-    /// Replaces the role's permissions with the given set. Shared system roles
-    /// (no OrganizationId) are not changed.
+    /// Replaces the role's permissions with the given set.
     /// </summary>
     public async Task<bool> SaveRolePermissionsAsync(Guid roleId, List<Guid> permissionIds)
     {
         var role = await _context.Roles.FirstOrDefaultAsync(r => r.Id == roleId);
-        if (role == null || role.OrganizationId == null) return false;
+        if (role == null) return false;
 
         var current = await _context.RolePermissions.Where(rp => rp.RoleId == roleId).ToListAsync();
         _context.RolePermissions.RemoveRange(current.Where(rp => !permissionIds.Contains(rp.PermissionId)));

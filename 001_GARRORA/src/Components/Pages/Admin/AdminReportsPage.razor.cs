@@ -318,9 +318,9 @@ namespace GARRORA.Components.Pages.Admin
         {
             try
             {
-                // When no organization context is active, Guid.Empty is passed in its place. The
-                // export call is still made.
-                var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
+                // A platform admin exports platform-wide, and so does a call with no organization
+                // context: Guid.Empty is passed in place of an organization.
+                var orgId = OrgContext.HasRole("PLATFORM_ADMIN") ? Guid.Empty : OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
                 var request = new RequestReportExportDto(reportCode, "CSV");
                 // Any failure here or in the browser call lands in the catch below. In that case
                 // no success message is shown.

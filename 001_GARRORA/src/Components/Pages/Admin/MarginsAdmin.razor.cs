@@ -89,13 +89,13 @@ public partial class MarginsAdmin : ComponentBase
         try
         {
             // Tier is derived from the partner type: MAIN_DEALER gives level 1, PRIORITY_DEALER
-            // level 2, and every other category, including RESELLER and REFERRAL_PARTNER, falls to
-            // level 3. Adding a category to the dialog means adding it here too.
+            // level 2, RESELLER level 4, REFERRAL_PARTNER level 5 and every other category level 3.
+            // Adding a category to the dialog means adding it here too.
             var request = new SaveMarginRuleRequest(
                 null, 
                 _partnerType,
                 null,
-                _partnerType == "MAIN_DEALER" ? 1 : _partnerType == "PRIORITY_DEALER" ? 2 : 3,
+                _partnerType == "MAIN_DEALER" ? 1 : _partnerType == "PRIORITY_DEALER" ? 2 : _partnerType == "RESELLER" ? 4 : _partnerType == "REFERRAL_PARTNER" ? 5 : 3,
                 _marginPercent,
                 _sharePercent,
                 _priority,
