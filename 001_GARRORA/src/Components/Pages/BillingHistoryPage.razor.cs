@@ -588,7 +588,7 @@ public class BillingHistoryPage : ComponentBase
     {
         builder.OpenComponent<MudDialog>(0);
         // Medium maximum width with full width makes the dialog fill up to the medium breakpoint.
-        builder.AddComponentParameter(1, "Options", new DialogOptions { MaxWidth = MaxWidth.Medium, FullWidth = true });
+        builder.AddComponentParameter(1, "Options", new DialogOptions { CloseOnEscapeKey = true, MaxWidth = MaxWidth.Medium, FullWidth = true });
         builder.AddComponentParameter(2, "Visible", _showInvoiceModal);
         // Two-way binding. When the dialog closes itself (Escape), the flag is set false.
         builder.AddComponentParameter(3, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => _showInvoiceModal = value));
