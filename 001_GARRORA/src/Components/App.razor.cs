@@ -123,8 +123,8 @@ public class App : ComponentBase
                     setTimeout(function () {
                         var openDialogs = document.querySelectorAll('.mud-dialog:not([style*=""display: none""])');
                         if (openDialogs.length === 0) {
-                            document.querySelectorAll('.mud-overlay').forEach(function (el) {
-                                el.remove();
+                            document.querySelectorAll('.mud-dialog-container .mud-overlay').forEach(function (el) {
+                                el.style.display = 'none';
                             });
                         }
                     }, 250);
