@@ -66,6 +66,8 @@ public partial class CaChat : Microsoft.AspNetCore.Components.ComponentBase, Sys
 
     private async Task HandlePollingUpdateAsync()
     {
+        await InvokeAsync(async () =>
+        {
         // The list is reloaded before the open thread, so unread counts and snippets refresh even
         // when no conversation is selected.
         await LoadChatDataAsync();
@@ -76,9 +78,10 @@ public partial class CaChat : Microsoft.AspNetCore.Components.ComponentBase, Sys
             ScrollToBottom();
         }
         
-        // Polling updates can arrive off the renderer's synchronization context, so the re-render
-        // is marshalled through InvokeAsync.
-        await InvokeAsync(StateHasChanged);
+        // Polling updates can arrive off the renderer's synchronization context, so the whole
+        // update is marshalled through InvokeAsync.
+        StateHasChanged();
+        });
     }
 
     // ---- API FETCH METHODS ----
