@@ -39,7 +39,7 @@ public partial class CaChat : ComponentBase, IDisposable
                             m.Organization.OrgTypeCode != "INDIVIDUAL_CLIENT")
                 .ToListAsync();
 
-            if (!allMemberships.Any())
+            if (!allMemberships.Any() && (isPlatformAdmin || orgId == Guid.Empty))
             {
                 allMemberships = await Db.OrganizationMemberships.AsNoTracking()
                     .Include(m => m.User)
