@@ -162,6 +162,7 @@ public class ComplianceCalendar : ComponentBase
         builder.AddComponentParameter(32, "ApplyEffectsToContainer", true);
         builder.AddComponentParameter(33, "PanelClass", "pa-4 pa-sm-6");
         builder.AddComponentParameter(34, "Color", Color.Surface);
+        builder.AddComponentParameter(28, "ActivePanelIndex", _currentTabIndex);
         builder.AddComponentParameter(35, "ActivePanelIndexChanged", EventCallback.Factory.Create<int>(this, OnTabChanged));
         builder.AddComponentParameter(36, "Style", "background-color: #FFFFFF; border: 1px solid #E2E8F0; border-radius: 8px;");
         builder.AddAttribute(37, "ChildContent", (RenderFragment)RenderTabPanels);
@@ -334,7 +335,7 @@ public class ComplianceCalendar : ComponentBase
     private void SwitchToAgendaForDay(DateTime day)
     {
         _currentTabIndex = 1;
-        _ = LoadAgendaAsync();
+        _ = LoadAgendaAsync().ContinueWith(t => InvokeAsync(StateHasChanged));
     }
 
     private void RenderMonthCalendarTab(RenderTreeBuilder tab)
@@ -833,9 +834,13 @@ public class ComplianceCalendar : ComponentBase
                 cell.AddComponentParameter(242, "Immediate", true);
                 cell.AddComponentParameter(243, "Clearable", true);
                 // With Immediate set, every keystroke updates the search field. The load runs only
-                // after a 300 ms pause. The page number is not reset here.
+                // after a 300 ms pause. The page number is reset to 1 before the load.
                 cell.AddComponentParameter(244, "DebounceInterval", 300d);
-                cell.AddComponentParameter(245, "OnDebounceIntervalElapsed", EventCallback.Factory.Create<string>(this, LoadAgendaAsync));
+                cell.AddComponentParameter(245, "OnDebounceIntervalElapsed", EventCallback.Factory.Create<string>(this, async (string text) =>
+                {
+                    _agendaPage = 1;
+                    await LoadAgendaAsync();
+                }));
                 cell.AddComponentParameter(246, "Value", _agendaSearch);
                 cell.AddComponentParameter(247, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => _agendaSearch = value));
                 cell.CloseComponent();
@@ -1374,12 +1379,24 @@ public class ComplianceCalendar : ComponentBase
             IsActive: _editIsActive
         );
 
-        bool success = await CalendarService.SaveReminderScheduleAsync(orgId, request);
-        _showScheduleModal = false;
-        if (success)
+        try
         {
-            Snackbar.Add("Reminder policy updated successfully!", Severity.Success);
-            await LoadReminderSchedulesAsync();
+            bool success = await CalendarService.SaveReminderScheduleAsync(orgId, request);
+            _showScheduleModal = false;
+            if (success)
+            {
+                Snackbar.Add("Reminder policy updated successfully!", Severity.Success);
+                await LoadReminderSchedulesAsync();
+            }
+            else
+            {
+                Snackbar.Add("Reminder policy could not be saved.", Severity.Error);
+            }
+        }
+        catch (Exception ex)
+        {
+            _showScheduleModal = false;
+            Snackbar.Add("Error saving reminder policy: " + ex.Message, Severity.Error);
         }
     }
 
