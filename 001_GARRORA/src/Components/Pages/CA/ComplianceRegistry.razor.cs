@@ -158,7 +158,11 @@ public class ComplianceRegistry : ComponentBase
                 item.AddComponentParameter(16, "DebounceInterval", 300d);
                 // Fires the reload once typing pauses for the debounce interval. The string
                 // argument is ignored because LoadRegistryAsync reads _search.
-                item.AddComponentParameter(17, "OnDebounceIntervalElapsed", EventCallback.Factory.Create<string>(this, LoadRegistryAsync));
+                item.AddComponentParameter(17, "OnDebounceIntervalElapsed", EventCallback.Factory.Create<string>(this, async (string _) =>
+                {
+                    _page = 1;
+                    await LoadRegistryAsync();
+                }));
                 item.AddComponentParameter(18, "Value", _search);
                 // Only stores the typed text. The reload comes from OnDebounceIntervalElapsed
                 // after 300 ms, so each keystroke does not query the service.
