@@ -973,6 +973,8 @@ public class ClientChat : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
+            _activeConversationDetails = null;
+            _messagesList = new();
             Snackbar.Add("Error loading messages: " + ex.Message, Severity.Error);
         }
         finally
