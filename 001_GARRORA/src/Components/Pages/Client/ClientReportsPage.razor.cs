@@ -534,7 +534,7 @@ public class ClientReportsPage : ComponentBase
     {
         // Before the reference is captured there is no page state, so 0 is shown.
         if (_table == null) return 0;
-        var index = _table.Items?.ToList().IndexOf(item) ?? 0;
+        var index = _table.FilteredItems?.ToList().IndexOf(item) ?? 0;
         // Worked example: second page (CurrentPage 1), 25 rows per page, item at index 3 gives 1 *
         // 25 + 3 + 1 = 29.
         return (_table.CurrentPage * _table.RowsPerPage) + index + 1;
