@@ -147,9 +147,14 @@ public partial class FirmSettingsPage : ComponentBase
         {
             // A null path is passed here, while the manual backup passes _backupDestinationPath.
             // The history reload after it reads from the configured path.
-            await BackupService.CreateBackupAsync(null, true);
+            var result = await BackupService.CreateBackupAsync(null, true);
+            if (!result.Success)
+            {
+                Snackbar.Add(result.Message, Severity.Warning);
+                return;
+            }
             await LoadBackupHistoryAsync();
-            Snackbar.Add("Old FY data safely backed up and archived. Active tables pruned successfully.", Severity.Success);
+            Snackbar.Add("Old FY data safely backed up and archived.", Severity.Success);
         }
         catch (Exception ex)
         {
