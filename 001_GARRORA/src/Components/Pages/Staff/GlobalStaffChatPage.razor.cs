@@ -676,13 +676,18 @@ namespace GARRORA.Components.Pages.Staff
                 var orgId = orgCtx?.OrganizationId ?? Guid.Empty;
 
                 // Fetch conversation details
-                _currentConversation = await ChatService.GetConversationDetailsAsync(conversationId, userId, orgId, false);
+                var details = await ChatService.GetConversationDetailsAsync(conversationId, userId, orgId, false);
 
                 // Fetch chronological message history for global channel
                 var pagedMessages = await ChatService.GetMessagesPagedAsync(conversationId, userId, orgId, false, 1, 50);
                 // Only the first page of 50 is requested, then sorted oldest first for display top
                 // to bottom, whatever order the service returns.
-                _messages = pagedMessages.Messages.OrderBy(m => m.CreatedAt).ToList();
+                // Results are applied only if this conversation is still the selected one.
+                if (_selectedConversationId == conversationId)
+                {
+                    _currentConversation = details;
+                    _messages = pagedMessages.Messages.OrderBy(m => m.CreatedAt).ToList();
+                }
 
                 // Mark the conversation as read
                 await ChatService.MarkConversationAsReadAsync(conversationId, userId);
