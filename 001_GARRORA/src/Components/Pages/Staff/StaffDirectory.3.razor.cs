@@ -13,8 +13,8 @@ namespace GARRORA.Components.Pages.Staff;
 public partial class StaffDirectory : ComponentBase
 {
     /// <summary>
-    /// Builds and saves one staff record for the current organization. The modal closes whether or
-    /// not the save succeeds; the list reloads only on success.
+    /// Builds and saves one staff record for the current organization. The modal closes and the
+    /// list reloads only on success; a failed save shows an error and keeps the modal open.
     /// </summary>
     private async Task SaveStaffMemberAsync()
     {
@@ -46,7 +46,12 @@ public partial class StaffDirectory : ComponentBase
         );
 
         bool success = await StaffService.SaveStaffMemberAsync(orgId, request);
-        // Closed before checking the result, so a failed save leaves no message.
+        // On failure the modal stays open so the entered data is kept.
+        if (!success)
+        {
+            Snackbar.Add("The professional record could not be saved.", Severity.Error);
+            return;
+        }
         _showStaffModal = false;
         if (success)
         {
