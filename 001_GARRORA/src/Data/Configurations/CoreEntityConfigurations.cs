@@ -27,7 +27,8 @@ public class CoreEntityConfigurations :
     IEntityTypeConfiguration<HierarchyLevel>,
     IEntityTypeConfiguration<UserDepartmentRole>,
     IEntityTypeConfiguration<ResourceAccessGrant>,
-    IEntityTypeConfiguration<PartnerProfile>
+    IEntityTypeConfiguration<PartnerProfile>,
+    IEntityTypeConfiguration<InternalEmail>
 {
     // =====================================================================
     // Identity
