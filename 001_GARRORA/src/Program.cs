@@ -91,10 +91,10 @@ namespace GARRORA
                 }
             }
 
-            // 3. Absolute fallback to direct hardcoded remote address if still not connected
-            if (!remoteSyncConnected)
+            // 3. Absolute fallback to direct configured remote address if still not connected
+            if (!remoteSyncConnected && !string.IsNullOrEmpty(builder.Configuration.GetConnectionString("DirectRemoteConnection")))
             {
-                string directRemoteConn = "Host=203.0.113.10;Port=5432;Database=garrora_db;Username=postgres;Password=<password>;Pooling=true;Minimum Pool Size=5;Maximum Pool Size=100;";
+                string directRemoteConn = builder.Configuration.GetConnectionString("DirectRemoteConnection")!;
                 try
                 {
                     var csb = new NpgsqlConnectionStringBuilder(directRemoteConn);
@@ -103,7 +103,7 @@ namespace GARRORA
                     using var testConn = new NpgsqlConnection(csb.ConnectionString);
                     testConn.Open();
                     activeConn = directRemoteConn;
-                    Console.WriteLine("[GARRORA] Connected to remote PostgreSQL database at 203.0.113.10");
+                    Console.WriteLine("[GARRORA] Connected to fallback remote PostgreSQL database");
                 }
                 catch { }
             }
