@@ -157,6 +157,27 @@ public class AlertService : IAlertService
             }
 
             // 2. Queue reliable delivery records (Email, SMS, WhatsApp)
+            var needsDelivery = (allowEmail && !string.IsNullOrWhiteSpace(user.Email))
+                || (!string.IsNullOrWhiteSpace(user.PhoneNumber)
+                    && (template.Category == "REMINDER" || template.Category == "ESCALATION" || allowWhatsApp));
+            if (notification == null && needsDelivery)
+            {
+                // Deliveries need a stored parent even when in-app is off; it is stored as read.
+                notification = new Notification
+                {
+                    Id = Guid.NewGuid(),
+                    UserId = user.Id,
+                    OrganizationId = organizationId ?? Guid.Empty,
+                    Title = renderedTitle,
+                    Body = renderedBody,
+                    NavigationUrl = navUrl,
+                    IsRead = true,
+                    ReadAt = DateTime.UtcNow,
+                    CreatedAt = DateTime.UtcNow
+                };
+                await _context.Notifications.AddAsync(notification);
+                await _context.SaveChangesAsync();
+            }
             var parentNotifId = notification?.Id ?? Guid.NewGuid();
 
             if (allowEmail && !string.IsNullOrWhiteSpace(user.Email))
