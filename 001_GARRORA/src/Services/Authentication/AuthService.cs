@@ -59,11 +59,12 @@ public class AuthService(GarroraDbContext context) : IAuthService
                 await LogSecurityEventAsync(user.Id, "ACCOUNT_LOCKED", $"5 consecutive failed password attempts.");
             }
 
+            var lockoutUntil = lockout ?? DateTime.UtcNow.AddMinutes(15);
             await _context.UserCredentials
                 .Where(c => c.UserId == user.Id)
                 .ExecuteUpdateAsync(s => s
-                    .SetProperty(c => c.AccessFailedCount, newFailCount)
-                    .SetProperty(c => c.LockoutEndAt, lockout)
+                    .SetProperty(c => c.AccessFailedCount, c => c.AccessFailedCount + 1)
+                    .SetProperty(c => c.LockoutEndAt, c => c.AccessFailedCount + 1 >= 5 ? lockoutUntil : (DateTime?)null)
                     .SetProperty(c => c.UpdatedAt, DateTime.UtcNow));
 
             return (false, "Invalid email or password.", null);
@@ -237,6 +238,7 @@ public class AuthService(GarroraDbContext context) : IAuthService
         if (currentFy == null)
         {
             currentFy = await _context.FinancialYears
+                .Where(fy => fy.OrganizationId == org.Id || fy.OrganizationId == null)
                 .OrderByDescending(fy => fy.StartDate)
                 .FirstOrDefaultAsync();
         }
@@ -293,6 +295,7 @@ public class AuthService(GarroraDbContext context) : IAuthService
         if (currentFy == null)
         {
             currentFy = await _context.FinancialYears
+                .Where(fy => fy.OrganizationId == (org != null ? org.Id : (Guid?)null) || fy.OrganizationId == null)
                 .OrderByDescending(fy => fy.StartDate)
                 .FirstOrDefaultAsync();
         }
