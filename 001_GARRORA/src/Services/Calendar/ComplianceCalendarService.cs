@@ -307,7 +307,7 @@ public class ComplianceCalendarService : IComplianceCalendarService
                     });
                 triggeredCount++;
             }
-            else if (daysUntilDue < -1)
+            else if (daysUntilDue < 0)
             {
                 // Escalation state (overdue)
                 var daysOverdue = Math.Abs(daysUntilDue);
