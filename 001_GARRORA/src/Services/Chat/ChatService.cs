@@ -170,7 +170,7 @@ namespace GARRORA.Services.Chat
 
         public async Task<PagedMessagesResult> GetMessagesPagedAsync(Guid conversationId, Guid currentUserId, Guid currentOrgId, bool isClientUser, int page, int pageSize)
         {
-            var conversation = await _context.Conversations.AsNoTracking().FirstOrDefaultAsync(c => c.Id == conversationId);
+            var conversation = await _context.Conversations.AsNoTracking().Include(c => c.Members).FirstOrDefaultAsync(c => c.Id == conversationId);
             if (conversation == null || !IsUserAuthorizedForConversation(conversation, currentUserId, currentOrgId, isClientUser))
             {
                 return new PagedMessagesResult(new List<MessageDto>(), 0, false);
