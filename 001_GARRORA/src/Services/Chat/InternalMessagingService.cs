@@ -144,8 +144,15 @@ namespace GARRORA.Services.Chat
             }
 
             // The target folder is stored upper-cased with no check against known names; any
-            // non-SENT folder, including one moved to later, stays owned by the recipient.
-            email.Folder = targetFolder.ToUpperInvariant();
+            // non-SENT folder, including one moved to later, is owned by the recipient list, so a
+            // SENT copy that leaves SENT lists the sender alone and stays the sender's.
+            var newFolder = targetFolder.ToUpperInvariant();
+            if (email.Folder == "SENT" && newFolder != "SENT")
+            {
+                email.RecipientUserIdsJson = JsonSerializer.Serialize(new List<Guid> { userId });
+            }
+
+            email.Folder = newFolder;
             await _context.SaveChangesAsync();
             return true;
         }
