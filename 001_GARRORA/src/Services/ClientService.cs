@@ -89,9 +89,9 @@ public class ClientService : IClientService
                 ));
             }
         }
-        else
+        else if (isPlatformRoot && string.IsNullOrWhiteSpace(search) && (string.IsNullOrWhiteSpace(state) || state == "ALL"))
         {
-            // Fallback: If no direct relationships exist, list all active corporate clients in the directory
+            // Fallback: For the platform root with no relationships and no filters, list all active corporate clients in the directory
             var organizations = await _context.Organizations
                 .Include(o => o.Addresses)
                 .Include(o => o.Contacts)
@@ -142,7 +142,7 @@ public class ClientService : IClientService
             .FirstOrDefaultAsync(r => (isPlatformRoot || r.FromOrganizationId == controllingOrgId) && r.ToOrganizationId == clientId);
 
         var org = rel?.ToOrganization;
-        if (org == null)
+        if (org == null && isPlatformRoot)
         {
             org = await _context.Organizations
                 .Include(o => o.ClientProfile)
