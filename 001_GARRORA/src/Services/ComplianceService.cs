@@ -672,6 +672,7 @@ public class ComplianceService : IComplianceService
         catch (Exception ex)
         {
             Console.WriteLine($"[EVIDENCE VAULT STORAGE]: {ex.Message}");
+            return false;
         }
 
         var docMetadata = new DocumentMetadata
