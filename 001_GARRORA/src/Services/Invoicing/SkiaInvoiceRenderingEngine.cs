@@ -117,11 +117,11 @@ public class SkiaInvoiceRenderingEngine : ISkiaInvoiceRenderingEngine
             $"GSTIN: {invoice.BillingGstin ?? "N/A"} | PAN: {invoice.BillingPan ?? "N/A"}",
             primary, border, text, theme.FontFamily);
 
-        // The State Code text is fixed and does not come from the invoice.
+        // The State Code is the first two digits of the client GSTIN. A client without a GSTIN shows a fixed code.
         DrawAddressBox(canvas, "BILLED TO (CLIENT ENTITY)", width - 40 * scale - boxWidth, boxTop, boxWidth, boxHeight, scale,
             invoice.BilledToOrganizationName, invoice.BilledToAddress ?? "Client Registered Office Address",
             $"Email: {invoice.BilledToEmail ?? "accounts@client.example"} | Contact: {invoice.BilledToPhone ?? "N/A"}",
-            $"GSTIN: {invoice.BilledToGstin ?? "UNREGISTERED"} | State Code: 27 (MH)",
+            $"GSTIN: {invoice.BilledToGstin ?? "UNREGISTERED"} | State Code: {(invoice.BilledToGstin is { Length: >= 2 } clientGstin ? clientGstin.Substring(0, 2) : "27 (MH)")}",
             primary, border, text, theme.FontFamily);
 
         // 5. Table Header
