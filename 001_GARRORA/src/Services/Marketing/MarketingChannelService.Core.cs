@@ -41,7 +41,7 @@ public partial class MarketingChannelService : IMarketingChannelService
             ?? throw new InvalidOperationException($"No active margin rule for {partnerTypeCode} level {hierarchyLevel}.");
 
         // 5. Generate unique Order Number
-        var orderNum = $"ORD-PARTNER-{DateTime.UtcNow:yyyyMM}-{Random.Shared.Next(1000, 9999)}";
+        var orderNum = $"ORD-PARTNER-{DateTime.UtcNow:yyyyMM}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(5))}";
 
         // 6. Create Partner Order record
         var order = new PartnerOrder
