@@ -75,9 +75,9 @@ public class LocalStorageAgentProvider : IStorageProvider
         // Also persist to local vault directory
         try
         {
-            // Only the file name part of the key is used, so keys differing only in folder share
-            // one disk file and the last write wins.
-            var localPath = Path.Combine(GetVaultDirectory(), Path.GetFileName(request.StorageKey));
+            // The whole key is escaped into one file name, so keys differing only in folder get
+            // separate disk files.
+            var localPath = GetVaultPath(request.StorageKey);
             File.WriteAllBytes(localPath, bytes);
         }
         catch (Exception ex)
@@ -127,8 +127,9 @@ public class LocalStorageAgentProvider : IStorageProvider
         // 3. Check physical disk
         try
         {
-            // Disk lookup uses the file name only, matching how upload wrote it.
-            var localPath = Path.Combine(GetVaultDirectory(), Path.GetFileName(storageKey));
+            // Disk lookup uses the escaped full key, then the file-name-only path older uploads used.
+            var localPath = GetVaultPath(storageKey);
+            if (!File.Exists(localPath)) localPath = Path.Combine(GetVaultDirectory(), Path.GetFileName(storageKey));
             if (File.Exists(localPath))
             {
                 var bytes = await File.ReadAllBytesAsync(localPath, ct);
@@ -161,6 +162,11 @@ public class LocalStorageAgentProvider : IStorageProvider
         return dir;
     }
 
+    private static string GetVaultPath(string storageKey)
+    {
+        return Path.Combine(GetVaultDirectory(), Uri.EscapeDataString(storageKey));
+    }
+
     /// <summary>Creates a minimal valid PDF byte-stream as a statutory filing sample.</summary>
     public static byte[] GenerateSampleDocument(string fileName)
     {
@@ -189,9 +195,17 @@ public class LocalStorageAgentProvider : IStorageProvider
 
     public Task<bool> DeleteAsync(StorageProviderConfig config, string storageKey, CancellationToken ct = default)
     {
-        // Removes only the memory copy; the disk file and any agent copy remain, so a later
-        // download can still find it.
+        // Removes the memory copy and the disk file; any agent copy remains.
         _simulatedAgentBuffer.TryRemove(storageKey, out _);
+        try
+        {
+            File.Delete(GetVaultPath(storageKey));
+            File.Delete(Path.Combine(GetVaultDirectory(), Path.GetFileName(storageKey)));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Could not delete document from local disk vault.");
+        }
         return Task.FromResult(true);
     }
 
