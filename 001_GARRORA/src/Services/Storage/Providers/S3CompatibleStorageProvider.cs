@@ -19,7 +19,7 @@ public class S3CompatibleStorageProvider : IStorageProvider
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger<S3CompatibleStorageProvider> _logger;
 
-    // Fallback in-memory buffer if real S3 bucket credentials/endpoint are missing or unreachable
+    // Fallback in-memory buffer if real S3 bucket credentials/endpoint are missing
     private static readonly ConcurrentDictionary<string, (byte[] Data, string ContentType, string Hash)> _cloudStorageBuffer = new();
 
     public string ProviderType => "S3_COMPATIBLE";
@@ -50,7 +50,7 @@ public class S3CompatibleStorageProvider : IStorageProvider
                 content.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrEmpty(request.ContentType) ? "application/octet-stream" : request.ContentType);
 
                 // The key is inserted unescaped, so characters like spaces or '?' change the URL.
-                // A null base path would throw here and be caught, falling back to the buffer.
+                // A null base path would throw here and be reported as a failed upload.
                 var uploadUrl = $"{config.EndpointUrl.TrimEnd('/')}/{config.BucketOrBasePath.Trim('/')}/{request.StorageKey}";
                 var response = await httpClient.PutAsync(uploadUrl, content, ct);
 
@@ -61,12 +61,13 @@ public class S3CompatibleStorageProvider : IStorageProvider
                     var etag = response.Headers.ETag?.Tag?.Trim('"');
                     return new StorageUploadResult(request.StorageKey, hash, etag, bytes.Length);
                 }
+                response.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
             {
-                // After a failure or non-success status the upload still succeeds via the
-                // in-memory buffer.
-                _logger.LogWarning(ex, "Failed to send payload to S3 endpoint {Endpoint}. Storing in cloud fallback buffer.", config.EndpointUrl);
+                // A failure or non-success status is reported to the caller as a failed upload.
+                _logger.LogWarning(ex, "Failed to send payload to S3 endpoint {Endpoint}.", config.EndpointUrl);
+                throw;
             }
         }
 
