@@ -172,11 +172,16 @@ namespace GARRORA.Components.Pages.CA
                 Guid orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
 
                 // Load details
-                _activeConversationDetails = await ChatService.GetConversationDetailsAsync(conversationId, userId, orgId, IsClientUser);
+                var details = await ChatService.GetConversationDetailsAsync(conversationId, userId, orgId, IsClientUser);
 
                 // Load messages
                 var pagination = await ChatService.GetMessagesPagedAsync(conversationId, userId, orgId, IsClientUser, 1, 50);
-                _messagesList = pagination.Messages;
+                // Results are applied only if this conversation is still the selected one.
+                if (_selectedConversationId == conversationId)
+                {
+                    _activeConversationDetails = details;
+                    _messagesList = pagination.Messages;
+                }
                 await ChatService.MarkConversationAsReadAsync(conversationId, userId);
 
                 // Clear unread locally
@@ -193,6 +198,8 @@ namespace GARRORA.Components.Pages.CA
             }
             catch (Exception ex)
             {
+                _activeConversationDetails = null;
+                _messagesList = new();
                 Snackbar.Add("Error loading messages: " + ex.Message, Severity.Error);
             }
             finally

@@ -956,11 +956,16 @@ public class ClientChat : ComponentBase, IDisposable
             var orgId = OrgContext.CurrentContext?.OrganizationId ?? Guid.Empty;
 
             // Load conversation details & messages via the service layer
-            _activeConversationDetails = await ChatService.GetConversationDetailsAsync(conversationId, userId, orgId, isClientUser: true);
+            var details = await ChatService.GetConversationDetailsAsync(conversationId, userId, orgId, isClientUser: true);
             // Only page 1 of 50 messages is loaded. Older messages are not held, so live events
             // for them have nothing to update.
             var pagedMessages = await ChatService.GetMessagesPagedAsync(conversationId, userId, orgId, isClientUser: true, page: 1, pageSize: 50);
-            _messagesList = pagedMessages.Messages;
+            // Results are applied only if this conversation is still the selected one.
+            if (_selectedConversationId == conversationId)
+            {
+                _activeConversationDetails = details;
+                _messagesList = pagedMessages.Messages;
+            }
 
             // Locally clear the unread counter in the conversation list
             var convLocal = _allConversations.FirstOrDefault(c => c.Id == conversationId);
