@@ -121,6 +121,12 @@ public class AlertTests(AppFixture app)
         await alerts.RaiseAlertAsync(code, null, user.Id, new() { ["TaskName"] = "Audit" });
 
         Assert.Equal(["WHATSAPP"], (await DeliveriesAsync(db, user.Id)).Select(d => d.Channel));
+
+        // With in-app refused, the email is still queued.
+        var (mailOnly, _) = await AddUserWithPhoneAsync(db);
+        await alerts.SaveUserPreferenceAsync(mailOnly.Id, "WORKFLOW", false, true, false, false);
+        await alerts.RaiseAlertAsync(code, null, mailOnly.Id, new() { ["TaskName"] = "Audit" });
+        Assert.Equal(["EMAIL"], (await DeliveriesAsync(db, mailOnly.Id)).Select(d => d.Channel));
     }
 
     [Fact]

@@ -103,8 +103,14 @@ public class ChatTests(AppFixture app)
             Assert.Equal(("Advance tax Q3", partner.Id, false), (inbox.Subject, inbox.SenderUserId, inbox.IsRead));
             Assert.Equal(1, await mail.GetUnreadEmailCountAsync(firm.Id, recipient.Id));
         }
-        Assert.Equal("Advance tax Q3", Assert.Single(await mail.GetEmailsByFolderAsync(firm.Id, partner.Id, "SENT")).Subject);
+        var sentCopy = Assert.Single(await mail.GetEmailsByFolderAsync(firm.Id, partner.Id, "SENT"));
+        Assert.Equal("Advance tax Q3", sentCopy.Subject);
         Assert.Empty(await mail.GetEmailsByFolderAsync(firm.Id, partner.Id, "INBOX"));
+
+        // The sender's trashed copy stays the sender's and does not reach the recipients' trash.
+        Assert.True(await mail.MoveEmailToFolderAsync(sentCopy.Id, partner.Id, "TRASH"));
+        Assert.Equal(sentCopy.Id, Assert.Single(await mail.GetEmailsByFolderAsync(firm.Id, partner.Id, "TRASH")).Id);
+        Assert.Empty(await mail.GetEmailsByFolderAsync(firm.Id, staff.Id, "TRASH"));
     }
 
     [Fact]

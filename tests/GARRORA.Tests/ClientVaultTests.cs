@@ -62,6 +62,10 @@ public class ClientVaultTests(AppFixture app)
         Assert.True(await db.ClientProfiles.AnyAsync(p => p.OrganizationId == clientId));
         Assert.True(await db.OrganizationRelationships.AnyAsync(r => r.FromOrganizationId == firmId && r.ToOrganizationId == clientId && r.RelationshipType == "CA_MANAGES_CLIENT" && r.Status == "ACTIVE"));
         Assert.Contains(await sp.GetRequiredService<IClientService>().GetClientsAsync(firmId, name), c => c.Id == clientId);
+        // A firm that does not manage the client neither lists it nor opens its details.
+        var otherFirmId = await NewFirmAsync(sp);
+        Assert.Empty(await sp.GetRequiredService<IClientService>().GetClientsAsync(otherFirmId));
+        Assert.Null(await sp.GetRequiredService<IClientService>().GetClientDetailsAsync(clientId, otherFirmId));
 
         // The admin sets a password through the reset flow and signs in to the client organization.
         var (_, _, token) = await auth.GeneratePasswordResetTokenAsync(admin.Email);

@@ -136,18 +136,21 @@ public class ComplianceWorkTests(AppFixture app)
             db.NotificationTemplates.Add(new NotificationTemplate { TemplateCode = "COMPLIANCE_DUE_SOON", Category = "REMINDER", TitleTemplate = "{{ComplianceName}} for {{ClientName}} due {{DueDate}}", BodyTemplate = "Due in {{DaysRemaining}} days." });
             await db.SaveChangesAsync();
         }
-        var f = await AddFirmAsync(sp, clients: 3);
+        var f = await AddFirmAsync(sp, clients: 4);
         await CreateJobAsync(sp, f, f.Clients[0], DateTime.UtcNow.AddDays(2));
         await CreateJobAsync(sp, f, f.Clients[1], DateTime.UtcNow.AddDays(2));
         await CreateJobAsync(sp, f, f.Clients[2], DateTime.UtcNow.AddDays(30));
+        // A job due yesterday is escalated.
+        await CreateJobAsync(sp, f, f.Clients[3], DateTime.UtcNow.AddDays(-1));
 
-        Assert.Equal(2, await calendar.RunPendingRemindersCheckAsync(f.Org.Id));
+        Assert.Equal(3, await calendar.RunPendingRemindersCheckAsync(f.Org.Id));
         await calendar.RunPendingRemindersCheckAsync(f.Org.Id);
 
         var titles = await db.Notifications.Where(n => n.UserId == f.Partner.Id).Select(n => n.Title).ToListAsync();
-        Assert.Equal(2, titles.Count);
+        Assert.Equal(3, titles.Count);
         Assert.Contains(titles, t => t.Contains(f.Clients[0].LegalName));
         Assert.Contains(titles, t => t.Contains(f.Clients[1].LegalName));
+        Assert.Contains(titles, t => t.StartsWith("Overdue:") && t.Contains(f.Clients[3].LegalName));
     }
 
     [Fact]
