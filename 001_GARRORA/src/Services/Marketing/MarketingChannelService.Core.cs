@@ -30,7 +30,7 @@ public partial class MarketingChannelService : IMarketingChannelService
             .FirstOrDefaultAsync()
             ?? await _db.FinancialYears.FirstAsync();
 
-        // 8. Calculate margins based on partner type and hierarchy level
+        // 5. Calculate margins based on partner type and hierarchy level
         var partnerProfile = await _db.PartnerProfiles
             .FirstOrDefaultAsync(p => p.OrganizationId == partnerOrg.Id);
 
@@ -40,10 +40,10 @@ public partial class MarketingChannelService : IMarketingChannelService
         var marginBreakdown = await CalculateMarginAsync(request.TotalAmountInr, plan.Id, partnerTypeCode, hierarchyLevel, DateTime.UtcNow)
             ?? throw new InvalidOperationException($"No active margin rule for {partnerTypeCode} level {hierarchyLevel}.");
 
-        // 5. Generate unique Order Number
+        // 6. Generate unique Order Number
         var orderNum = $"ORD-PARTNER-{DateTime.UtcNow:yyyyMM}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(5))}";
 
-        // 6. Create Partner Order record
+        // 7. Create Partner Order record
         var order = new PartnerOrder
         {
             Id = Guid.NewGuid(),
@@ -63,7 +63,7 @@ public partial class MarketingChannelService : IMarketingChannelService
 
         await _db.PartnerOrders.AddAsync(order);
 
-        // 7. Auto-generate license keys
+        // 8. Auto-generate license keys
         var generatedKeys = new List<LicenseKey>();
         for (int i = 0; i < request.LicenseKeyCount; i++)
         {
