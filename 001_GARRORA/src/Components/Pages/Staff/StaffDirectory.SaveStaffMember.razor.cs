@@ -53,10 +53,7 @@ public partial class StaffDirectory : ComponentBase
             return;
         }
         _showStaffModal = false;
-        if (success)
-        {
-            Snackbar.Add("Professional record saved successfully!", Severity.Success);
-            await LoadStaffAsync();
-        }
+        Snackbar.Add("Professional record saved successfully!", Severity.Success);
+        await LoadStaffAsync();
     }
 }
