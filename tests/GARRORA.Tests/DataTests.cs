@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using GARRORA.Data;
 using GARRORA.Data.Entities;
 using GARRORA.Services.Authentication;
@@ -35,6 +36,15 @@ public class DataTests(AppFixture app)
         Assert.True(success);
         Assert.Contains("CA_PARTNER", context!.Roles);
         Assert.Equal("CA_FIRM", context.OrgTypeCode);
+
+        // Each stored hash has its own salt, and a hash stored before (one SHA-256 pass) still signs in.
+        Assert.NotEqual(AuthService.HashPassword("Partner@12345"), AuthService.HashPassword("Partner@12345"));
+        var db = scope.ServiceProvider.GetRequiredService<GarroraDbContext>();
+        var email = TestData.NewEmail();
+        var user = await TestData.AddUserAsync(db, email, "Old#Pass1", "CA_STAFF");
+        user.Credential!.PasswordHash = Convert.ToBase64String(SHA256.HashData("Old#Pass1_PASSWORD_SALT_PLACEHOLDER"u8));
+        await db.SaveChangesAsync();
+        Assert.True((await auth.LoginAsync(email, "Old#Pass1")).Success);
     }
 
     [Fact]

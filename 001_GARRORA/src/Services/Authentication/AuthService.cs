@@ -379,17 +379,25 @@ public class AuthService(GarroraDbContext context) : IAuthService
         await _context.SaveChangesAsync();
     }
 
-    // Cryptographic hashing & verifying methods
+    // Cryptographic hashing & verifying methods: PBKDF2 (HMAC-SHA512, 100,000 iterations) with a
+    // random salt per password, stored as "PBKDF2$salt$hash".
     public static string HashPassword(string password)
     {
-        using var sha256 = SHA256.Create();
-        var bytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(password + "_PASSWORD_SALT_PLACEHOLDER"));
-        return Convert.ToBase64String(bytes);
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var bytes = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA512, 32);
+        return $"PBKDF2${Convert.ToBase64String(salt)}${Convert.ToBase64String(bytes)}";
     }
 
     public static bool VerifyPassword(string password, string storedHash)
     {
-        var hashedInput = HashPassword(password);
+        var parts = storedHash.Split('$');
+        if (parts.Length == 3 && parts[0] == "PBKDF2")
+            return CryptographicOperations.FixedTimeEquals(Convert.FromBase64String(parts[2]),
+                Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[1]), 100_000, HashAlgorithmName.SHA512, 32));
+
+        // Hashes stored before: one SHA-256 pass with the fixed suffix.
+        using var sha256 = SHA256.Create();
+        var hashedInput = Convert.ToBase64String(sha256.ComputeHash(Encoding.UTF8.GetBytes(password + "_PASSWORD_SALT_PLACEHOLDER")));
         return hashedInput == storedHash;
     }
 }
