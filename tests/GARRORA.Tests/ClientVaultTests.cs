@@ -131,6 +131,43 @@ public class ClientVaultTests(AppFixture app)
     }
 
     [Fact]
+    public async Task AnotherOrganization_CannotChangeADocumentOrUseTheFirmsStorage_AndAnExpiredShareShowsNothing()
+    {
+        await using var scope = app.CreateScope();
+        var sp = scope.ServiceProvider;
+        var db = sp.GetRequiredService<GarroraDbContext>();
+        var vault = sp.GetRequiredService<IDocumentVaultService>();
+        var configs = sp.GetRequiredService<IStorageConfigService>();
+        var firmId = await NewFirmAsync(sp);
+        var partnerId = (await db.OrganizationMemberships.FirstAsync(m => m.OrganizationId == firmId)).UserId;
+        var outsiderId = await NewFirmAsync(sp);
+        var outsiderUserId = (await db.OrganizationMemberships.FirstAsync(m => m.OrganizationId == outsiderId)).UserId;
+        var (clientA, _) = await OnboardAsync(sp, firmId, $"Rights A {Guid.NewGuid():N}");
+        var (clientB, userB) = await OnboardAsync(sp, firmId, $"Rights B {Guid.NewGuid():N}");
+        await configs.SaveConfigAsync(firmId, new SaveStorageConfigRequest(null, "LOCAL_AGENT", "ClientVault", "http://127.0.0.1:5050", "{\"token\":\"agent-secret\"}", true));
+        var config = (await configs.GetActiveConfigAsync(firmId))!;
+        var docId = await UploadAsync(vault, partnerId, firmId, clientA, "deed.pdf", RandomBytes(300));
+        Assert.True(await vault.ShareDocumentAsync(docId, partnerId, firmId, new CreateDocumentShareRequest(null, clientB, true, 0, DateTime.UtcNow.AddDays(-1))));
+        var shareId = (await vault.GetDocumentDetailsAsync(docId, partnerId, firmId, false))!.Shares.Single().Id;
+
+        // The storage credentials are not kept as typed.
+        Assert.DoesNotContain("agent-secret", config.EncryptedCredentialsJson);
+        // An organization that neither owns nor manages the document cannot share, replace, archive or revoke.
+        Assert.False(await vault.ShareDocumentAsync(docId, outsiderUserId, outsiderId, new CreateDocumentShareRequest(outsiderUserId, null, true, 0, null)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => vault.UploadNewVersionAsync(docId, outsiderUserId, outsiderId, new UploadNewVersionRequest("x.pdf", "application/pdf", 3, null), new MemoryStream(new byte[3])));
+        Assert.False(await vault.ArchiveDocumentAsync(docId, outsiderUserId, outsiderId));
+        Assert.False(await vault.RevokeShareAsync(shareId, outsiderUserId, outsiderId));
+        var details = (await vault.GetDocumentDetailsAsync(docId, partnerId, firmId, false))!;
+        Assert.Equal((1, false, 1), (details.CurrentVersionNumber, details.IsArchived, details.Shares.Count));
+        // Naming the firm's storage config, an upload still goes to the uploader's own storage.
+        var outsiderDocId = await vault.UploadDocumentAsync(outsiderUserId, outsiderId, new UploadDocumentRequest("o.pdf", "application/pdf", 3, null, null, "STANDARD", config.Id), new MemoryStream(new byte[3]));
+        Assert.NotEqual(config.Id, (await db.DocumentMetadata.AsNoTracking().SingleAsync(d => d.Id == outsiderDocId)).StorageConfigId);
+        // The share to B has expired: B neither lists nor opens the document.
+        Assert.DoesNotContain((await vault.GetDocumentsAsync(userB.Id, clientB, true, new DocumentFilterDto())).Items, d => d.Id == docId);
+        Assert.Null(await vault.GetDocumentDetailsAsync(docId, userB.Id, clientB, true));
+    }
+
+    [Fact]
     public async Task Client_CannotListAnotherClientsDocuments_WhileTheirFirmListsThem()
     {
         await using var scope = app.CreateScope();

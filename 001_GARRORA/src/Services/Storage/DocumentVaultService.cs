@@ -55,7 +55,7 @@ public partial class DocumentVaultService : IDocumentVaultService
         {
             query = query.Where(d => 
                 (d.ClientOrganizationId == currentOrgId && d.Classification != "RESTRICTED_LEGAL") ||
-                d.Shares.Any(s => s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId));
+                d.Shares.Any(s => (s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId) && (s.ExpiresAt == null || s.ExpiresAt > DateTime.UtcNow)));
         }
         else
         {
@@ -64,7 +64,7 @@ public partial class DocumentVaultService : IDocumentVaultService
                 d.OwningOrganizationId == currentOrgId || 
                 d.ClientOrganizationId == currentOrgId ||
                 _context.OrganizationRelationships.Any(r => r.FromOrganizationId == currentOrgId && r.ToOrganizationId == d.ClientOrganizationId && r.Status == "ACTIVE") ||
-                d.Shares.Any(s => s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId));
+                d.Shares.Any(s => (s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId) && (s.ExpiresAt == null || s.ExpiresAt > DateTime.UtcNow)));
         }
 
         // Status filters
@@ -202,14 +202,14 @@ public partial class DocumentVaultService : IDocumentVaultService
         // Check security isolation
         bool hasAccess = doc.OwningOrganizationId == currentOrgId || 
                          doc.ClientOrganizationId == currentOrgId ||
-                         doc.Shares.Any(s => s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId) ||
+                         doc.Shares.Any(s => (s.SharedWithOrgId == currentOrgId || s.SharedWithUserId == currentUserId) && (s.ExpiresAt == null || s.ExpiresAt > DateTime.UtcNow)) ||
                          await ManagesClientAsync(currentOrgId, doc.ClientOrganizationId);
         if (!hasAccess) return null;
 
         // Check restricted legal
         if (isClientUser && doc.Classification == "RESTRICTED_LEGAL")
         {
-            bool explicitlyShared = doc.Shares.Any(s => s.SharedWithUserId == currentUserId || s.SharedWithOrgId == currentOrgId);
+            bool explicitlyShared = doc.Shares.Any(s => (s.SharedWithUserId == currentUserId || s.SharedWithOrgId == currentOrgId) && (s.ExpiresAt == null || s.ExpiresAt > DateTime.UtcNow));
             if (!explicitlyShared) return null;
         }
 
@@ -331,7 +331,7 @@ public partial class DocumentVaultService : IDocumentVaultService
         if (request.StorageConfigId.HasValue && request.StorageConfigId.Value != Guid.Empty)
         {
             config = await _context.StorageProviderConfigs
-                .FirstOrDefaultAsync(c => c.Id == request.StorageConfigId.Value && c.IsActive);
+                .FirstOrDefaultAsync(c => c.Id == request.StorageConfigId.Value && c.IsActive && (c.OrganizationId == currentOrgId || c.OrganizationId == null));
         }
 
         if (config == null)
@@ -433,7 +433,7 @@ public partial class DocumentVaultService : IDocumentVaultService
             .Include(d => d.StorageConfig)
             .FirstOrDefaultAsync(d => d.Id == documentId && d.DeletedAt == null);
 
-        if (doc == null) throw new InvalidOperationException("Document not found.");
+        if (doc == null || !await HoldsDocumentAsync(doc, currentOrgId)) throw new InvalidOperationException("Document not found.");
 
         var newVersionNumber = doc.CurrentVersionNumber + 1;
         var ext = Path.GetExtension(request.FileName).ToLowerInvariant();
@@ -545,7 +545,7 @@ public partial class DocumentVaultService : IDocumentVaultService
     {
         var doc = await _context.DocumentMetadata
             .FirstOrDefaultAsync(d => d.Id == documentId && d.DeletedAt == null);
-        if (doc == null) return false;
+        if (doc == null || !await HoldsDocumentAsync(doc, currentOrgId)) return false;
 
         var share = new DocumentShare
         {
@@ -578,7 +578,7 @@ public partial class DocumentVaultService : IDocumentVaultService
     public async Task<bool> RevokeShareAsync(Guid shareId, Guid currentUserId, Guid currentOrgId)
     {
         var share = await _context.DocumentShares.FirstOrDefaultAsync(s => s.Id == shareId);
-        if (share == null) return false;
+        if (share == null || !await HoldsDocumentAsync(await _context.DocumentMetadata.FirstAsync(d => d.Id == share.DocumentId), currentOrgId)) return false;
 
         var auditLog = new DocumentAccessLog
         {
@@ -601,7 +601,7 @@ public partial class DocumentVaultService : IDocumentVaultService
     public async Task<bool> VerifyEvidenceAsync(
         Guid evidenceId, Guid currentUserId, Guid currentOrgId, bool isVerified, string? remarks)
     {
-        var evidence = await _context.TaskEvidence.FirstOrDefaultAsync(e => e.Id == evidenceId);
+        var evidence = await _context.TaskEvidence.FirstOrDefaultAsync(e => e.Id == evidenceId && e.Task.Step.Job.ControllingOrganizationId == currentOrgId);
         if (evidence == null) return false;
 
         evidence.IsVerified = isVerified;
@@ -646,7 +646,7 @@ public partial class DocumentVaultService : IDocumentVaultService
     {
         var doc = await _context.DocumentMetadata
             .FirstOrDefaultAsync(d => d.Id == documentId);
-        if (doc == null) return false;
+        if (doc == null || !await HoldsDocumentAsync(doc, currentOrgId)) return false;
 
         doc.IsArchived = true;
         doc.ArchivedAt = DateTime.UtcNow;
@@ -661,6 +661,11 @@ public partial class DocumentVaultService : IDocumentVaultService
 
     private Task<bool> ManagesClientAsync(Guid firmOrgId, Guid? clientOrgId) =>
         _context.OrganizationRelationships.AnyAsync(r => r.FromOrganizationId == firmOrgId && r.ToOrganizationId == clientOrgId && r.Status == "ACTIVE");
+
+    // The owning and client organizations and the firm managing the client may change a document
+    // and its shares; a share grants viewing and downloading only.
+    private async Task<bool> HoldsDocumentAsync(DocumentMetadata doc, Guid orgId) =>
+        doc.OwningOrganizationId == orgId || doc.ClientOrganizationId == orgId || await ManagesClientAsync(orgId, doc.ClientOrganizationId);
 
     private static string FormatBytes(long bytes)
     {

@@ -3,6 +3,7 @@ using GARRORA.Data;
 using GARRORA.Data.Entities;
 using GARRORA.DTOs;
 using GARRORA.Services.Storage;
+using Microsoft.AspNetCore.DataProtection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,11 +15,13 @@ namespace GARRORA.Services.Storage
     {
         private readonly GarroraDbContext _context;
         private readonly IStorageProviderFactory _providerFactory;
+        private readonly IDataProtector _credentialsProtector;
 
-        public StorageConfigService(GarroraDbContext context, IStorageProviderFactory providerFactory)
+        public StorageConfigService(GarroraDbContext context, IStorageProviderFactory providerFactory, IDataProtectionProvider dataProtection)
         {
             _context = context;
             _providerFactory = providerFactory;
+            _credentialsProtector = dataProtection.CreateProtector("StorageProviderCredentials");
         }
 
         public async Task<List<StorageConfigDto>> GetConfigsAsync(Guid organizationId)
@@ -82,7 +85,7 @@ namespace GARRORA.Services.Storage
                     {
                         string credsToSave = string.IsNullOrWhiteSpace(request.CredentialsJson)
                             ? existing.EncryptedCredentialsJson
-                            : request.CredentialsJson;
+                            : _credentialsProtector.Protect(request.CredentialsJson);
 
                         await _context.StorageProviderConfigs
                             .Where(c => c.Id == existing.Id)
@@ -121,7 +124,7 @@ namespace GARRORA.Services.Storage
 
                 if (!string.IsNullOrWhiteSpace(request.CredentialsJson))
                 {
-                    newEntity.EncryptedCredentialsJson = request.CredentialsJson;
+                    newEntity.EncryptedCredentialsJson = _credentialsProtector.Protect(request.CredentialsJson);
                 }
 
                 if (request.IsActive)
