@@ -3,6 +3,7 @@ using GARRORA.Data.Entities;
 using GARRORA.DTOs;
 using GARRORA.Services;
 using GARRORA.Services.Calendar;
+using GARRORA.Services.Storage;
 using GARRORA.Services.ComplianceCatalog;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -60,6 +61,10 @@ public class ComplianceWorkTests(AppFixture app)
         var listed = await compliance.GetComplianceRegistryAsync(f.Org.Id, false, new ComplianceRegistryFilterDto(null, "ALL", "ALL", "ALL", null, null, 1, 10));
         Assert.Equal(jobId, Assert.Single(listed.Items).Id);
         Assert.Equal("PENDING", listed.Items[0].Status);
+        // The client's details list the job for its firm and for the platform admin.
+        var clients = sp.GetRequiredService<IClientService>();
+        Assert.Equal(jobId, Assert.Single((await clients.GetClientDetailsAsync(f.Clients[0].Id, f.Org.Id))!.RecentJobs).Id);
+        Assert.Equal(jobId, Assert.Single((await clients.GetClientDetailsAsync(f.Clients[0].Id, Guid.Empty))!.RecentJobs).Id);
     }
 
     [Fact]
@@ -84,6 +89,23 @@ public class ComplianceWorkTests(AppFixture app)
         Assert.Equal("APPROVED", job.Status);
         Assert.Equal(("APPROVED", f.Partner.Id), (job.Steps[1].Status, job.Steps[1].ApprovedByUserId!.Value));
         Assert.Contains(job.History, h => h.ToStatus == "APPROVED");
+    }
+
+    [Fact]
+    public async Task TaskEvidence_IsVerifiedByTheJobsFirm_AndNotByItsClient()
+    {
+        await using var scope = app.CreateScope();
+        var sp = scope.ServiceProvider;
+        var vault = sp.GetRequiredService<IDocumentVaultService>();
+        var f = await AddFirmAsync(sp);
+        var jobId = await CreateJobAsync(sp, f, f.Clients[0], DateTime.UtcNow.AddDays(20));
+        var taskId = (await sp.GetRequiredService<IComplianceService>().GetComplianceJobDetailAsync(jobId, f.Org.Id, false))!.Steps[0].Tasks[0].Id;
+        var docId = await vault.UploadDocumentAsync(f.Partner.Id, f.Org.Id, new UploadDocumentRequest("challan.pdf", "application/pdf", 3, f.Clients[0].Id, null, "STANDARD", TaskId: taskId), new MemoryStream(new byte[3]));
+        var evidenceId = (await vault.GetDocumentDetailsAsync(docId, f.Partner.Id, f.Org.Id, false))!.LinkedEvidence.Single().EvidenceId;
+
+        Assert.False(await vault.VerifyEvidenceAsync(evidenceId, f.Partner.Id, f.Clients[0].Id, true, null));
+        Assert.True(await vault.VerifyEvidenceAsync(evidenceId, f.Partner.Id, f.Org.Id, true, "Challan matches"));
+        Assert.True((await vault.GetDocumentDetailsAsync(docId, f.Partner.Id, f.Org.Id, false))!.LinkedEvidence.Single().IsVerified);
     }
 
     [Fact]

@@ -164,7 +164,7 @@ public class ClientService : IClientService
             .Include(j => j.FinancialYear)
             .Include(j => j.Steps)
                 .ThenInclude(s => s.Tasks)
-            .Where(j => j.OwningOrganizationId == clientId && j.ControllingOrganizationId == controllingOrgId)
+            .Where(j => j.OwningOrganizationId == clientId && (isPlatformRoot || j.ControllingOrganizationId == controllingOrgId))
             .OrderByDescending(j => j.DueDate)
             .Take(5)
             .ToListAsync();
