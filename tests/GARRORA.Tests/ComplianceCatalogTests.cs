@@ -3,6 +3,7 @@ using GARRORA.Data.Entities;
 using GARRORA.DTOs;
 using GARRORA.Services;
 using GARRORA.Services.ComplianceCatalog;
+using GARRORA.Services.Financial;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -113,5 +114,30 @@ public class ComplianceCatalogTests(AppFixture app)
         await Assert.ThrowsAsync<InvalidOperationException>(() => catalog.DeleteCategoryAsync(categoryId));
 
         Assert.Contains(await catalog.GetCategoriesAsync(), c => c.Id == categoryId && c.DefinitionCount == 1);
+    }
+
+    [Fact]
+    public async Task SwitchingAFirmsOwnYear_LeavesTheSharedYearActiveForOtherFirms_AndTheFirmGetsItsOwn()
+    {
+        await using var scope = app.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<GarroraDbContext>();
+        var years = scope.ServiceProvider.GetRequiredService<IFinancialYearService>();
+        var firm = new Organization { LegalName = $"FY Firm {Guid.NewGuid():N}", OrgTypeCode = "CA_FIRM" };
+        var other = new Organization { LegalName = $"FY Other {Guid.NewGuid():N}", OrgTypeCode = "CA_FIRM" };
+        db.Organizations.AddRange(firm, other);
+        await db.SaveChangesAsync();
+        var shared = (await years.GetActiveFinancialYearAsync(other.Id))!;
+        var own = await years.CreateFinancialYearAsync(firm.Id, 2031, customCode: "FY OWN");
+        try
+        {
+            Assert.True(await years.SwitchActiveFinancialYearAsync(own.Id, firm.Id));
+
+            Assert.Equal(own.Id, (await years.GetActiveFinancialYearAsync(firm.Id))!.Id);
+            Assert.Equal(shared.Id, (await years.GetActiveFinancialYearAsync(other.Id))!.Id);
+        }
+        finally
+        {
+            await db.FinancialYears.Where(f => f.Id == own.Id || f.Id == shared.Id).ExecuteUpdateAsync(s => s.SetProperty(f => f.IsActive, f => f.Id == shared.Id));
+        }
     }
 }

@@ -123,7 +123,10 @@ public class FinancialYearService : IFinancialYearService
         return await _context.Set<FinancialYear>()
             .AsNoTracking()
             .Include(f => f.CompliancePeriods.OrderBy(p => p.StartDate))
-            .FirstOrDefaultAsync(f => (f.OrganizationId == organizationId || f.OrganizationId == null) && f.IsActive);
+            .Where(f => (f.OrganizationId == organizationId || f.OrganizationId == null) && f.IsActive)
+            // The organization's own active year comes before a shared one.
+            .OrderBy(f => f.OrganizationId == null)
+            .FirstOrDefaultAsync();
     }
 
     public async Task<bool> SwitchActiveFinancialYearAsync(Guid financialYearId, Guid? organizationId)
@@ -133,9 +136,10 @@ public class FinancialYearService : IFinancialYearService
 
         if (targetFy == null) return false;
 
-        // Deactivate all other active financial years for this company
+        // Deactivate all other active financial years of this company; a shared year stays active
+        // for the other organizations.
         var activeFys = await _context.Set<FinancialYear>()
-            .Where(f => (f.OrganizationId == organizationId || f.OrganizationId == null) && f.IsActive)
+            .Where(f => f.OrganizationId == organizationId && f.IsActive)
             .ToListAsync();
 
         foreach (var fy in activeFys)
