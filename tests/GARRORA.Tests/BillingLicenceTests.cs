@@ -4,12 +4,14 @@ using GARRORA.Data;
 using GARRORA.Data.Entities;
 using GARRORA.DTOs;
 using GARRORA.Services.Billing;
+using GARRORA.Services.Invoicing;
 using GARRORA.Services.Marketing;
 using GARRORA.Services.Sync;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor.Services;
+using UglyToad.PdfPig;
 
 namespace GARRORA.Tests;
 
@@ -46,6 +48,23 @@ public class BillingLicenceTests(AppFixture app)
         var renewed = await db.OrganizationSubscriptions.AsNoTracking().SingleAsync(s => s.OrganizationId == org);
         Assert.Equal(("ACTIVE", firstEnd.AddDays(30)), (renewed.Status, renewed.EndDate));
         Assert.Equal(2, await db.Invoices.CountAsync(i => i.BilledToOrganizationId == org));
+    }
+
+    [Fact]
+    public async Task InvoicePdf_WithThirtyLines_KeepsTheSignatureAboveTheFooterBar()
+    {
+        await using var scope = app.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<GarroraDbContext>();
+        var invoices = scope.ServiceProvider.GetRequiredService<IInvoiceService>();
+        var (org, user) = await AddFirmAsync(db);
+        var lines = Enumerable.Range(1, 30).Select(i => new CreateInvoiceLineRequest($"Audit service {i}", "998222", 1, 1000, 18)).ToList();
+        var invoice = await invoices.CreateInvoiceAsync(new CreateInvoiceRequest(org, "PROFESSIONAL_FEES", DateTime.UtcNow, DateTime.UtcNow.AddDays(15), "Pay in 15 days", "CORPORATE_NAVY", lines), user, org);
+
+        using var pdf = PdfDocument.Open(await invoices.GenerateInvoicePdfAsync(invoice!.Id));
+
+        // The footer bar takes the last 35 layout units, about 21 points, of the page.
+        var signatory = pdf.GetPage(1).GetWords().Single(w => w.Text == "Signatory");
+        Assert.True(signatory.BoundingBox.Bottom > 35 * 0.595, $"signature caption at {signatory.BoundingBox.Bottom}");
     }
 
     [Fact]

@@ -18,12 +18,13 @@ public class SkiaInvoiceRenderingEngine : ISkiaInvoiceRenderingEngine
     public byte[] RenderInvoiceToPngBytes(InvoiceDto invoice, InvoiceThemeModel theme)
     {
         // 1000 x 1414 has the same 1:1.414 ratio as A4 (595.28 x 841.89 points), so one layout
-        // serves both outputs through the scale factor alone.
-        using var invoiceBitmap = new SKBitmap(1000, 1414, isOpaque: false);
+        // serves both outputs through the scale factor alone. A longer invoice gets a longer page.
+        int height = Math.Max(1414, LayoutHeight(invoice));
+        using var invoiceBitmap = new SKBitmap(1000, height, isOpaque: false);
         using var canvas = new SKCanvas(invoiceBitmap);
         canvas.Clear(SKColors.White);
 
-        DrawInvoiceOnCanvas(canvas, invoice, theme, 1000, 1414, isPdf: false);
+        DrawInvoiceOnCanvas(canvas, invoice, theme, 1000, height, isPdf: false);
 
         using var image = SKImage.FromBitmap(invoiceBitmap);
         using var data = image.Encode(SKEncodedImageFormat.Png, 100);
@@ -40,11 +41,13 @@ public class SkiaInvoiceRenderingEngine : ISkiaInvoiceRenderingEngine
         // output has been written when ToArray runs.
         using (var doc = SKDocument.CreatePdf(pdfStream))
         {
-            using var canvas = doc.BeginPage(595.28f, 841.89f); // Native A4 Size points
-            // The page is opened with fractional A4 points, but the layout receives the truncated
-            // whole numbers 595 and 841. Edge-anchored items, such as the footer bar at height
-            // minus 35 units, are therefore placed against 841.
-            DrawInvoiceOnCanvas(canvas, invoice, theme, 595, 841, isPdf: true);
+            // Native A4 Size points, longer when the rows need it
+            float pageHeight = Math.Max(841.89f, LayoutHeight(invoice) * 0.595f);
+            using var canvas = doc.BeginPage(595.28f, pageHeight);
+            // The page is opened with fractional points, but the layout receives the truncated
+            // whole numbers (595 and 841 for A4). Edge-anchored items, such as the footer bar at
+            // height minus 35 units, are therefore placed against 841.
+            DrawInvoiceOnCanvas(canvas, invoice, theme, 595, (int)pageHeight, isPdf: true);
             doc.EndPage();
             // Close finishes the PDF document, and it must come after EndPage so the single page
             // is included.
@@ -52,6 +55,10 @@ public class SkiaInvoiceRenderingEngine : ISkiaInvoiceRenderingEngine
         }
         return pdfStream.ToArray();
     }
+
+    // Page height in layout units that the rows need: the table starts at 354, each row takes 34,
+    // the boxes, terms and signature below it take 275, and the footer bar 35 plus a gap.
+    private static int LayoutHeight(InvoiceDto invoice) => 700 + 34 * invoice.Lines.Count;
 
     private static void DrawInvoiceOnCanvas(SKCanvas canvas, InvoiceDto invoice, InvoiceThemeModel theme, int width, int height, bool isPdf)
     {
