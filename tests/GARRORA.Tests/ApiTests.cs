@@ -62,7 +62,7 @@ public class ApiTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Pull_ReturnsOnlyThatOrganizationsJobs()
+    public async Task Pull_ReturnsOnlyThatOrganizationsJobsChangedSince()
     {
         var mine = await NewOrganizationAsync();
         var other = await NewOrganizationAsync();
@@ -75,7 +75,9 @@ public class ApiTests(AppFixture app)
             var fy = await db.FinancialYears.FirstAsync();
             ComplianceJob Job(Guid orgId) => new() { OwningOrganizationId = orgId, ControllingOrganizationId = orgId, ComplianceDefinition = definition, FinancialYearId = fy.Id, DueDate = DateTime.UtcNow.AddDays(10) };
             var myJob = Job(mine.Id);
-            db.ComplianceJobs.AddRange(myJob, Job(other.Id));
+            var staleJob = Job(mine.Id);
+            staleJob.CreatedAt = DateTime.UtcNow.AddDays(-10);
+            db.ComplianceJobs.AddRange(myJob, Job(other.Id), staleJob);
             await db.SaveChangesAsync();
             myJobId = myJob.Id;
         }

@@ -81,10 +81,12 @@ public class SyncController : ControllerBase
 
         var timestamp = sinceUtc ?? DateTime.UtcNow.AddDays(-7);
 
-        // Fetch the most recent compliance jobs of the organization
+        // Fetch the most recent compliance jobs of the organization that were created, updated,
+        // started or completed since the timestamp
         var updates = await _context.ComplianceJobs
             .AsNoTracking()
             .Where(j => j.ControllingOrganizationId == organizationId || j.OwningOrganizationId == organizationId)
+            .Where(j => (j.UpdatedAt ?? j.CreatedAt) >= timestamp || j.StartedAt >= timestamp || j.CompletedAt >= timestamp)
             .OrderByDescending(j => j.DueDate)
             .Take(100)
             .Select(j => new 
