@@ -102,6 +102,7 @@ public class StaffSettingsTests(AppFixture app)
             ("Organisation", "Active Working FY", "FY 2030-31"),
             ("Contacts", "Contact Person", "Anil Mehta"),
             ("Invoice Defaults", "Default SAC Code", "998222"),
+            ("Invoice Defaults", "Payment Terms", "Fees payable within 7 days."),
         };
 
         await RenderSettingsAsync(email, async page =>
@@ -147,7 +148,7 @@ public class StaffSettingsTests(AppFixture app)
         await page.InvokeAsync(() => page.FindAll(".mud-tab").First(t => t.TextContent.Contains(tab)).Click());
 
     private static IElement Input(IRenderedComponent<FirmSettingsPage> page, string label) =>
-        page.FindAll(".mud-input-control").First(c => c.QuerySelector("label")?.TextContent.Trim() == label).QuerySelector("input")!;
+        page.FindAll(".mud-input-control").First(c => c.QuerySelector("label")?.TextContent.Trim() == label).QuerySelector("input, textarea")!;
 
     [Fact]
     public async Task Backup_WritesARestorableDump_AndPruningKeepsTheNewest()

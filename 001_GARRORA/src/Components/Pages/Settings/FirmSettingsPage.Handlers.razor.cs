@@ -300,15 +300,16 @@ public partial class FirmSettingsPage : ComponentBase
             // CA Invoice Settings persistence
             try
             {
-                // An unparsable tax rate, such as an empty box or "18%", is saved as 18. The
-                // payment-terms text, a 15-day figure and a fixed template name are passed here.
-                // The bank and UPI fields are taken from this page.
+                // An unparsable tax rate, such as an empty box or "18%", is saved as 18. A 15-day
+                // figure and a fixed template name are passed here. The bank and UPI fields are
+                // taken from this page, and the payment terms go in the custom theme's footer note,
+                // where the load reads them.
                 await InvoiceService.SaveInvoiceSettingsAsync(orgId,
                     new GARRORA.DTOs.ProfessionalInvoiceSettingsDto(
                         _invDeliveryFormat, _invDeliveryChannel, _invDefaultSacCode,
                         decimal.TryParse(_invDefaultTaxRate, out var tr) ? tr : 18m, 15,
                         _invBankName, _invAccountNo, _invIfscCode, _invUpiId,
-                        null, null, "MODERN_EMERALD", null));
+                        null, null, "MODERN_EMERALD", new GARRORA.DTOs.InvoiceThemeModel { FooterNote = _invPaymentTerms }));
             }
             catch { /* non-fatal — invoice settings persist separately */ }
 
