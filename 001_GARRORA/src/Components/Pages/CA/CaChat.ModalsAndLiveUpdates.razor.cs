@@ -263,7 +263,7 @@ public partial class CaChat : ComponentBase, IDisposable
             }
 
             using var ms = new MemoryStream();
-            await res.ContentStream.CopyToAsync(ms);
+            await using (res.ContentStream) await res.ContentStream.CopyToAsync(ms);
             var bytes = ms.ToArray();
             var base64 = Convert.ToBase64String(bytes);
 

@@ -184,7 +184,7 @@ public partial class CaDocumentVault : ComponentBase
                 return;
             }
             using var ms = new MemoryStream();
-            await result.ContentStream.CopyToAsync(ms);
+            await using (result.ContentStream) await result.ContentStream.CopyToAsync(ms);
             await JS.InvokeVoidAsync("downloadFileFromBase64", fileName, result.ContentType, Convert.ToBase64String(ms.ToArray()));
             Snackbar.Add($"Downloaded '{fileName}'.", Severity.Success);
         }

@@ -1202,7 +1202,7 @@ public class ClientChat : ComponentBase, IDisposable
             // circuit, which is about 4/3 of the file size. For example, a 3 MB file becomes about
             // 4 MB of text.
             using var ms = new MemoryStream();
-            await result.ContentStream.CopyToAsync(ms);
+            await using (result.ContentStream) await result.ContentStream.CopyToAsync(ms);
             var base64 = Convert.ToBase64String(ms.ToArray());
 
             await JS.InvokeVoidAsync("downloadFileFromBase64", fileName, result.ContentType, base64);

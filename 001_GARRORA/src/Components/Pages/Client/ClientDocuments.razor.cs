@@ -1129,7 +1129,7 @@ public class ClientDocuments : ComponentBase
             }
 
             using var ms = new MemoryStream();
-            await result.ContentStream.CopyToAsync(ms);
+            await using (result.ContentStream) await result.ContentStream.CopyToAsync(ms);
             var base64 = Convert.ToBase64String(ms.ToArray());
 
             // downloadFileFromBase64 must be defined on the page's JS side with the parameters
